@@ -1,0 +1,9 @@
+/// <summary>
+/// Empty placeholder class; SampleMethod has no effect.
+/// </summary>
+public class SampleGlobalClass
+{
+    public void SampleMethod()
+    {
+    }
+}

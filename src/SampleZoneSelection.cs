@@ -1,0 +1,8 @@
+using CEScriptObjects;
+
+/// <summary>
+/// Adds nothing; all behavior comes from the base class.
+/// </summary>
+public class SampleZoneSelection : ZoneSelectionScriptBase
+{
+}
