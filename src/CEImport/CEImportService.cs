@@ -15,6 +15,8 @@ namespace CEImport
 
         public CEImportService(String serviceName)
         {
+            InitializeComponent();
+
             // BeginInit and EndInit bracket the property setup, so the log is only initialized
             // once its source is set.
             this.eventLog1 = new System.Diagnostics.EventLog();
@@ -31,8 +33,6 @@ namespace CEImport
             this.AutoLog = true;
             this.ServiceName = serviceName;
             ((System.ComponentModel.ISupportInitialize)(this.eventLog1)).EndInit();
-
-            InitializeComponent();
         }
 
         protected override void Dispose(bool disposing)
