@@ -40,7 +40,7 @@ namespace CEImport
 
             switch (account.ImportSortType)
             {
-                case FileImportSortTypes.NameAscending:
+                case FileImportSortTypes.FileName:
                     folderInfoArray = folderInfoArray.OrderBy(p => p.Name);
                     break;
                 case FileImportSortTypes.DateCreated:
@@ -58,7 +58,7 @@ namespace CEImport
                     FileInfo[] fileInfoArray = null;
                     switch (account.ImportSortType)
                     {
-                        case FileImportSortTypes.NameAscending:
+                        case FileImportSortTypes.FileName:
                             fileInfoArray = directoryStructure.GetFiles().OrderBy(p => p.Name).ToArray();
                             break;
                         case FileImportSortTypes.DateCreated:
@@ -107,7 +107,7 @@ namespace CEImport
             FileInfo[] rdyFileInfoArray = directoryInfo.GetFiles("*.rdy", account.ImportRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             switch (account.ImportSortType)
             {
-                case FileImportSortTypes.NameAscending:
+                case FileImportSortTypes.FileName:
                     rdyFileInfoArray = rdyFileInfoArray.OrderBy(p => p.Name).ToArray();
                     break;
                 case FileImportSortTypes.DateCreated:
@@ -124,7 +124,7 @@ namespace CEImport
                 DirectoryInfo[] parentStructure = rdyFileInfo.Directory.GetDirectories(Path.GetFileNameWithoutExtension(rdyFileInfo.Name));
                 switch (account.ImportSortType)
                 {
-                    case FileImportSortTypes.NameAscending:
+                    case FileImportSortTypes.FileName:
                         parentStructure = parentStructure.OrderBy(p => p.Name).ToArray();
                         break;
                     case FileImportSortTypes.DateCreated:
@@ -177,7 +177,7 @@ namespace CEImport
                     }
                     switch (account.ImportSortType)
                     {
-                        case FileImportSortTypes.NameAscending:
+                        case FileImportSortTypes.FileName:
                             fileInfoArray = fileInfoArray.OrderBy(p => p.Name).ToList();
                             break;
                         case FileImportSortTypes.DateCreated:
@@ -259,7 +259,7 @@ namespace CEImport
 
                 switch (account.ImportSortType)
                 {
-                    case FileImportSortTypes.NameAscending:
+                    case FileImportSortTypes.FileName:
                         listFiles = listFiles.OrderBy(p => p.Name).ToList();
                         break;
                     case FileImportSortTypes.DateCreated:
@@ -300,7 +300,7 @@ namespace CEImport
             FileInfo[] rdyFileInfoArray = directoryInfo.GetFiles("*.rdy", account.ImportRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             switch (account.ImportSortType)
             {
-                case FileImportSortTypes.NameAscending:
+                case FileImportSortTypes.FileName:
                     rdyFileInfoArray = rdyFileInfoArray.OrderBy(p => p.Name).ToArray();
                     break;
                 case FileImportSortTypes.DateCreated:
@@ -317,7 +317,7 @@ namespace CEImport
                 FileInfo[] parentStructure = rdyFileInfo.Directory.GetFiles(Path.GetFileNameWithoutExtension(rdyFileInfo.Name));
                 switch (account.ImportSortType)
                 {
-                    case FileImportSortTypes.NameAscending:
+                    case FileImportSortTypes.FileName:
                         parentStructure = parentStructure.OrderBy(p => p.Name).ToArray();
                         break;
                     case FileImportSortTypes.DateCreated:
@@ -357,7 +357,7 @@ namespace CEImport
             FileInfo[] xmlFiles = directoryInfo.GetFiles("*.xml", account.ImportRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             switch (account.ImportSortType)
             {
-                case FileImportSortTypes.NameAscending:
+                case FileImportSortTypes.FileName:
                     xmlFiles = xmlFiles.OrderBy(p => p.Name).ToArray();
                     break;
                 case FileImportSortTypes.DateCreated:

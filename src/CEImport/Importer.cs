@@ -841,7 +841,7 @@ namespace CEImport
 
             switch (account.ImportSortType)
             {
-                case FileImportSortTypes.Name:
+                case FileImportSortTypes.FileName:
                     filteredFiles = filteredFiles.OrderBy(p => p.Name);
                     break;
                 case FileImportSortTypes.DateCreated:

@@ -188,7 +188,7 @@ namespace CEImport
             }
         }
 
-        public (bool, int) LogInitialObject(DataBaseSettings dbSettings, IImportInfo importInfo)
+        public (bool Result, int ProcessId) LogInitialObject(DataBaseSettings dbSettings, IImportInfo importInfo)
         {
             // The "as" cast gives null for any IImportInfo that is not an ImportInfo, and the
             // first member access then throws.
@@ -1306,7 +1306,7 @@ namespace CEImport
            
         }
 
-        public void LogEndProcessStep(SqlDbContext dbContext, DataBaseSettings dbSettings, BaseDocumentProcess docProcess, ActivityStates stepState, ActivityStates procState, string note, bool isExternalState = false, bool allowLastStepMonitor=false)
+        public void LogEndProcessStep(SqlDbContext dbContext, DataBaseSettings dbSettings, BaseDocumentProcess docProcess, ActivityStates stepState, ActivityStates procState, string note = null, bool isExternalState = false, bool allowLastStepMonitor=false)
         {
             SqlDbContext? context = null;
             try
@@ -1419,7 +1419,7 @@ namespace CEImport
 
         }
 
-        public void LogImportPending(DataBaseSettings dbSettings, BaseDocumentProcess docProcess, ActivityStates state, ProcessStates procState, string note)
+        public void LogImportPending(DataBaseSettings dbSettings, BaseDocumentProcess docProcess, ActivityStates state, ProcessStates procState, string note = null)
         {
             try
             {
@@ -1472,7 +1472,7 @@ namespace CEImport
 
         }     
         
-        public void LogRuleMatchPending(DataBaseSettings dbSettings, BaseDocumentProcess docProcess, ActivityStates state, ProcessStates procState, string note)
+        public void LogRuleMatchPending(DataBaseSettings dbSettings, BaseDocumentProcess docProcess, ActivityStates state, ProcessStates procState, string note = null)
         {
             try
             {

@@ -547,7 +547,7 @@ public abstract partial class BaseConnector
 		{
 			progress.Report(new ProgressMessage("Rule matching was cancelled."));
 			baseDocumentProcess.CurrentFolder = di;
-			RollBackProcess(baseDocumentProcess, ct: true);
+			RollBackProcess(baseDocumentProcess, removeProcess: true);
 		}
 		catch (AggregateException aggregateException)
 		{
@@ -557,7 +557,7 @@ public abstract partial class BaseConnector
 			}
 			progress.Report(new ProgressMessage("Rule matching was cancelled."));
 			baseDocumentProcess.CurrentFolder = di;
-			RollBackProcess(baseDocumentProcess, ct: true);
+			RollBackProcess(baseDocumentProcess, removeProcess: true);
 		}
 		catch (Exception exception)
 		{
@@ -588,11 +588,11 @@ public abstract partial class BaseConnector
 				// state exists to finalize.
 				if (baseDocumentProcess.SelectedWorkflow == null)
 				{
-					FinalizeImportNoRule(baseDocumentProcess, ct: true);
+					FinalizeImportNoRule(baseDocumentProcess, isError: true);
 				}
 				else
 				{
-					FinalizeProcess(baseDocumentProcess, ct: true);
+					FinalizeProcess(baseDocumentProcess, isError: true);
 				}
 				progress.Report(new ProgressMessage($"Error processing account '{account.Name}' with folder '{di.FullName}'. Message: {exception.Message}", exception, null, forceWrite: false));
 				BaseImporter.SendGlobalErrorMailOther(exception, baseDocumentProcess, account);

@@ -158,7 +158,7 @@ namespace CEImport.BaseConnectors
                 {
                     this.progress.Report(new ProgressMessage(string.Format("Error processing account '{0}' with folder '{1}'. Message: {2}", accountSettings.Name, docProcess.CurrentFolder.FullName, ex.Message), ex, null, false));
                 }
-                if (docProcess.AccountSettings.StructureType == StructureTypes.File)
+                if (docProcess.AccountSettings.StructureType == StructureTypes.FolderSeparate)
                 {
                     switch (docProcess.AccountSettings.TriggerType)
                     {

@@ -226,7 +226,7 @@ namespace CEImport.BaseConnectors
 
                         if (ext.Equals(".msg") || ext.Equals(".eml"))
                         {
-                            StoreAttachments(mail, importInfo, docProcess);
+                            StoreAttachments(mail, importInfo, docProcess, MailAttachmentTypes.All);
                         }
                         else if (string.IsNullOrWhiteSpace(docProcess.AccountSettings.OrfMirrorFolder) || !importInfo.Children.Any(p => p.OriginalFileName.Equals(fi.Name, StringComparison.OrdinalIgnoreCase)))
                         {
@@ -331,7 +331,7 @@ namespace CEImport.BaseConnectors
 
                     if (ext.Equals(".msg") || ext.Equals(".eml"))
                     {
-                        StoreAttachments(mail, importInfo, docProcess);                        
+                        StoreAttachments(mail, importInfo, docProcess, MailAttachmentTypes.All);                        
                     }
                     else
                     {
@@ -406,7 +406,7 @@ namespace CEImport.BaseConnectors
                         progress.Report(new ProgressMessage("Performing rule matching..."));                        
 
                         //IMP RULE in the end. Only when file is processed succesfully. It will not be set the marker immediately after rule matching!
-                        bool proceed = ProcessRuleMatching(docProcess);
+                        bool proceed = ProcessRuleMatching(docProcess, false);
 
                         //write ORF file when set
                         if (docProcess.AccountSettings.EnableFileIndexing && docProcess.Info.NeedsReindexing)

@@ -258,7 +258,7 @@ namespace CEImport.BaseConnectors
                 // and the workflow runs now. Otherwise it is closed as ResultOk and the workflow
                 // is only stored.
                 ReportDataHandler.LogEndProcessStep(null, imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.ResultOk, ActivityStates.StartProcess);
-                ProcessWorkflow(fileConverter, docProcess, this, false, false);
+                ProcessWorkflow(fileConverter, docProcess, this, false, false, ProcessStates.InProcess);
             }
             else
             {
@@ -344,7 +344,7 @@ namespace CEImport.BaseConnectors
                     {
                         case UserFileNameContentTypes.Subject:
 
-                            var rmi = RemoveInvalidPathChars(msg.Subject);
+                            var rmi = RemoveInvalidPathChars(msg.Subject, false);
                             // Subjects are cut to their first 200 characters after invalid path
                             // characters are removed. For example, a 250-character subject keeps
                             // 200.
@@ -363,7 +363,7 @@ namespace CEImport.BaseConnectors
                             // parent is a mail message. Other parents keep the default.
                             if (doc.OriginType == OriginTypes.MainMessageBeingProcessed || doc.OriginType == OriginTypes.InMailMessageMsg)
                             {
-                                docChild.UserFileName = RemoveInvalidPathChars(Path.GetFileNameWithoutExtension(doc.OriginalFileName));
+                                docChild.UserFileName = RemoveInvalidPathChars(Path.GetFileNameWithoutExtension(doc.OriginalFileName), false);
                             }
 
                             break;

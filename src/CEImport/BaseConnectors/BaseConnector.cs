@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.OleDb;
 using System.Linq;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using Aspose.Email;
 using CECommon;
 using CECommon.Assemblies;

@@ -99,7 +99,7 @@ namespace CEImport.BaseConnectors
                         // not found.
                         mailConnector.MoveMessageManualAction(docProcess, account, index, docProcess.UniqueUri, docProcess.ProcessingMailFolder, docProcess.SrcMailFolder, docProcess.ProcessId, true);
                     }
-                    else if ((t == AccountTypes.OneDrivePst) || (t == AccountTypes.PstInFile))
+                    else if (t == AccountTypes.Pst)
                     {
                         // PST-based accounts cannot be rolled back and throw here.
                         throw new NotImplementedException();

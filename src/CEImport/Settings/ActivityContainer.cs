@@ -500,7 +500,7 @@ namespace CEImport.Settings
             switch (logic)
             {
                 case RulePasteLogic.Copy:
-                    ProfilesCollection.AddItemGlobal(StoredActivitySettings);
+                    ProfilesCollection.AddItemGlobal(StoredActivitySettings, false);
                     ActivitySettingsId = StoredActivitySettings.Id;
                     break;
                 case RulePasteLogic.MakeNew:

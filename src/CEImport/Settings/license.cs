@@ -176,9 +176,10 @@ namespace CEImport.Settings
         /// <param name="isAddon">is Addon license</param>
         /// <param name="checkCount">should processed count be checked</param>
         /// <param name="updateRegistry">update the registry if counters were updated</param>
-        /// <param name="dtMain">Last license status check</param>
-        /// <returns>IsValid</returns>
-        public (bool IsValid, DateTime? DtMain) Validate(bool isAddon, bool checkCount, bool updateRegistry, DateTime? dtMain = null)
+        /// <param name="date">Last license status check</param>
+        /// <param name="checkTimeExpiration">whether the time expiration is checked</param>
+        /// <returns>valid</returns>
+        public (bool valid, DateTime? date) Validate(bool isAddon = false, bool checkCount = true, bool updateRegistry = false, DateTime? date = null, bool checkTimeExpiration = true)
         {
             DateTime? dtMainInner = null;
             var isValid = false;
