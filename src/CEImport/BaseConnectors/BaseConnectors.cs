@@ -1,5 +1,4 @@
 using Aspose.Email;
-using Aspose.Email.Exceptions;
 using Aspose.Email.Storage.Pst;
 using CECommon;
 using CECommon.Db;
