@@ -1,0 +1,4 @@
+namespace CECommon.Interfaces
+{
+    public enum TrainingStates { Original, PreventExtraction, Template }
+}
