@@ -374,7 +374,7 @@ namespace CEImport
                             throw new CEImport.Exceptions.FailedDatabaseConnectionException("Error connecting to Octobox database: " + e.Message);
                         }
 
-                        dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, ServiceStates.InProgress);
+                        dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, CECommon.Structures.ServiceStates.InProgress);
 
                         string activeConfigNow = baseSettings.GetActivatedConfigFileName(Configuration.GetConnectionString("0:global"), ServiceTypes.Import);
                         // Only a service run checks whether the activated config file has changed.
@@ -390,7 +390,7 @@ namespace CEImport
                             else
                             {
                                 progress.Report(new ProgressMessage("Activated config was deactivated... Stopping service!"));
-                                dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, ServiceStates.Stopped);
+                                dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, CECommon.Structures.ServiceStates.Stopped);
                                 Service.Stop();
                                 AddMessage("===============================================Polling End===============================================", 0);
                                 return;
@@ -706,11 +706,11 @@ namespace CEImport
                         // The state is set to Inactive before the wait, so Stopped overrides it
                         // when the cycle was cancelled.
                         IsExecutionFinished = true;
-                        dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, ServiceStates.Inactive);
+                        dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, CECommon.Structures.ServiceStates.Inactive);
                         if (cts.Token.IsCancellationRequested)
                         {
                             AddBlockMessage("Polling aborted...", 0);
-                            dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, ServiceStates.Stopped);
+                            dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, CECommon.Structures.ServiceStates.Stopped);
                             return;
                         }
 
@@ -723,7 +723,7 @@ namespace CEImport
                             if (cts.Token.IsCancellationRequested)
                             {
                                 AddBlockMessage("Polling aborted...", 0);
-                                dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, ServiceStates.Stopped);
+                                dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, CECommon.Structures.ServiceStates.Stopped);
                                 return;
                             }
                         }
@@ -743,7 +743,7 @@ namespace CEImport
                         {
                             AddMessage("===============================================Polling End===============================================", 0);
                         }
-                        dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, ServiceStates.Stopped);
+                        dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, CECommon.Structures.ServiceStates.Stopped);
                         return;
                     }
                     catch (CECommon.Exceptions.RestartRequiredException e)
@@ -764,7 +764,7 @@ namespace CEImport
                         {
                             AddMessage("===============================================Polling End===============================================", 0);
                         }
-                        dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, ServiceStates.Stopped);
+                        dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, CECommon.Structures.ServiceStates.Stopped);
                         return;
                     }
                     catch (CECommon.Exceptions.PublishRequiredException)
@@ -774,7 +774,7 @@ namespace CEImport
                         try
                         {
                             IsExecutionFinished = true;
-                            dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, ServiceStates.Stopped);
+                            dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, CECommon.Structures.ServiceStates.Stopped);
                         }
                         catch (Exception) { }
 
@@ -789,7 +789,7 @@ namespace CEImport
                         if (cts.Token.IsCancellationRequested)
                         {
                             AddBlockMessage("Polling aborted...", 0);
-                            dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, ServiceStates.Stopped);
+                            dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, CECommon.Structures.ServiceStates.Stopped);
                             return;
                         }
 
@@ -805,7 +805,7 @@ namespace CEImport
                                 AddBlockMessage("Polling aborted...", 0);
                                 try
                                 {
-                                    dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, ServiceStates.Stopped);
+                                    dataHandler.UpdateServiceState(baseSettings.DataBaseSettings, CECommon.Structures.ServiceStates.Stopped);
                                 }
                                 catch (Exception) { }
                                 return;

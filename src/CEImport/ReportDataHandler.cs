@@ -3,8 +3,6 @@ using CECommon;
 using CECommon.Structures;
 using CECommon.Interfaces;
 using CEImport.Settings;
-using CECommon.Settings;
-using CEImport.NotificationMails;
 using System.Security.Cryptography;
 using System.Reflection;
 using System.ServiceProcess;
@@ -102,7 +100,7 @@ namespace CEImport
         /// </summary>
         /// <param name="state">the initiated state of the service</param>
         /// <exception cref="FailedDatabaseConnectionException">Custom Exception</exception>
-        public void UpdateServiceState(DataBaseSettings dbSettings, ServiceStates state)
+        public void UpdateServiceState(DataBaseSettings dbSettings, CECommon.Structures.ServiceStates state)
         {
             try
             {

@@ -1,7 +1,6 @@
 using CECommon.Interfaces;
 using CECommon.Structures;
 using CEStructures;
-using CEStructures.Entinties;
 using Microsoft.EntityFrameworkCore;
 using System.Text.RegularExpressions;
 

@@ -13,7 +13,6 @@ using CEActRecognition;
 using CEActRemoval;
 using CEActRemoval.Settings;
 using CECommon;
-using CECommon.EntityModels;
 using CECommon.Interfaces;
 using CECommon.Structures;
 using CEImport.Settings;

@@ -1,12 +1,7 @@
 using Aspose.Email;
 using Aspose.Email.Storage.Pst;
 using CECommon;
-using CECommon.Db;
-using CECommon.Licensing;
-using CECommon.Settings;
 using CECommon.Structures;
-using CECommon.Xml.Db;
-using CECommon.Xml.FieldEncoding;
 using CEImport.Settings;
 using CEImport.Triggers;
 using Microsoft.Win32;

@@ -15,7 +15,6 @@ using CECommon;
 using CECommon.Structures;
 using CEImport.Exceptions;
 using CEImport.Settings;
-using CEImport.ReportDataHandling;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using System.IO.Compression;

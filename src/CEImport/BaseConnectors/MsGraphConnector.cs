@@ -13,7 +13,6 @@ using CECommon;
 using CECommon.Interfaces;
 using CECommon.Structures;
 using CEImport.Exceptions;
-using CEImport.Reporting;
 using CEImport.Settings;
 
 namespace CEImport.BaseConnectors

@@ -1,5 +1,4 @@
 using CECommon;
-using CECommon.Extensions;
 using CECommon.Structures;
 using System;
 using System.Collections.Generic;

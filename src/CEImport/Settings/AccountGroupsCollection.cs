@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CECommon;
 using CECommon.Interfaces;
-using CECommon.Settings;
 using CECommon.Structures;
 using System.Xml;
 

@@ -3,7 +3,6 @@ using System.Xml;
 using CECommon.Interfaces;
 using CECommon;
 using System.Collections.Generic;
-using CECommon.Settings;
 
 namespace CEImport.Settings
 {

@@ -2,7 +2,6 @@ using System;
 using CECommon;
 using System.Collections.Generic;
 using CECommon.Interfaces;
-using CECommon.Settings;
 
 namespace CEImport.Settings
 {

@@ -6,14 +6,10 @@ using Microsoft.Data.SqlClient;
 using System.Linq;
 using System.Xml;
 using Telerik.Reporting;
-using CECommon.Settings;
-using CECommon.Collections;
 using System.IO.Compression;
-using CECommon.Helpers;
 using CECommon.Structures;
 using CECommon;
-using CECommon.Base.ConnectionHelpers;
-using CECommon.Base;
+using CECommon.Interfaces;
 
 namespace CEImport.Settings
 {

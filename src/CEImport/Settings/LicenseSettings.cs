@@ -9,7 +9,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using CECommon;
 using CECommon.Interfaces;
-using CECommon.Settings;
 using CEActExtraction.Settings;
 using CEActRecognition.Settings;
 using CEActValidation.Settings;

@@ -1,6 +1,5 @@
 using CEActExtraction.Settings;
 using CECommon.Interfaces;
-using CECommon.Extensions;
 using CECommon.Structures;
 using System;
 using System.Linq;

@@ -1,6 +1,5 @@
 using CEActExtraction.Settings;
 using CECommon;
-using CECommon.Extensions;
 using CECommon.Interfaces;
 using CECommon.Structures;
 using System;

@@ -16,7 +16,6 @@ using CEActZoneSelection.Settings;
 using CEConnectorKC.Settings;
 using CECommon;
 using CECommon.Interfaces;
-using CECommon.Settings;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -25,7 +24,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Serialization;
-using CEScriptObjects.Settings;
 using CEActMerge.Settings;
 
 namespace CEImport.Settings

@@ -1,5 +1,4 @@
 using CECommon.Interfaces;
-using CECommon.Settings;
 using System;
 using System.Collections.Generic;
 using System.Xml;

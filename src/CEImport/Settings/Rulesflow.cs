@@ -1,5 +1,4 @@
 using CECommon.Interfaces;
-using CECommon.Settings;
 using CEActRouting.Settings;
 using CEActExtraction.Settings;
 using System;

@@ -1,7 +1,6 @@
 using CECommon;
 using CECommon.Exceptions;
 using CECommon.Interfaces;
-using CECommon.Settings;
 using CECommon.Structures;
 using System;
 using System.Collections.Generic;

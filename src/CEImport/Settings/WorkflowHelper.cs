@@ -2,7 +2,6 @@ using CEActRecognition.Settings;
 using CECommon;
 using CECommon.Interfaces;
 using CECommon.Structures;
-using CECommon.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

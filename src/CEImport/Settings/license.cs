@@ -5,10 +5,8 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Xml.Serialization;
 using CECommon.Interfaces;
-using CECommon.Settings;
 using CECommon;
 using CEActRecognition.Settings;
-using CEImport.CompareLogic;
 using CEImport.Exceptions;
 using System.Runtime.InteropServices;
 

@@ -1,10 +1,8 @@
 using System;
 using System.Xml;
-using CECommon.Settings;
 using CECommon;
 using CECommon.Interfaces;
 using System.Collections.Generic;
-using CECommon.Interactive.ProcSettings;
 
 namespace CEImport.Triggers
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Xml;
-using CECommon.Settings;
 using CECommon;
 using CECommon.Interfaces;
-using CECommon.Interactive.ProcSettings;
 
 namespace CEImport.Triggers
 {

@@ -2,8 +2,6 @@ using System;
 using CECommon.Interfaces;
 using System.Xml;
 using CECommon;
-using CECommon.Settings;
-using CECommon.Interactive.ProcSettings;
 
 namespace CEImport.Triggers
 {

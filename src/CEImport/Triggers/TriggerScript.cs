@@ -1,8 +1,6 @@
 using System;
-using CECommon.Settings;
 using CECommon;
 using System.Collections.Generic;
-using CECommon.Interactive.ProcSettings;
 using CECommon.Interfaces;
 using System.Xml;
 using CEScripting;
