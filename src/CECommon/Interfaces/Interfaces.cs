@@ -126,6 +126,16 @@ namespace CECommon.Interfaces
         FinalizeLogic? OverrideFinalizationLogic { get; }
         string OverrideMailTargetFolderProcessedPath { get; }
         string OverrideMailTargetFolderErrorPath { get; }
+        Guid NextActivityId { get; set; }
+        string CurrentMessagePath { get; }
+        string CurrentReplyMessagePath { get; set; }
+        string ArchivedImportObjectFileName { get; set; }
+        bool NotificationMailForwarded { get; set; }
+        bool NotificationMailSentToAdmin { get; set; }
+        bool NotificationRepliedToSender { get; set; }
+        bool NotificationErrorMailForwarded { get; set; }
+        bool NotificationErrorMailSentToAdmin { get; set; }
+        bool NotificationRepliedErrorToSender { get; set; }
     }
 
     /// <summary>What was imported: a mail, file or folder with its documents.</summary>

@@ -1,7 +1,5 @@
 using Aspose.Email;
 using Aspose.Email.Mapi;
-using CEActConditionDA;
-using CEActDocReviewScreens;
 using CEActExtraction;
 using CEActExtraction.Settings;
 using CEActFileConverter;

@@ -1,12 +1,10 @@
 using Aspose.Email;
 using Aspose.Email.Mapi;
-using CEActDocReviewScreens;
 using CEActExtraction;
 using CEActExtraction.Settings;
 using CEActExtInfoExport.Settings;
 using CEActFileConverter;
 using CEActFileConverter.Settings;
-using CEActImageCleanup;
 using CEActRemoval;
 using CEActRemoval.Settings;
 using CECommon;

@@ -1,7 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
 using Aspose.Email;
-using CEActStructures;
 
 namespace CEImport.BaseConnectors;
 

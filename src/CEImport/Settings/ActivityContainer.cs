@@ -9,7 +9,6 @@ using CEActExtInfoExport;
 using CEActExtraction;
 using CEActFileConverter;
 using CEActFileInsertion;
-using CEActMail;
 using CEActMailNotification;
 using CEActMerge;
 using CEActMip;

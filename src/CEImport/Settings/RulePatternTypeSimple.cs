@@ -7,7 +7,6 @@ using CECommon;
 using CECommon.Interfaces;
 using CECommon.Structures;
 using CEActExtraction.Settings;
-using CEActExtraction.Interfaces;
 
 
 namespace CEImport.Settings

@@ -1,0 +1,24 @@
+// Stand-in: Importing StUF messages needs a StUF service, which cannot be had on this machine; the step only logs and passes the
+// batch on unchanged.
+using CECommon;
+using CECommon.Interfaces;
+using CECommon.Structures;
+using CEStandIns;
+
+namespace CEActStuf
+{
+    public class StufImporter : IActivity
+    {
+        readonly StandIn standIn;
+
+        public StufImporter(IProgress<ProgressMessage> progress, int processId, CancellationToken ct)
+        {
+            standIn = new StandIn(progress, processId, "a StUF service");
+        }
+
+        public void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop)
+        {
+            standIn.Pass(docProcess, settings);
+        }
+    }
+}
