@@ -968,8 +968,8 @@ namespace CEImport
                                         case StructureTypes.FolderSeparate:
                                             switch (account.TriggerType)
                                             {
-                                                case TriggerTypes.Watch:
-                                                case TriggerTypes.Polling:
+                                                case TriggerTypes.MinTimeModified:
+                                                case TriggerTypes.TriggerSimple:
                                                 case TriggerTypes.Script:
                                                     connectorFolder.ProcessRuleMatching(docProcess, true, null);
                                                     break;
@@ -980,8 +980,8 @@ namespace CEImport
                                         case StructureTypes.FolderAsObject:
                                             switch (account.TriggerType)
                                             {
-                                                case TriggerTypes.Watch:
-                                                case TriggerTypes.Polling:
+                                                case TriggerTypes.MinTimeModified:
+                                                case TriggerTypes.TriggerSimple:
                                                     connectorFolder.ProcessRuleMatching(docProcess, true, null);
                                                     break;
                                                 default:
@@ -1026,6 +1026,29 @@ namespace CEImport
                     dataHandler.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, ActivityStates.Error, ActivityStates.Error, ex.Message, false, false);
                 }
             }
+        }
+
+        /// <summary>
+        /// Batches whose workflow completed but whose finalisation did not finish (the process
+        /// kept state Completed) are resumed at their completion step and finalised.
+        /// </summary>
+        private void ResumeFinalizePending(List<Guid> accountIds)
+        {
+            ProcessStates[] processStates = { ProcessStates.Completed };
+            ActivityStates[] states = { ActivityStates.ActivityCompleting, ActivityStates.Completing, ActivityStates.Ok };
+            ResumeInternalProcessing(processStates, states, accountIds);
+        }
+
+        /// <summary>
+        /// Batches stored for later processing (import pending) and batches a user sent back
+        /// (manual action, reprocess, send to error, critical error, delete, rollback) continue
+        /// with their internal activities.
+        /// </summary>
+        private void ResumeInternalActivities(List<Guid> accountIds)
+        {
+            ProcessStates[] processStates = { ProcessStates.ImportPending, ProcessStates.PendingManualAction, ProcessStates.Reprocess, ProcessStates.SendToError, ProcessStates.CriticalErrorPending, ProcessStates.Delete, ProcessStates.RollbackPending };
+            ActivityStates[] states = { ActivityStates.Undefined, ActivityStates.ProcessLate, ActivityStates.Ok };
+            ResumeInternalProcessing(processStates, states, accountIds);
         }
 
         private void ResumeValidatedProcesses(List<Guid> accountIds)
@@ -1275,7 +1298,7 @@ namespace CEImport
                         }
 
                     }
-                    else if (batch.ProcessState == ProcessStates.ExternalProcessed || batch.ProcessState == ProcessStates.PendingManualAction || batch.ProcessState == ProcessStates.Reprocess || batch.ProcessState == ProcessStates.SendToError || batch.ProcessState == ProcessStates.CriticalErrorPending)
+                    else if (batch.ProcessState == ProcessStates.ExternalProcessed || batch.ProcessState == ProcessStates.ImportPending || batch.ProcessState == ProcessStates.Completed || batch.ProcessState == ProcessStates.PendingManualAction || batch.ProcessState == ProcessStates.Reprocess || batch.ProcessState == ProcessStates.SendToError || batch.ProcessState == ProcessStates.CriticalErrorPending)
                     {
                         if (batch.ProcessState != ProcessStates.ExternalProcessed)
                         {
@@ -3011,18 +3034,18 @@ namespace CEImport
 
             // Tracking entries older than ErrorNotificationInterval seconds are removed. An
             // interval of 0 sends every error. Otherwise one mail is sent per object within the
-            // interval: per UniqueId for processes, and per account and message otherwise.
+            // interval: per UniqueUri for processes, and per account and message otherwise.
             NotificationTrackingList.RemoveAll(p => (DateTime.Now - p.LastSend).TotalSeconds > CEBaseSettings.MainErrorHandlingSettings.ErrorNotificationInterval);
-            if (docProcess?.Info?.UniqueId != null)
+            if (docProcess?.Info?.UniqueUri != null)
             {
                 if (
                     CEBaseSettings.MainErrorHandlingSettings.ErrorNotificationInterval == 0
-                    || !NotificationTrackingList.Any(p => p.ObjectMainId.Equals(docProcess.Info.UniqueId))
+                    || !NotificationTrackingList.Any(p => p.ObjectMainId.Equals(docProcess.Info.UniqueUri))
                    )
                 {
                     if (docProcess.Info != null && e.Message != null)
                     {
-                        NotificationTrackingList.Add(new NotificationTracking() { ObjectMainId = docProcess.Info.UniqueId, LastSend = DateTime.Now, Message = e.Message });
+                        NotificationTrackingList.Add(new NotificationTracking() { ObjectMainId = docProcess.Info.UniqueUri, LastSend = DateTime.Now, Message = e.Message });
                     }
 
                     SendGlobalErrorMailOther(e, docProcess, account, CEBaseSettings.MainErrorHandlingSettings.BodyInitialError);

@@ -23,6 +23,19 @@ namespace CEImport.BaseConnectors
         #region Public functions
 
         /// <summary>
+        /// Charges the batch's anonymised pages that are not charged yet against the licence file,
+        /// for a failed batch too since its pages were processed. As in UpdateLicenseFile, a
+        /// volume that cannot be charged is an OutOfVolumeException.
+        /// </summary>
+        protected void FinalizeProcessLicense(BaseDocumentProcess docProcess, bool isError)
+        {
+            if (!BaseImporter.BaseSettings.LicenseSettings.IncrementVolumeCounterFile(docProcess))
+            {
+                throw new CEImport.Exceptions.OutOfVolumeException();
+            }
+        }
+
+        /// <summary>
         /// Finishes one import exactly once. It builds the process result zip, closes the license
         /// and handles the source state files (.bsy to .imp, .err or removal). It applies the
         /// completion settings, logs statistics and clears the message folder. A process-flow

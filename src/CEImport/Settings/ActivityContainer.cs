@@ -59,7 +59,6 @@ using CEActBatchMerging.Settings;
 using CEActExtInfoExport.Settings;
 using CEConnectorKC.Settings;
 using CEImport.Settings;
-using System.Configuration.Install;
 using System.Collections.Concurrent;
 using System.Management;
 using System.Diagnostics;
