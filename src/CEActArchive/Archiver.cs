@@ -30,7 +30,7 @@ namespace CEActArchive
             FieldPop = pop;
             var folder = ArchiveFolder(docProcess, (ArchiveSettings)settings);
             ArchiveMessage(docProcess, folder);
-            foreach (var file in docProcess.CurrentExportDocuments.SelectMany(p => p.Media).Select(p => p.FileName).Where(File.Exists).Distinct())
+            foreach (var file in docProcess.CurrentExportDocuments.Where(p => p.CanExecuteDocument).SelectMany(p => p.Media).Select(p => p.FileName).Where(File.Exists).Distinct())
             {
                 ct.ThrowIfCancellationRequested();
                 File.Copy(file, FreeName(folder, Path.GetFileName(file)));

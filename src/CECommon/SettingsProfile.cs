@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.Xml;
+using System.Xml.Serialization;
 using CECommon.Interfaces;
 
 namespace CECommon
@@ -6,8 +8,8 @@ namespace CECommon
     /// <summary>
     /// Base of every settings profile (activity settings, workflows, rules). A profile is saved as
     /// an element named after its type's full name, carrying its AssemblyQualifiedName so the
-    /// loader can create it again. Default profiles (IsDefault) stand for "disabled" and are not
-    /// saved.
+    /// loader can create it again, with the public read/write members of its type. Default
+    /// profiles (IsDefault) stand for "disabled" and are not saved.
     /// </summary>
     [Serializable]
     public abstract class SettingsProfile : ISettingsObject
@@ -23,14 +25,41 @@ namespace CECommon
         public Guid ProjectId { get; set; }
         public bool IsDefault { get; set; }
 
+        private static readonly ConcurrentDictionary<Type, XmlSerializer> serializers = new();
+
+        private XmlSerializer Serializer => serializers.GetOrAdd(GetType(), t => new XmlSerializer(t, new XmlRootAttribute(t.FullName)));
+
+        private static bool IsBaseMember(string name) => typeof(SettingsProfile).GetProperty(name) != null;
+
+        /// <summary>Writes the base fields, then the derived type's members as XmlSerializer writes them.</summary>
         public virtual XmlElement SaveToXml(XmlDocument xml)
         {
-            return SaveBaseToXml(xml, xml.CreateElement(GetType().FullName));
+            var xe = SaveBaseToXml(xml, xml.CreateElement(GetType().FullName));
+            var doc = new XmlDocument();
+            using (var writer = doc.CreateNavigator().AppendChild())
+            {
+                Serializer.Serialize(writer, this, new XmlSerializerNamespaces(new[] { XmlQualifiedName.Empty }));
+            }
+            foreach (XmlNode node in doc.DocumentElement.ChildNodes)
+            {
+                if (!IsBaseMember(node.Name))
+                {
+                    xe.AppendChild(xml.ImportNode(node, true));
+                }
+            }
+            return xe;
         }
 
+        /// <summary>Reads the base fields and the derived type's members written by SaveToXml.</summary>
         public virtual ISettingsObject LoadFromXml(XmlNode xnMain, bool optional)
         {
             LoadBaseToXml(xnMain);
+            var loaded = Serializer.Deserialize(new XmlNodeReader(xnMain));
+            foreach (var p in GetType().GetProperties().Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0
+                && !IsBaseMember(p.Name) && !p.IsDefined(typeof(XmlIgnoreAttribute), true)))
+            {
+                p.SetValue(this, p.GetValue(loaded));
+            }
             return this;
         }
 

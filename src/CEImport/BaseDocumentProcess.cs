@@ -87,7 +87,7 @@ namespace CEImport
 
         /// <summary>The process row in the reporting database.</summary>
         [JsonIgnore]
-        public CECommon.Structures.Process EntityProcess { get; set; }
+        public CECommon.Structures.Process EntityProcess { get; set; } = new();
 
         /// <summary>Process id kept in the stored batch, where the database entity is not stored.</summary>
         public int ProcessIdTemp { get; set; }
@@ -153,13 +153,18 @@ namespace CEImport
         #endregion
 
         #region Workflow
-        /// <summary>Workflow of the batch, held by the batch's account settings; a stored (extended) copy takes precedence.</summary>
+        /// <summary>
+        /// Workflow of the batch, held by the batch's account settings while it is the one chosen for
+        /// this batch (WorkflowId), so a shared account's choice for an earlier batch is not taken;
+        /// a stored (extended) copy takes precedence.
+        /// </summary>
         [JsonIgnore]
         public Workflow SelectedWorkflow
         {
-            get => StoredSelectedWorkflow ?? AccountSettings?.SelectedWorkflow;
+            get => StoredSelectedWorkflow ?? (WorkflowId != Guid.Empty && AccountSettings?.SelectedWorkflow?.Id == WorkflowId ? AccountSettings.SelectedWorkflow : null);
             set
             {
+                WorkflowId = value?.Id ?? Guid.Empty;
                 if (AccountSettings != null)
                 {
                     AccountSettings.SelectedWorkflow = value;

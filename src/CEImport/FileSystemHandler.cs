@@ -149,11 +149,11 @@ namespace CEImport
             var directoryInfo = new DirectoryInfo(parentFolder);
             if (account.StructureType == StructureTypes.FolderAsObject)
             {
-                if (triggerConfig != null)
+                if (triggerConfig != null || account.TriggerType == TriggerTypes.TriggerSimple)
                 {
                     // In folder-as-object mode the whole folder is one object: it is taken only
                     // when nothing in it, files or subfolders, was written within the trigger's
-                    // minimum seconds.
+                    // minimum seconds (a simple trigger's .rdy marker needs no minimum).
                     var fileInfoArray = directoryInfo.GetFileSystemInfos("*.*", account.ImportRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly).ToList();
                     if (!fileInfoArray.Any())
                     {
@@ -164,7 +164,7 @@ namespace CEImport
                     var mostRecentModified = fileInfoArray.Max(p => p.LastWriteTime);
                     var now = DateTime.Now;
                     var secondsSinceModified = now.Subtract(mostRecentModified);
-                    if (secondsSinceModified.TotalSeconds < triggerConfig.MinSecondsLastModified)
+                    if (secondsSinceModified.TotalSeconds < triggerConfig?.MinSecondsLastModified)
                     {
                         progress.Report(new ProgressMessage("Folder contains files that were recently modified and will be ignored this polling"));
                         // A busy marker next to the folder is removed while the folder is still
@@ -207,7 +207,7 @@ namespace CEImport
                     }
                     return ret;
                 }
-                // Folder-as-object mode only works with the date-modified trigger.
+                // Folder-as-object mode only works with the date-modified and simple triggers.
                 throw new NotSupportedException("Trigger type is not supported for folder structures");
             }
             else
@@ -479,7 +479,8 @@ namespace CEImport
                 {
                     // The low 16 bits of the HRESULT are the Win32 error code; only codes 32 and
                     // 33 (sharing and lock violation) count as locked, so any other IO failure
-                    // reports the file as not locked.
+                    // reports the file as not locked. Elsewhere the code is the errno, and a file
+                    // locked by another stream gives EWOULDBLOCK (11).
                     var hr = Marshal.GetHRForException(exception) & ((1 << 16) - 1);
                     // Up to three retries 100 ms apart, so a file still being copied in gets about
                     // 300 ms to be released before it is judged; a file locked the whole time
@@ -491,7 +492,7 @@ namespace CEImport
                         System.Threading.Thread.Sleep(100);
                         continue;
                     }
-                    bool isLocked = hr == 32 || hr == 33;
+                    bool isLocked = hr == 32 || hr == 33 || (!OperatingSystem.IsWindows() && hr == 11);
                     return isLocked;
                 }
                 break;

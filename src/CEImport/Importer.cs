@@ -205,7 +205,7 @@ namespace CEImport
 
         public static string GetAssemblyDirectory()
         {
-            UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().Location);
+            UriBuilder uri = new UriBuilder(new Uri(Assembly.GetExecutingAssembly().Location));
             string path = Uri.UnescapeDataString(uri.Path);
             return Path.GetDirectoryName(path);
         }
@@ -250,7 +250,7 @@ namespace CEImport
                 cts = new CancellationTokenSource();
                 ThreadWorker = new Thread(PollingLoop);
 
-                ThreadWorker.SetApartmentState(ApartmentState.STA);
+                ThreadWorker.TrySetApartmentState(ApartmentState.STA);
                 ThreadWorker.Start();
             }
             catch (Exception e)
@@ -793,13 +793,13 @@ namespace CEImport
                             return;
                         }
 
-                        AddBlockMessage($"Next polling starting in {ActiveServiceSettings.PollingInterval} seconds...", 0);
+                        AddBlockMessage($"Next polling starting in {ActiveServiceSettings?.PollingInterval ?? 60} seconds...", 0);
                         lock (monitor)
                         {
                             // After an unexpected error, the loop waits the normal interval and
                             // then retries the whole cycle, including the first-cycle sync if that
                             // has not yet succeeded.
-                            Monitor.Wait(monitor, TimeSpan.FromSeconds(ActiveServiceSettings.PollingInterval));
+                            Monitor.Wait(monitor, TimeSpan.FromSeconds(ActiveServiceSettings?.PollingInterval ?? 60));
                             if (cts.Token.IsCancellationRequested)
                             {
                                 AddBlockMessage("Polling aborted...", 0);
@@ -3137,6 +3137,7 @@ namespace CEImport
             catch (Exception e)
             {
                 AddErrMessage("ERROR: failed to license report email to '" + to + "' ... " + e.Message + " : " + e.StackTrace, e, null, false);
+                throw;
             }
         }
 
@@ -3161,7 +3162,7 @@ namespace CEImport
 
                 if (settings.SendAlertMailOnInitialError)
                 {
-                    progress.Report(new ProgressMessage("Sending error mail to " + settings.OutgoingMailErrorTo, processId));
+                    progress?.Report(new ProgressMessage("Sending error mail to " + settings.OutgoingMailErrorTo, processId));
 
                     // A body that mentions "corruptedimport" gets the unfinished-imports subject.
                     var subject = bodyFileContent.ToLower().Contains("corruptedimport") ? "Error: Unfinished imports found" : "Error processing account '" + (account != null ? account.Name : "") + "'";
@@ -3188,13 +3189,13 @@ namespace CEImport
                     }
 
                     CEActMailNotification.OutgoingMailSender.Send(settings.OutgoingMailSettingsError, mailMsg, cts?.Token ?? CancellationToken.None, message =>
-                        progress.Report(new ProgressMessage(message, processId)), false);
+                        progress?.Report(new ProgressMessage(message, processId)), false);
                 }
             }
             catch (Exception eMail)
             {
                 // A failure to send mail is reported through progress and never thrown.
-                progress.Report(new ProgressMessage(($"ERROR: failed to error mail to '{settings.OutgoingMailErrorTo}' ... {eMail.Message} : {eMail.StackTrace}"), eMail, docProcess, false));
+                progress?.Report(new ProgressMessage(($"ERROR: failed to error mail to '{settings.OutgoingMailErrorTo}' ... {eMail.Message} : {eMail.StackTrace}"), eMail, docProcess, false));
             }
         }
 
@@ -3252,6 +3253,7 @@ namespace CEImport
 
                 CEActMailNotification.OutgoingMailSender.Send(settings.OutgoingMailSettingsError, mailMsg, cts?.Token ?? CancellationToken.None, message =>
                     progress.Report(new ProgressMessage(message, 0)), false);
+                license.LastLicenseWarningSent = DateTime.Now;
                 licenseSettings.SetLastLicenseWarningSent();
             }
             catch (Exception e)

@@ -459,9 +459,9 @@ namespace CEImport
                 }
 
                 Workflows? wf = null;
-                // A workflow is linked only for rule-based execution containers; other containers
-                // leave Workflow null.
-                if (mailAccount.SelectedExecutionContainer is RulesflowActivity or ProcdocRulesActivity)
+                // A workflow is linked only for execution containers that run a workflow; other
+                // containers leave Workflow null.
+                if (mailAccount.SelectedExecutionContainer?.ActivitySettings is Workflow)
                 {
                     wf = context.Workflows.OrderBy(p => p.ObjectGuid).Where(p => p.ObjectGuid == mailAccount.SelectedExecutionContainer.ActivitySettingsId)
                     .First();
@@ -1528,7 +1528,7 @@ namespace CEImport
                         {
                             ProjectGuid = Global.LoadedConfigId,
                             Path = Global.LoadedProjectFolder,
-                            Name = Path.GetDirectoryName(Global.LoadedProjectFolder),
+                            Name = Path.GetFileName(Global.LoadedProjectFolder),
                             IsActive = true,
                             WorkingFolder = settings.FolderSettings.TempFolder,
                             LogFolder = settings.LoggingSettings.LogFolder                            
@@ -1549,7 +1549,7 @@ namespace CEImport
                     // The name comes from the .ocf file whose name equals the last folder segment,
                     // ignoring case. First throws when there is none.
                     project.Name = Path.GetFileNameWithoutExtension(Directory.GetFiles(Global.LoadedProjectFolder, "*.ocf").First(p => Path.GetFileNameWithoutExtension(p)
-                        .Equals(Global.LoadedProjectFolder.Split("\\").Last(), StringComparison.OrdinalIgnoreCase)));
+                        .Equals(Path.GetFileName(Global.LoadedProjectFolder), StringComparison.OrdinalIgnoreCase)));
                     project.IsActive = true;
                     project.WorkingFolder = settings.FolderSettings.TempFolder;
                     project.LogFolder = settings.LoggingSettings.LogFolder;
@@ -1708,8 +1708,12 @@ namespace CEImport
                             case ActivityTypes.RouteAction:
                                 containerType = RuleContainerTypes.Routing;
                                 break;
+                            case ActivityTypes.ProcessNode:
+                                break;
+                            case ActivityTypes.StartNode:
+                            case ActivityTypes.ConditionNode:
                             case ActivityTypes.MonitorAction:
-                                // Monitor actions get no execution container.
+                                // Start, rule and monitor nodes get no execution container.
                                 continue;
                             default:
                                 // An unknown activity type stops the whole sync.
@@ -1876,7 +1880,7 @@ namespace CEImport
                 // The project file is "<folder>\<last folder segment>.ocf". It is copied with an
                 // "_active" suffix, and an existing copy is overwritten.
                 string destFile = Path.Combine(Global.LoadedProjectFolder,
-                         string.Concat(Global.LoadedProjectFolder.Split("\\").Last(), ".ocf")); 
+                         string.Concat(Path.GetFileName(Global.LoadedProjectFolder), ".ocf")); 
                 File.Copy(destFile, destFile + "_active", true);
             }
             catch (Exception ex)
@@ -2888,7 +2892,9 @@ namespace CEImport
                 string sqlStatement = "DELETE FROM Processes WHERE StartProcessTime <= @Baselinedate";
                 // The cutoff is passed as a SQL parameter rather than written into the statement
                 // text.
-                SqlParameter sqlParameter = new("@Baselinedate", baselineDate);
+                var sqlParameter = context.Database.GetDbConnection().CreateCommand().CreateParameter();
+                sqlParameter.ParameterName = "@Baselinedate";
+                sqlParameter.Value = baselineDate;
                 // ExecuteSqlRaw deletes directly in the database, bypassing change tracking. The
                 // SaveChanges call that follows has no tracked changes from this delete.
                 context.Database.ExecuteSqlRaw(sqlStatement, new[] { sqlParameter });

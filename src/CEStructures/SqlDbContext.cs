@@ -73,6 +73,14 @@ namespace CEStructures
             modelBuilder.Entity<ImportedObject>().HasMany(o => o.StatsProcesses).WithOne()
                 .HasForeignKey(s => s.ImportedObjectId).OnDelete(DeleteBehavior.SetNull);
             modelBuilder.Entity<ArchivedDocStruct>().HasOne<StatsExportDoc>().WithMany().HasForeignKey(d => d.BaseDocStructId);
+            if (Database.IsSqlite())
+            {
+                // SQL Server compares text regardless of case, and the code relies on it.
+                foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(t => t.GetProperties()).Where(p => p.ClrType == typeof(string)))
+                {
+                    property.SetCollation("NOCASE");
+                }
+            }
         }
     }
 }

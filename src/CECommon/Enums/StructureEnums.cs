@@ -2,7 +2,7 @@ namespace CECommon.Structures
 {
     /// <summary>
     /// Kind of imported object (stored as int). Names that the connectors use for one kind are
-    /// aliases: a mail from a mail server, a message file, a folder, a trigger XML.
+    /// aliases: a mail from a mail server or a PST store, a message file, a folder, a trigger XML.
     /// </summary>
     public enum ImportObjectTypes
     {
@@ -14,6 +14,7 @@ namespace CECommon.Structures
         Mail = MailMessage,
         Email = MailMessage,
         MailMessageFile = MailMessage,
+        PSTMessage = MailMessage,
         EmailMessage = 3,
         Message = EmailMessage,
         MailMessageInFolder = EmailMessage,
@@ -23,7 +24,6 @@ namespace CECommon.Structures
         EmailMessageAttachment = 6,
         AttachmentInMail = 7,
         PST = 8,
-        PSTMessage = 9,
         AdHocExternal = 10,
         FileGroupAPI = 11,
         ImportMessageFile = 12,
@@ -113,7 +113,8 @@ namespace CECommon.Structures
     /// <summary>
     /// What happens to the source object after processing. Mail: Delete (always),
     /// DeletePermanently, DeleteAfterProcessing (only on success), its permanent variant,
-    /// MoveToMailFolder; each connector's own name for these is an alias. File: Copy/Move always
+    /// MoveToMailFolder; each connector's own name for these is an alias (PST: Delete, Succeed,
+    /// MoveError, HTTPCallIfFailed, MoveSource in that order). File: Copy/Move always
     /// remove the source, the WhenSuccess variants only on success.
     /// </summary>
     public enum FinalizeLogic
@@ -121,15 +122,15 @@ namespace CECommon.Structures
         None,
         Delete,
         DeleteOnly = Delete,
-        Succeed = Delete,
         DeletePermanently,
         DeleteOnly_Permanent = DeletePermanently,
         PermanentDelete = DeletePermanently,
+        Succeed = DeletePermanently,
         DeleteAfterProcessing,
         OnSuccess = DeleteAfterProcessing,
         MoveError = DeleteAfterProcessing,
-        HTTPCallIfFailed = DeleteAfterProcessing,
         DeleteAfterProcessingPermanently,
+        HTTPCallIfFailed = DeleteAfterProcessingPermanently,
         OnSuccess_Permanent = DeleteAfterProcessingPermanently,
         PermanentDeleteIfEmpty = DeleteAfterProcessingPermanently,
         MoveToMailFolder,

@@ -188,13 +188,3 @@ public class ProcessException
 
     public Exception Exception { get; set; }
 }
-
-/// <summary>Kind of execution container that runs a workflow chosen by the rules flow.</summary>
-public interface RulesflowActivity
-{
-}
-
-/// <summary>Kind of execution container that runs the rules of a procedure document.</summary>
-public interface ProcdocRulesActivity
-{
-}

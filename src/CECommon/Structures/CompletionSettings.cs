@@ -1,6 +1,3 @@
-using System.Xml;
-using CECommon.Interfaces;
-
 namespace CECommon.Structures;
 
 /// <summary>
@@ -20,33 +17,4 @@ public class CompletionSettings : SettingsProfile
     public string MailFolderTargetPath { get; set; }
 
     public bool SetAsRead { get; set; }
-
-    public override XmlElement SaveToXml(XmlDocument xml)
-    {
-        var xn = base.SaveToXml(xml);
-        foreach (var (name, value) in new (string, object)[] { ("FinalizeLogicFile", FinalizeLogicFile), ("FinalizeLogicMail", FinalizeLogicMail), ("IsMailFolderCustom", IsMailFolderCustom), ("MailFolderTargetPath", MailFolderTargetPath), ("SetAsRead", SetAsRead) })
-        {
-            var xe = xml.CreateElement(name);
-            xe.InnerText = value?.ToString();
-            xn.AppendChild(xe);
-        }
-        return xn;
-    }
-
-    public override ISettingsObject LoadFromXml(XmlNode xnMain, bool optional)
-    {
-        base.LoadFromXml(xnMain, optional);
-        FinalizeLogicFile = LoadFinalizeLogic(xnMain, "FinalizeLogicFile", optional);
-        FinalizeLogicMail = LoadFinalizeLogic(xnMain, "FinalizeLogicMail", optional);
-        IsMailFolderCustom = SettingsLoader.LoadBoolean(xnMain, "IsMailFolderCustom", optional);
-        MailFolderTargetPath = SettingsLoader.LoadString(xnMain, "MailFolderTargetPath", optional);
-        SetAsRead = SettingsLoader.LoadBoolean(xnMain, "SetAsRead", optional);
-        return this;
-    }
-
-    private static FinalizeLogic LoadFinalizeLogic(XmlNode xnMain, string name, bool optional)
-    {
-        var text = SettingsLoader.LoadString(xnMain, name, optional);
-        return string.IsNullOrWhiteSpace(text) ? FinalizeLogic.None : Enum.Parse<FinalizeLogic>(text);
-    }
 }

@@ -6,7 +6,7 @@ namespace CECommon.Structures;
 /// <summary>A user (mailbox login) of a mail account.</summary>
 public class MailAccountUser
 {
-    public bool Enabled { get; set; }
+    public bool Enabled { get; set; } = true;
     public string Description { get; set; }
     public string UserName { get; set; }
     public string PassWord { get; set; }

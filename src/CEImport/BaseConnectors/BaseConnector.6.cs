@@ -337,9 +337,9 @@ namespace CEImport.BaseConnectors
                 }
             }
 
-            // The result, after any XSL, must have a BrateriaImport root with a Batch child; if
+            // The result, after any XSL, must have an OctoboxImport root with a Batch child; if
             // either is missing, SelectSingleNode returns null and this line throws.
-            var batchNode = xmlDoc.SelectSingleNode("BrateriaImport").SelectSingleNode("Batch");
+            var batchNode = xmlDoc.SelectSingleNode("OctoboxImport").SelectSingleNode("Batch");
             var fields = batchNode.SelectSingleNode("Fields");
             if (fields != null)
             {

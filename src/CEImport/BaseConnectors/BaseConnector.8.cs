@@ -28,7 +28,7 @@ namespace CEImport.BaseConnectors
         /// Unpacks an .eml or .msg document into child documents: the body first, then attachments,
         /// inline resources and embedded messages, each saved under a folder named after the stored
         /// file. The children are then reordered or trimmed to match ImportContentStructure.
-        /// Nothing happens unless MailImportHandling is NoExtraction. On failure the document
+        /// Nothing happens unless MailImportHandling is Extract. On failure the document
         /// is either marked as an Exception and kept, or the error is rethrown, depending on
         /// IgnoreErrorDocuments.
         /// </summary>
@@ -48,7 +48,7 @@ namespace CEImport.BaseConnectors
             if (spOriginalExtension.Equals(".eml") || spOriginalExtension.Equals(".msg"))
             {
 
-                if (baseContentSettings.MailImportHandling == MailImportHandling.NoExtraction)
+                if (baseContentSettings.MailImportHandling == MailImportHandling.Extract)
                 {
 
                     if (!Directory.Exists(dirAtt))

@@ -686,10 +686,10 @@ namespace CEImport.BaseConnectors
                 try
                 {
                     // The storage may have been released after the import pass, so it is reopened
-                    // from the account's host name when needed.
+                    // from the batch's PST file when needed.
                     if (client == null)
                     {
-                        client = PersonalStorage.FromFile(account.HostName);
+                        client = PersonalStorage.FromFile(docProcess.PstFileName);
                     }
                 }
                 catch (Exception ex)

@@ -48,7 +48,7 @@ public class BaseAccountSettings
     // File system
     public StructureTypes StructureType { get; set; }
     public string FileNamePattern { get; set; } = ".*";
-    public string ParentPathPattern { get; set; } = "";
+    public string ParentPathPattern { get; set; } = ".*";
     public bool ImportRecursive { get; set; }
     public FileImportSortTypes ImportSortType { get; set; }
     public bool PreventLockedFileCheck { get; set; }

@@ -1,7 +1,5 @@
 using CECommon;
-using CECommon.Interfaces;
 using CECommon.Structures;
-using System.Xml;
 
 namespace CEImport.Settings;
 
@@ -55,17 +53,5 @@ public class BaseContentSettings : SettingsProfile
     {
         var valid = ValidSpelling(path);
         return valid == null || valid == Extension(path) ? path : Path.ChangeExtension(path, valid);
-    }
-
-    public override XmlElement SaveToXml(XmlDocument xml)
-    {
-        return SettingsXml.Save(xml, base.SaveToXml(xml), this);
-    }
-
-    public override ISettingsObject LoadFromXml(XmlNode xnMain, bool optional)
-    {
-        base.LoadFromXml(xnMain, optional);
-        SettingsXml.Load(xnMain, this, optional);
-        return this;
     }
 }

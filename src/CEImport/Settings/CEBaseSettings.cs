@@ -1,3 +1,32 @@
+using CEActAnnotations.Settings;
+using CEActArchive.Settings;
+using CEActBatchMerging.Settings;
+using CEActBatchSplitting.Settings;
+using CEActClassification.Settings;
+using CEActCondition.Settings;
+using CEActDocReview.Settings;
+using CEActDuplicateRemoval.Settings;
+using CEActExtInfoExport.Settings;
+using CEActExtraction.Settings;
+using CEActFileConverter.Settings;
+using CEActFileInsertion.Settings;
+using CEActMailNotification.Settings;
+using CEActMerge.Settings;
+using CEActMip.Settings;
+using CEActPackaging.Settings;
+using CEActRecognition.Settings;
+using CEActRemoval.Settings;
+using CEActRouting.Settings;
+using CEActScripting.Settings;
+using CEActSeparation;
+using CEActSort.Settings;
+using CEActStuf.Settings;
+using CEActStuf.Settings.Import;
+using CEActValidation.Settings;
+using CEActZoneRemoval.Settings;
+using CEActZoneSelection.Settings;
+using CEConnectorGeneral.Settings;
+using CEConnectorKC.Settings;
 using CECommon;
 using CECommon.Interfaces;
 using CECommon.Structures;
@@ -5,6 +34,8 @@ using System.Collections;
 using System.Globalization;
 using System.Net;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
 
@@ -71,6 +102,10 @@ public class CEBaseSettings
         }
 
         ProfilesCollection.LoadContentSettingsFromXml(xnMain, !isExternalProject, isExternalProject, configId, optional);
+        if (!isExternalProject)
+        {
+            AddDefaultProfiles();
+        }
         AccountGroupsCollection.LoadFromXml(xnMain, isExternalProject, configId, optional);
 
         foreach (XmlElement xnAccount in xnMain.SelectNodes("Accounts/*"))
@@ -83,6 +118,81 @@ public class CEBaseSettings
             }
         }
         IsDirty = false;
+    }
+
+    /// <summary>
+    /// Puts the default ("Disabled") profile, which is never saved, back at the head of each list
+    /// that lacks one. Its id is fixed per type, so the steps that refer to it find it again.
+    /// </summary>
+    private static void AddDefaultProfiles()
+    {
+        var lists = new (List<SettingsProfile> List, Type Type)[]
+        {
+            (ProfilesCollection.EmailNotificationSettingsImportedOriginatorProfiles, typeof(EmailNotificationSettingsImportedOriginator)),
+            (ProfilesCollection.EmailNotificationSettingsImportedOtherProfiles, typeof(EmailNotificationSettingsImportedOther)),
+            (ProfilesCollection.EmailNotificationSettingsImportedForwardProfiles, typeof(EmailNotificationSettingsImportedForward)),
+            (ProfilesCollection.EmailNotificationSettingsErrorOriginatorProfiles, typeof(EmailNotificationSettingsErrorOriginator)),
+            (ProfilesCollection.EmailNotificationSettingsErrorOtherProfiles, typeof(EmailNotificationSettingsErrorOther)),
+            (ProfilesCollection.EmailNotificationSettingsErrorForwardProfiles, typeof(EmailNotificationSettingsErrorForward)),
+            (ProfilesCollection.OutgoingMailSettingsProfiles, typeof(OutgoingMailSettings)),
+            (ProfilesCollection.ArchiveSettingsImportedProfiles, typeof(ArchiveSettingsImported)),
+            (ProfilesCollection.ArchiveSettingsErrorProfiles, typeof(ArchiveSettingsError)),
+            (ProfilesCollection.ContentSettingsProfiles, typeof(BaseContentSettings)),
+            (ProfilesCollection.ExtractionSettingsProfiles, typeof(ExtractionSettings)),
+            (ProfilesCollection.ValidationSettingsProfiles, typeof(ValidationSettings)),
+            (ProfilesCollection.ZoneSelectionSettingsProfiles, typeof(ZoneSelectionSettings)),
+            (ProfilesCollection.DocReviewSettingsProfiles, typeof(DocReviewSettings)),
+            (ProfilesCollection.FileInsertionSettingsProfiles, typeof(FileInsertionSettings)),
+            (ProfilesCollection.StufImportSettingsProfiles, typeof(StufImportSettings)),
+            (ProfilesCollection.StufExportSettingsProfiles, typeof(StufExportSettings)),
+            (ProfilesCollection.MipSettingsProfiles, typeof(MipSettings)),
+            (ProfilesCollection.PackageSettingsProfiles, typeof(PackageSettings)),
+            (ProfilesCollection.SortSettingsProfiles, typeof(SortSettings)),
+            (ProfilesCollection.ScriptSettingsProfiles, typeof(ScriptSettings)),
+            (ProfilesCollection.ScriptErrorSettingsProfiles, typeof(ScriptErrorSettings)),
+            (ProfilesCollection.SeparationSettingsProfiles, typeof(SeparationSettings)),
+            (ProfilesCollection.MergeSettingsProfiles, typeof(MergeSettings)),
+            (ProfilesCollection.DupRemovalSettingsProfiles, typeof(DupRemovalSettings)),
+            (ProfilesCollection.RemovalSettingsProfiles, typeof(RemovalSettings)),
+            (ProfilesCollection.ZoneRemovalSettingsProfiles, typeof(ZoneRemovalSettings)),
+            (ProfilesCollection.RecognitionSettingsProfiles, typeof(RecognitionSettings)),
+            (ProfilesCollection.RoutingSettingsProfiles, typeof(RoutingSettings)),
+            (ProfilesCollection.BatchSplittingSettingsProfiles, typeof(BatchSplittingSettings)),
+            (ProfilesCollection.BatchMergingSettingsProfiles, typeof(BatchMergingSettings)),
+            (ProfilesCollection.ClassificationSettingsProfiles, typeof(ClassificationSettings)),
+            (ProfilesCollection.ConvertSettingsProfiles, typeof(ConvertSettings)),
+            (ProfilesCollection.BarcodeAnnotationSettingsProfiles, typeof(BarcodeAnnotationSettings)),
+            (ProfilesCollection.TextAnnotationSettingsProfiles, typeof(TextAnnotationSettings)),
+            (ProfilesCollection.OcrSettingsProfiles, typeof(OcrSettings)),
+            (ProfilesCollection.OcrZoneSettingsProfiles, typeof(OcrZoneSettings)),
+            (ProfilesCollection.BarcodeZoneSettingsProfiles, typeof(BarcodeZoneSettings)),
+            (ProfilesCollection.BarcodeSettingsProfiles, typeof(BarcodeSettings)),
+            (ProfilesCollection.IcrSettingsProfiles, typeof(IcrSettings)),
+            (ProfilesCollection.OmrSettingsProfiles, typeof(OmrSettings)),
+            (ProfilesCollection.ImageCleanupSettingsProfiles, typeof(CleanupSettings)),
+            (ProfilesCollection.ImageCleanupAdvancedSettingsProfiles, typeof(CleanupAdvancedSettings)),
+            (ProfilesCollection.PdfExportSettingsProfiles, typeof(PdfExportSettings)),
+            (ProfilesCollection.TifCompressionSettingsProfiles, typeof(TifCompressionSettings)),
+            (ProfilesCollection.JpegCompressionSettingsProfiles, typeof(JpegCompressionSettings)),
+            (ProfilesCollection.KcAuthenticationProfiles, typeof(AuthenticationSettings)),
+            (ProfilesCollection.ExportKcProfiles, typeof(ExportSettings)),
+            (ProfilesCollection.ExportGeneralProfiles, typeof(GeneralExportSettings)),
+            (ProfilesCollection.ExportExtInfoProfiles, typeof(ExtInfoExportSettings)),
+            (ProfilesCollection.CompletionProcessedSettingsProfiles, typeof(CompletionProcessedSettings)),
+            (ProfilesCollection.CompletionErrorSettingsProfiles, typeof(CompletionSettings)),
+            (ProfilesCollection.WorkflowProfiles, typeof(Workflow)),
+            (ProfilesCollection.RuleProfiles, typeof(RuleSettings)),
+            (ProfilesCollection.FlowConditionSettingsProfiles, typeof(FlowConditionSettings))
+        };
+        foreach (var (list, type) in lists.Where(p => !p.List.Any(q => q.IsDefault)))
+        {
+            var profile = (SettingsProfile)Activator.CreateInstance(type);
+            profile.Id = new Guid(MD5.HashData(Encoding.UTF8.GetBytes(type.FullName)));
+            profile.Name = "Disabled";
+            profile.IsDefault = true;
+            profile.ProjectId = Global.LoadedConfigId;
+            list.Insert(0, profile);
+        }
     }
 
     /// <summary>Writes the settings file in the form LoadFromXml reads, stamped with the time of saving.</summary>

@@ -155,6 +155,15 @@ public class DataBaseSettings : IValidate, IMigrate, IRelationalDataBaseSettings
 
                         SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder(ConnectionString);
 
+                        // A .db file is the SQLite stand-in of the database; SqlDbContext makes its
+                        // schema on first use, so only the connection is tried.
+                        if (csb.DataSource.EndsWith(".db", StringComparison.OrdinalIgnoreCase))
+                        {
+                            using var context = new SqlDbContext(new DbContextOptions<SqlDbContext>()) { ConnString = ConnectionString };
+                            context.Database.OpenConnection();
+                            break;
+                        }
+
                         if (string.IsNullOrWhiteSpace(csb.DataSource))
                         {
                             isDataSource = false;

@@ -844,7 +844,7 @@ namespace CEImport.Settings
             RecognitionSettings.GetImageCleanupAdvancedSettings += TypeSettings_GetImageCleanupAdvancedSettings;
             // UpdateEvents runs only for the profiles present at this moment; profiles added later
             // are not covered by this call.
-            BarcodeSettingsProfiles.ForEach(p => p.UpdateEvents());
+            BarcodeSettingsProfiles?.ForEach(p => p.UpdateEvents());
 
             // These repeat the subscriptions made above, but the flag keeps the whole method to a
             // single run.
@@ -891,11 +891,11 @@ namespace CEImport.Settings
             BaseRecognitionSettings.AdvancedGetImageCleanupSettings += TypeSettings_GetImageCleanupSettings;
             BaseRecognitionSettings.GetImageCleanupAdvancedSettings += TypeSettings_GetImageCleanupAdvancedSettings;
             BaseRecognitionSettings.AdvancedGetImageCleanupAdvancedSettings += TypeSettings_GetImageCleanupAdvancedSettings;
-            OmrSettingsProfiles.ForEach(p => p.UpdateEvents());
-            IcrSettingsProfiles.ForEach(p => p.UpdateEvents());
-            OcrSettingsProfiles.ForEach(p => p.UpdateEvents());
-            OcrZoneSettingsProfiles.ForEach(p => p.UpdateEvents());
-            BarcodeZoneSettingsProfiles.ForEach(p => p.UpdateEvents());
+            OmrSettingsProfiles?.ForEach(p => p.UpdateEvents());
+            IcrSettingsProfiles?.ForEach(p => p.UpdateEvents());
+            OcrSettingsProfiles?.ForEach(p => p.UpdateEvents());
+            OcrZoneSettingsProfiles?.ForEach(p => p.UpdateEvents());
+            BarcodeZoneSettingsProfiles?.ForEach(p => p.UpdateEvents());
 
             TifSettings.GetCompressionSettings += TifSettings_GetCompressionSettings;
             JpegSettings.GetCompressionSettings += JpegSettings_GetCompressionSettings;

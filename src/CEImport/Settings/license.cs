@@ -68,7 +68,7 @@ namespace CEImport.Settings
 
             if (stepDoc > 0) //Feeder
             {
-                if (DocTotalVolumeAvailableYearly >= stepDoc || LicenseSettings.License.Volumes.Any(p => p.IsDocUnlimited))
+                if (DocTotalVolumeAvailableYearly >= stepDoc || Volumes.Any(p => p.IsDocUnlimited))
                 {
                     if (counterList.Count > 0)
                     {
@@ -102,7 +102,7 @@ namespace CEImport.Settings
 
             if (stepProcess > 0)  // Export
             {
-                if (ProcessTotalVolumeAvailableYearly >= stepProcess || LicenseSettings.License.Volumes.Any(p => p.IsProcessUnlimited))
+                if (ProcessTotalVolumeAvailableYearly >= stepProcess || Volumes.Any(p => p.IsProcessUnlimited))
                 {
                     if (counterList.Count > 0)
                     {

@@ -1,0 +1,60 @@
+using System.Reflection;
+using CECommon.Structures;
+using CEImport.Settings;
+using Xunit;
+
+namespace CEImport.Tests
+{
+    [Collection("Global")]
+    public class PurgeTests
+    {
+        [Fact]
+        public void PurgeOfSixMonthsRemovesOlderArchiveFilesAndProcessesAndRecordsHistory()
+        {
+            using var host = new TestHost();
+            string Archived(string name)
+            {
+                string path = Path.Combine(host.Root, "archive", name);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, name);
+                return path;
+            }
+            DateTime old = DateTime.Now.AddMonths(-7), recent = DateTime.Now.AddMonths(-1);
+            string[] oldFiles = { Archived("old.eml"), Archived("old-page.pdf"), Archived("old-doc.pdf") };
+            string recentFile = Archived("new.eml");
+            using (var db = host.Db())
+            {
+                var oldDoc = new StatsExportDoc { ArchivedOrgPage = oldFiles[1] };
+                db.StatsProcesses.Add(new StatsProcess { Id = 1, StartProcessTime = old, StatsExportBatches = { new StatsExportBatch { ArchivedMessageFileName = oldFiles[0], StatsExportDocs = { oldDoc } } } });
+                db.StatsProcesses.Add(new StatsProcess { Id = 2, StartProcessTime = recent, StatsExportBatches = { new StatsExportBatch { ArchivedMessageFileName = recentFile } } });
+                db.Processes.AddRange(new Process { StartProcessTime = old }, new Process { StartProcessTime = recent });
+                db.SaveChanges();
+                db.ArchivedDocStructs.Add(new ArchivedDocStruct { BaseDocStructId = oldDoc.Id, ArchivedDoc = oldFiles[2] });
+                db.SaveChanges();
+            }
+            var purge = host.Settings.ArchivePurgeSettings;
+            purge.IsPurgeDatabase = purge.IsPurgeArchivedFiles = purge.IsPurgeArchivedMessage = true;
+            purge.PurgeMonths = 6;
+            purge.PurgeServerId = Guid.NewGuid();
+            var run = typeof(Importer).GetMethod("PurgeArchives", BindingFlags.NonPublic | BindingFlags.Instance);
+            var handler = new ReportDataHandler(null, host.Progress, host.Cts.Token);
+
+            run.Invoke(host.Importer, new object[] { handler });
+            Assert.All(oldFiles, p => Assert.True(File.Exists(p)));
+
+            purge.PurgeServerId = LicenseSettings.ServerId;
+            run.Invoke(host.Importer, new object[] { handler });
+
+            Assert.All(oldFiles, p => Assert.False(File.Exists(p)));
+            Assert.True(File.Exists(recentFile));
+            using (var db = host.Db())
+            {
+                Assert.Equal(recent, Assert.Single(db.Processes).StartProcessTime);
+                var history = Assert.Single(db.PurgeHistories);
+                Assert.True(history.PurgeSuccess);
+                Assert.Equal(3, history.FilesPurged);
+                Assert.Equal(1, history.RecordsPurged);
+            }
+        }
+    }
+}

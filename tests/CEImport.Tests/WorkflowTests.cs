@@ -1,0 +1,119 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Reflection.Emit;
+using CEActArchive.Settings;
+using CEActMailNotification.Settings;
+using CEActScripting.Settings;
+using CECommon;
+using CECommon.Structures;
+using CEImport.BaseConnectors;
+using CEImport.Settings;
+using CEScriptObjects;
+using SmtpStandIn;
+using Xunit;
+
+namespace CEImport.Tests
+{
+    [Collection("Global")]
+    public class WorkflowTests
+    {
+        static readonly Guid SampleProjectId = new("38b2bef9-7f60-400b-ae66-6d7cf4dcea0f");
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        static ActivityContainer Archive(TestHost h, string path) =>
+            h.AddActivity(ActivityTypes.Archive, new ArchiveSettingsImported { Name = "arch", ArchivePath = path }, ProfilesCollection.ArchiveSettingsImportedProfiles);
+
+        /// <summary>The script assembly of a project whose activity condition "SayNo" refuses every document.</summary>
+        static void LoadSayNoScript(Guid projectId)
+        {
+            var ab = new PersistedAssemblyBuilder(new AssemblyName("CEScripts." + projectId), typeof(object).Assembly);
+            var tb = ab.DefineDynamicModule("m").DefineType("SayNo", TypeAttributes.Public, typeof(ActivityConditionScriptBase));
+            tb.DefineDefaultConstructor(MethodAttributes.Public);
+            var il = tb.DefineMethod("CanExecuteDocument", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig, typeof(bool), new[] { typeof(SCDocument) }).GetILGenerator();
+            il.Emit(OpCodes.Ldc_I4_0);
+            il.Emit(OpCodes.Ret);
+            tb.CreateType();
+            using var ms = new MemoryStream();
+            ab.Save(ms);
+            Assembly.Load(ms.ToArray());
+        }
+
+        [Fact]
+        public void ArchiveThenMailRunOverAnImportedBatch()
+        {
+            int port = FreePort();
+            using var smtp = new LocalSmtpServer();
+            string mails = null;
+            using var host = new TestHost(configure: h =>
+            {
+                smtp.Start(port, mails = Path.Combine(h.Root, "mails"));
+                Archive(h, Path.Combine(h.Root, "archive"));
+                var outgoing = new OutgoingMailSettings { Id = Guid.NewGuid(), Name = "smtp", Host = "127.0.0.1", Port = port, From = "service@test.local" };
+                ProfilesCollection.OutgoingMailSettingsProfiles.Add(outgoing);
+                h.AddActivity(ActivityTypes.EmailSpecific, new EmailNotificationSettingsImportedOther { Name = "mail", Enabled = true, OutgoingMailSettingsId = outgoing.Id, To = "ops@test.local", Subject = "Imported", Body = "Batch done" },
+                    ProfilesCollection.EmailNotificationSettingsImportedOtherProfiles);
+            });
+            string file = host.AddFile("a.txt", "hello");
+
+            host.ImportFileSystem();
+
+            Assert.True(File.Exists(file + ".imp"), string.Join("\n", host.Log));
+            Assert.Equal("hello", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(host.Root, "archive")))));
+            var mail = MimeKit.MimeMessage.Load(Assert.Single(Directory.GetFiles(mails)));
+            Assert.Equal("Imported", mail.Subject);
+            Assert.Equal("ops@test.local", mail.To.Mailboxes.Single().Address);
+        }
+
+        [Fact]
+        public void StepWhoseConditionScriptSaysNoArchivesNothing()
+        {
+            using var host = new TestHost(configure: h =>
+            {
+                var condition = new ActivityConditionSettings();
+                condition.SetActivityConditionType(ActivityConditionTypes.Script);
+                ((ActivityConditionTypeScript)condition.ActivityConditionTypeObject).ScriptClass = "sayno";
+                Archive(h, Path.Combine(h.Root, "archive")).ActivityConditionSettings = condition;
+            });
+            LoadSayNoScript(ProfilesCollection.ArchiveSettingsImportedProfiles.Single(p => p.Name == "arch").ProjectId);
+            string file = host.AddFile("a.txt");
+
+            host.ImportFileSystem();
+
+            Assert.True(File.Exists(file + ".imp"), string.Join("\n", host.Log));
+            Assert.Empty(Directory.GetFiles(Path.Combine(host.Root, "archive")));
+        }
+
+        [Fact]
+        public void FailingStepRunsTheErrorScriptAndFailsTheBatch()
+        {
+            using var host = new TestHost(configure: h =>
+            {
+                Global.LoadedConfigId = SampleProjectId;
+                Directory.CreateDirectory(Path.Combine(h.Root, "proj", "Assemblies"));
+                File.Copy(Path.Combine(AppContext.BaseDirectory, $"CEScripts.{SampleProjectId}.dll"), Path.Combine(h.Root, "proj", "Assemblies", $"CEScripts.{SampleProjectId}.dll"));
+                Archive(h, "");
+                var onError = new ScriptSettings { Id = Guid.NewGuid(), Name = "on error", ScriptClass = "SampleActivityError" };
+                ProfilesCollection.ScriptErrorSettingsProfiles.Add(onError);
+                h.Workflow.Activities.Add(new ActivityContainer { ActivityType = ActivityTypes.ErrorScript, Name = "error script", ActivitySettingsId = onError.Id });
+            });
+            typeof(Importer).GetMethod("LoadScriptAssembly", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(host.Importer, null);
+            string file = host.AddFile("a.txt");
+            var messages = new List<string>();
+
+            new FileSystemConnector(host.Importer, false, new ConsoleProgress<ProgressMessage>(m => { messages.Add(m.Text); host.Progress.Report(m); }), host.Cts.Token).Import(host.Account, true, "", new());
+
+            Assert.True(File.Exists(file + ".err"), string.Join("\n", messages));
+            Assert.Contains("Executing error script activity: on error", messages);
+            Assert.Contains("Archive profile 'arch' has no archive path", messages);
+        }
+    }
+}
