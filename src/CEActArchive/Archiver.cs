@@ -10,22 +10,15 @@ namespace CEActArchive
     /// and the files of its documents. An existing name gets a number, so nothing in the archive is
     /// overwritten.
     /// </summary>
-    public class Archiver : IActivity
+    public class Archiver : ActivityBase
     {
-        readonly IProgress<ProgressMessage> progress;
-        readonly int processId;
-        readonly CancellationToken ct;
-
-        public Archiver(IProgress<ProgressMessage> progress, int processId, CancellationToken ct = default)
+        public Archiver(IProgress<ProgressMessage> progress, int processId, CancellationToken ct = default) : base(progress, processId, ct)
         {
-            this.progress = progress;
-            this.processId = processId;
-            this.ct = ct;
         }
 
         public IFieldPopulator FieldPop { get; set; }
 
-        public void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop)
+        public override void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop)
         {
             FieldPop = pop;
             var folder = ArchiveFolder(docProcess, (ArchiveSettings)settings);

@@ -19,20 +19,13 @@ namespace CEActFileConverter
     /// are converted; PDF files stay, and other formats, which need the document libraries, are
     /// reported and passed on as they are.
     /// </summary>
-    public class FileConverter : IActivity
+    public class FileConverter : ActivityBase
     {
-        readonly IProgress<ProgressMessage> progress;
-        readonly int processId;
-        readonly CancellationToken ct;
-
-        public FileConverter(IProgress<ProgressMessage> progress, int processId, CancellationToken ct)
+        public FileConverter(IProgress<ProgressMessage> progress, int processId, CancellationToken ct) : base(progress, processId, ct)
         {
-            this.progress = progress;
-            this.processId = processId;
-            this.ct = ct;
         }
 
-        public void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop)
+        public override void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop)
         {
             foreach (var medium in docProcess.CurrentExportDocuments.Where(p => p.CanExecuteDocument).SelectMany(p => p.Media))
             {

@@ -10,22 +10,13 @@ namespace CEActMailNotification
     /// Base of the notification steps: builds a mail from a notification profile, with its field
     /// placeholders filled from the batch, and sends it.
     /// </summary>
-    public abstract class MailNotifier : IActivity
+    public abstract class MailNotifier : ActivityBase
     {
-        protected readonly IProgress<ProgressMessage> progress;
-        protected readonly int processId;
-        protected readonly CancellationToken ct;
-
-        protected MailNotifier(IProgress<ProgressMessage> progress, int processId, CancellationToken ct)
+        protected MailNotifier(IProgress<ProgressMessage> progress, int processId, CancellationToken ct) : base(progress, processId, ct)
         {
-            this.progress = progress;
-            this.processId = processId;
-            this.ct = ct;
         }
 
         public IFieldPopulator FieldPop { get; set; }
-
-        public abstract void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop);
 
         protected string Fill(string text, IDocumentProcess docProcess)
         {

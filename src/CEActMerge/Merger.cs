@@ -11,20 +11,13 @@ namespace CEActMerge
     /// Joins the PDF files of each document of a batch into one PDF file, written next to the first
     /// as "name_merged.pdf", which takes their place among the document's media.
     /// </summary>
-    public class Merger : IActivity
+    public class Merger : ActivityBase
     {
-        readonly IProgress<ProgressMessage> progress;
-        readonly int processId;
-        readonly CancellationToken ct;
-
-        public Merger(IProgress<ProgressMessage> progress, int processId, CancellationToken ct)
+        public Merger(IProgress<ProgressMessage> progress, int processId, CancellationToken ct) : base(progress, processId, ct)
         {
-            this.progress = progress;
-            this.processId = processId;
-            this.ct = ct;
         }
 
-        public void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop)
+        public override void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop)
         {
             foreach (var doc in docProcess.CurrentExportDocuments.Where(p => p.CanExecuteDocument))
             {

@@ -10,22 +10,15 @@ namespace CEActRouting
     /// Sends the batch on to the target step of the first route that holds. A batch that no route
     /// takes fails the step.
     /// </summary>
-    public class Router : IActivity
+    public class Router : ActivityBase
     {
         public static event Func<string, SettingsProfile> GetRecognitionSettings;
 
-        readonly IProgress<ProgressMessage> progress;
-        readonly int processId;
-        readonly CancellationToken ct;
-
-        public Router(IProgress<ProgressMessage> progress, int processId, CancellationToken ct)
+        public Router(IProgress<ProgressMessage> progress, int processId, CancellationToken ct) : base(progress, processId, ct)
         {
-            this.progress = progress;
-            this.processId = processId;
-            this.ct = ct;
         }
 
-        public void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop)
+        public override void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop)
         {
             foreach (var route in ((RoutingSettings)settings).Routes)
             {

@@ -10,21 +10,14 @@ namespace CEActScripting
     /// Runs a class of the project's script assembly on the batch: an ActivityScriptBase as a
     /// workflow step, an ActivityErrorScriptBase when a step failed.
     /// </summary>
-    public class Script : IActivity
+    public class Script : ActivityBase
     {
-        readonly IProgress<ProgressMessage> progress;
-        readonly int processId;
-        readonly CancellationToken ct;
-
-        public Script(IProgress<ProgressMessage> progress, int processId, CancellationToken ct)
+        public Script(IProgress<ProgressMessage> progress, int processId, CancellationToken ct) : base(progress, processId, ct)
         {
-            this.progress = progress;
-            this.processId = processId;
-            this.ct = ct;
         }
 
         /// <summary>A script that returns false fails the step.</summary>
-        public void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop)
+        public override void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop)
         {
             var set = (ScriptSettings)settings;
             var script = ScriptTypes.Create<ActivityScriptBase>(set.ProjectId, set.ScriptClass, progress, processId, ct);

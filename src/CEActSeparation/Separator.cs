@@ -10,20 +10,13 @@ namespace CEActSeparation
     /// Splits the PDF files of a batch's documents into one file per page, written next to the
     /// original as "name_p1.pdf", "name_p2.pdf", ... Other files are left as they are.
     /// </summary>
-    public class Separator : IActivity
+    public class Separator : ActivityBase
     {
-        readonly IProgress<ProgressMessage> progress;
-        readonly int processId;
-        readonly CancellationToken ct;
-
-        public Separator(IProgress<ProgressMessage> progress, int processId, CancellationToken ct)
+        public Separator(IProgress<ProgressMessage> progress, int processId, CancellationToken ct) : base(progress, processId, ct)
         {
-            this.progress = progress;
-            this.processId = processId;
-            this.ct = ct;
         }
 
-        public void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop)
+        public override void Execute(IDocumentProcess docProcess, SettingsProfile settings, IFieldPopulator pop)
         {
             foreach (var doc in docProcess.CurrentExportDocuments.Where(p => p.CanExecuteDocument).ToList())
             {
