@@ -200,8 +200,8 @@ namespace CEImport
         /// <summary>
         /// Runs the account's rules flow for the imported item: from the start node each rule
         /// condition leads on by its first end point when the rule matches and by its second when it
-        /// does not (a disabled rule never matches), until a process node is reached. Returns the
-        /// rules tried and that node (the execution container: a workflow or a completion profile).
+        /// does not (a disabled rule never matches), until a process, finalize-only or ignore node is
+        /// reached. Returns the rules tried and that node (the execution container: a workflow or a completion profile).
         /// </summary>
         public (List<StatsRuleStep>, ActivityContainer) GetDocProcessExecutionBlock(ImportInfo info, BaseAccountSettings account, IProgress<ProgressMessage> progress, CancellationToken ct, bool isNoDeletion, bool isTest, ReportDataHandler reportDataHandler)
         {
@@ -217,6 +217,8 @@ namespace CEImport
                 switch (act.ActivityType)
                 {
                     case ActivityTypes.ProcessNode:
+                    case ActivityTypes.FinalizeEx:
+                    case ActivityTypes.IgnoreEx:
                         progress?.Report(new ProgressMessage($"Rules flow result: {act.Name}", ProcessId, type));
                         return (steps, act as ActivityContainer);
                     case ActivityTypes.ConditionNode:
@@ -319,9 +321,13 @@ namespace CEImport
 
         private string SubFolder(string name) => MsgWorkingFolder == null ? null : Path.Combine(MsgWorkingFolder, name);
 
-        /// <summary>Creates a new, empty set of working folders for the batch below root\name.</summary>
+        /// <summary>Creates a new, empty set of working folders for the batch below root\name; a second call for the same root and name keeps the batch's folders.</summary>
         public void GenerateWorkingFolder(string rootFolder, string name, string index)
         {
+            if (MsgWorkingFolder != null && AccountTempFolder == Path.Combine(rootFolder, name))
+            {
+                return;
+            }
             RootWorkingFolder = rootFolder;
             AccountTempFolder = Path.Combine(rootFolder, name);
             SessionWorkingFolder = Path.Combine(AccountTempFolder, Guid.NewGuid().ToString("N")[..8] + "-" + index);

@@ -1709,6 +1709,8 @@ namespace CEImport
                                 containerType = RuleContainerTypes.Routing;
                                 break;
                             case ActivityTypes.ProcessNode:
+                            case ActivityTypes.FinalizeEx:
+                            case ActivityTypes.IgnoreEx:
                                 break;
                             case ActivityTypes.StartNode:
                             case ActivityTypes.ConditionNode:

@@ -28,6 +28,7 @@ namespace CEImport.Tests
             Assert.All(stats, p => Assert.Equal("wf", p.ExecutionContainer.Name));
             Assert.Equal(new[] { a, b }, db.ImportedObjects.OrderBy(p => p.Id).Select(p => p.Name));
             Assert.Empty(db.Processes);
+            Assert.Empty(Directory.GetFiles(host.Settings.FolderSettings.TempFolder, "*", SearchOption.AllDirectories));
         }
 
         [Fact]

@@ -114,6 +114,25 @@ namespace CEImport.Tests
             Assert.True(File.Exists(file + ".err"), string.Join("\n", messages));
             Assert.Contains("Executing error script activity: on error", messages);
             Assert.Contains("Archive profile 'arch' has no archive path", messages);
+            using var db = host.Db();
+            Assert.Equal(ProcessStates.FAILED, db.StatsProcesses.Single().ProcessState);
+        }
+
+        [Theory]
+        [InlineData(ActivityTypes.FinalizeEx, "will be finalized only", InitProcessActions.LogAndFinalize)]
+        [InlineData(ActivityTypes.IgnoreEx, "will be ignored", InitProcessActions.LogAndIgnore)]
+        public void FinalizeOnlyAndIgnoreNodesEndTheRulesFlowWithoutImport(ActivityTypes node, string logged, InitProcessActions action)
+        {
+            using var host = new TestHost(configure: h => ((ActivityContainer)h.Account.Rulesflow.Activities[1]).ActivityType = node);
+            string file = host.AddFile("a.txt");
+            var messages = new List<string>();
+
+            new FileSystemConnector(host.Importer, false, new ConsoleProgress<ProgressMessage>(m => { messages.Add(m.Text); host.Progress.Report(m); }), host.Cts.Token).Import(host.Account, true, "", new());
+
+            Assert.Contains(messages, m => m.EndsWith(logged) || m.EndsWith(logged + "."));
+            Assert.DoesNotContain(messages, m => m.Contains("will be processed"));
+            using var db = host.Db();
+            Assert.Equal(action, db.StatsProcesses.Single().InitProcessAction);
         }
     }
 }

@@ -439,9 +439,7 @@ namespace CEImport.BaseConnectors
                 }
             }
 
-            // Statistics are logged as success here even when isError is true. The error state was
-            // already reported through the notification and state files above.
-            ReportDataHandler.LogProcessStats(null, docProcess, docProcess.ProcessId, imp.BaseSettings.DataBaseSettings, "", ProcessStates.Success, false, resultZipFile);
+            ReportDataHandler.LogProcessStats(null, docProcess, docProcess.ProcessId, imp.BaseSettings.DataBaseSettings, "", isError ? ProcessStates.FAILED : ProcessStates.Success, false, resultZipFile);
 
             // The message folder is kept only for a failed process flow. Every other case clears
             // it.
