@@ -1945,10 +1945,15 @@ namespace CEImport
                     {
                         if (acc.Project != null)
                         {
-                            // Grouping on a constant folds all matching processes into one row of
-                            // sums. With no processes, the result is null and a zero row is added.
+                            // Grouping on a constant folds all matching processes, live and finished
+                            // (moved to StatsProcesses), into one row of sums. With no processes,
+                            // the result is null and a zero row is added.
                             var resList = context.Processes
                             .Where(a => a.AccountId == acc.Id && a.StartProcessTime.Value.Year == periodYear && a.StartProcessTime.Value.Month == periodMonth)
+                            .Select(p => new { p.LicenseCount, p.AdvLicenseCount, p.PageLicenseCount, p.PageCount })
+                            .Concat(context.StatsProcesses
+                            .Where(a => a.AccountId == acc.Id && a.StartProcessTime.Value.Year == periodYear && a.StartProcessTime.Value.Month == periodMonth)
+                            .Select(p => new { p.LicenseCount, p.AdvLicenseCount, p.PageLicenseCount, p.PageCount }))
                             .GroupBy(p => 0).Select(
                             g => new LicenseReportAccount
                             {

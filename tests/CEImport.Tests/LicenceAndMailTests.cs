@@ -66,6 +66,24 @@ namespace CEImport.Tests
         }
 
         [Fact]
+        public void ImportedDocumentsAreChargedUntilTheVolumeRunsOut()
+        {
+            SetLicence(Licence(10, 8));
+            // The counters a valid licence file with 2 of 10 documents left gives.
+            foreach (var (name, value) in new (string, object)[] { ("DocInitCnt", 2), ("ProcessInitCnt", 100), ("DocInitCntInitialized", true) })
+            {
+                typeof(LicenseSettings).GetProperty(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(host.Settings.LicenseSettings, value);
+            }
+            string a = host.AddFile("a.txt"), b = host.AddFile("b.txt");
+
+            Assert.Throws<OutOfVolumeException>(() => host.ImportFileSystem());
+
+            Assert.True(File.Exists(a + ".imp") && File.Exists(b + ".rdy"), string.Join("\n", host.Log));
+            using var db = host.Db();
+            Assert.Equal(2, db.StatsProcesses.Single().LicenseCount);
+        }
+
+        [Fact]
         public void VolumeIsChargedYearlyThenOneTimeAndUnlimitedByTheLicencesOwnVolumes()
         {
             var licence = Licence(2, 0, docOneTime: 1);
@@ -104,6 +122,13 @@ namespace CEImport.Tests
             lic.LicenseReportArchivePath = Path.Combine(host.Root, "reports");
             Directory.CreateDirectory(lic.LicenseReportArchivePath);
             lic.LicenseReportMailTo = "report@test.local";
+            host.AddFile("a.txt");
+            host.ImportFileSystem();
+            using (var context = host.Db())
+            {
+                context.StatsProcesses.Single().StartProcessTime = period;
+                context.SaveChanges();
+            }
             lic.ActivatedLicenseFile = Path.Combine(host.Root, "attached-licence.txt");
             File.WriteAllText(lic.ActivatedLicenseFile, "placeholder, no licence");
             var db = new ReportDataHandler(null, host.Progress, host.Cts.Token);
@@ -119,6 +144,7 @@ namespace CEImport.Tests
             var report = Newtonsoft.Json.Linq.JObject.Parse(text.ReadToEnd());
             Assert.Equal(period.Month, (int)report["PeriodMonth"]);
             Assert.Equal(60, (int)report["Licenses"][0]["CntRemaining"]);
+            Assert.Equal(2, (int)report["Accounts"][0]["CountLicDoc"]);
             Assert.Contains(mail.Attachments.OfType<MimePart>(), p => p.FileName == Path.GetFileName(pdf));
 
             // In the polling cycle a report whose mail fails stays due for the next cycle.

@@ -176,6 +176,14 @@ namespace CEImport.BaseConnectors
                 });
             }
 
+            // The import separates the batch into its documents: the volume count of a fresh run
+            // charges the documents in this state.
+            foreach (var doc in docProcess.AllExportDocumentsAll)
+            {
+                doc.DocumentState.ActivityType = ActivityTypes.Separation;
+                doc.Info = docProcess.Info;
+            }
+
 
 
 
