@@ -23,11 +23,16 @@ namespace CEActArchive
             FieldPop = pop;
             var folder = ArchiveFolder(docProcess, (ArchiveSettings)settings);
             ArchiveMessage(docProcess, folder);
+            // The batch's structures record the archived files, so that the archive purge finds them.
+            var batch = new StatsExportBatch();
             foreach (var file in docProcess.CurrentExportDocuments.Where(p => p.CanExecuteDocument).SelectMany(p => p.Media).Select(p => p.FileName).Where(File.Exists).Distinct())
             {
                 ct.ThrowIfCancellationRequested();
-                File.Copy(file, FreeName(folder, Path.GetFileName(file)));
+                var target = FreeName(folder, Path.GetFileName(file));
+                File.Copy(file, target);
+                batch.StatsExportDocs.Add(new StatsExportDoc { ArchivedOrgPage = target });
             }
+            docProcess.BatchStructures.Add(batch);
             progress?.Report(new ProgressMessage("Batch archived to " + folder, processId));
         }
 

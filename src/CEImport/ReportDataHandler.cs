@@ -2908,11 +2908,11 @@ namespace CEImport
                 context.SaveChanges();
                                 
 
-                //Remove attachments and importobjects
-                var invalidWorkflows = context.Workflows.Where(p => !p.Processes.Any());
+                //Remove attachments and importobjects; the active configuration's workflows and accounts stay
+                var invalidWorkflows = context.Workflows.Where(p => !p.Processes.Any() && !p.IsActive);
                 context.Workflows.RemoveRange(invalidWorkflows);
 
-                var invalidAccounts = context.Accounts.Where(p => !p.Processes.Any());
+                var invalidAccounts = context.Accounts.Where(p => !p.Processes.Any() && !p.IsActive);
                 context.Accounts.RemoveRange(invalidAccounts);
                 context.SaveChanges();
 

@@ -1,4 +1,6 @@
 using System.Reflection;
+using CEActArchive.Settings;
+using CECommon;
 using CECommon.Structures;
 using CEImport.Settings;
 using Xunit;
@@ -55,6 +57,35 @@ namespace CEImport.Tests
                 Assert.Equal(3, history.FilesPurged);
                 Assert.Equal(1, history.RecordsPurged);
             }
+            // The purge keeps the running configuration's account and workflow rows: imports go on.
+            string file = host.AddFile("after-purge.txt");
+            host.ImportFileSystem();
+            Assert.True(File.Exists(file + ".imp"), string.Join("\n", host.Log));
+        }
+
+        [Fact]
+        public void ArchivedFilesOfAnOldBatchArePurgedAndThoseOfARecentOneKept()
+        {
+            string archive = null;
+            using var host = new TestHost(configure: h => h.AddActivity(ActivityTypes.Archive,
+                new ArchiveSettingsImported { Name = "arch", ArchivePath = archive = Path.Combine(h.Root, "archive") }, ProfilesCollection.ArchiveSettingsImportedProfiles));
+            host.AddFile("old.txt", "old");
+            host.ImportFileSystem();
+            using (var db = host.Db())
+            {
+                db.StatsProcesses.Single().StartProcessTime = DateTime.Now.AddMonths(-8);
+                db.SaveChanges();
+            }
+            host.AddFile("new.txt", "new");
+            host.ImportFileSystem();
+            var purge = host.Settings.ArchivePurgeSettings;
+            purge.IsPurgeArchivedFiles = true;
+            purge.PurgeMonths = 6;
+            purge.PurgeServerId = LicenseSettings.ServerId;
+
+            typeof(Importer).GetMethod("PurgeArchives", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(host.Importer, new object[] { new ReportDataHandler(null, host.Progress, host.Cts.Token) });
+
+            Assert.Equal("new", File.ReadAllText(Assert.Single(Directory.GetFiles(archive))));
         }
     }
 }

@@ -130,6 +130,7 @@ namespace CECommon.Interfaces
         string CurrentMessagePath { get; }
         string CurrentReplyMessagePath { get; set; }
         string ArchivedImportObjectFileName { get; set; }
+        List<StatsExportBatch> BatchStructures { get; }
         bool NotificationMailForwarded { get; set; }
         bool NotificationMailSentToAdmin { get; set; }
         bool NotificationRepliedToSender { get; set; }
