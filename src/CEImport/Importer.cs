@@ -3059,7 +3059,7 @@ namespace CEImport
             {
                 if (
                     CEBaseSettings.MainErrorHandlingSettings.ErrorNotificationInterval == 0
-                    || !NotificationTrackingList.Any(p => p.ObjectMainId.Equals(account.Id.ToString()) && p.Message.Equals(e.Message))
+                    || !NotificationTrackingList.Any(p => p.ObjectMainId.Equals(account?.Id.ToString()) && p.Message.Equals(e?.Message))
                    )
                 {
                     if (account != null && e != null)

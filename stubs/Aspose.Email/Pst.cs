@@ -126,14 +126,16 @@ namespace Aspose.Email.Storage.Pst
 
         public void DeleteChildItem(byte[] entryId) => store.Delete(store.Entry(entryId));
 
-        /// <summary>Adds the message as a new entry (with a new EntryId) keeping its read flag.</summary>
-        public void AddMessage(MapiMessage message)
+        /// <summary>Adds the message as a new entry keeping its read flag; returns the new entry's id string.</summary>
+        public string AddMessage(MapiMessage message)
         {
+            string name = Prefix + Guid.NewGuid().ToString("N") + ".eml";
             using (var ms = new MemoryStream())
             {
                 message.Message.ToMime().WriteTo(ms);
-                store.Write(Prefix + Guid.NewGuid().ToString("N") + ".eml", ms.ToArray(), message.Flags.HasFlag(MapiMessageFlags.MSGFLAG_READ));
+                store.Write(name, ms.ToArray(), message.Flags.HasFlag(MapiMessageFlags.MSGFLAG_READ));
             }
+            return Convert.ToHexString(Encoding.UTF8.GetBytes(name));
         }
     }
 

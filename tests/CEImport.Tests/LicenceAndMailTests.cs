@@ -189,5 +189,17 @@ namespace CEImport.Tests
             Assert.Equal("admin@test.local", error.To.Mailboxes.Single().Address);
             Assert.Contains("There is no configuration file set", error.HtmlBody);
         }
+
+        [Fact]
+        public void ErrorMailsWithANotificationIntervalAreMailedOrHeldBackWithAndWithoutAnAccount()
+        {
+            CEBaseSettings.MainErrorHandlingSettings.ErrorNotificationInterval = 600;
+
+            host.Importer.SendGlobalErrorMailOther(new Exception("refused"), null, host.Account);
+            host.Importer.AddErrMessage("no account", new Exception("no account"), null, true);
+            host.Importer.SendGlobalErrorMailOther(new Exception("refused"), null, host.Account);
+
+            Assert.Equal(2, Mails().Count);
+        }
     }
 }

@@ -51,5 +51,34 @@ namespace CEImport.Tests
             Assert.Equal(2, db.StatsProcesses.Count(p => p.ObjectDeleted));
             Assert.Empty(host.Importer.ListPstFiles(host.Account, host.Account.HostName));
         }
+
+        [Fact]
+        public void MessageMarkedReadIsThenMovedToTheProcessedFolder()
+        {
+            using var host = new TestHost(AccountTypes.Pst, h =>
+            {
+                h.Account.MailFolders.Add("Inbox");
+                EwsImportTests.Completion(h);
+                ProfilesCollection.CompletionProcessedSettingsProfiles.OfType<CompletionProcessedSettings>().Single().SetAsRead = true;
+            });
+            string pst = Path.Combine(host.InFolder, "a.pst");
+            using (var zip = ZipFile.Open(pst, ZipArchiveMode.Create))
+            {
+                Add(zip, "Inbox/1.eml", EwsImportTests.Mail("one", new DateTime(2026, 2, 1)));
+                zip.CreateEntry("Processed/");
+            }
+            File.Create(pst + ".bsy").Dispose();
+
+            new PstConnector(host.Importer, false, host.Progress, host.Cts.Token).Import(host.Account, 0, true, "", new List<ImportedObject>(), pst);
+
+            using (var zip = ZipFile.OpenRead(pst))
+            {
+                var moved = Assert.Single(zip.Entries, p => p.FullName.EndsWith(".eml"));
+                Assert.StartsWith("Processed/", moved.FullName, StringComparison.Ordinal);
+                Assert.NotNull(zip.GetEntry(moved.FullName + ".read"));
+            }
+            using var db = host.Db();
+            Assert.Equal(ProcessStates.Processed, db.StatsProcesses.Single().ProcessState);
+        }
     }
 }

@@ -726,13 +726,15 @@ namespace CEImport.BaseConnectors
                         progress.Report(new ProgressMessage("Marking message as read (Processed)", accMsgId));
                         MapiMessage message = client.ExtractMessage(msgInfo);
                         // The read flag is applied by removing the stored item and adding back the
-                        // flagged copy, so the message gets a new entry in the same folder. This
-                        // happens only when the flag is not already set.
+                        // flagged copy, so the message gets a new entry in the same folder, which
+                        // the steps after this one work on. This happens only when the flag is not
+                        // already set.
                         if ((message.Flags & MapiMessageFlags.MSGFLAG_READ) != MapiMessageFlags.MSGFLAG_READ)
                         {
                             currFolder.DeleteChildItem(msgInfo.EntryId);
                             message.SetMessageFlags(MapiMessageFlags.MSGFLAG_READ);
-                            currFolder.AddMessage(message);
+                            docProcess.UniqueUri = currFolder.AddMessage(message);
+                            msgInfo = currFolder.EnumerateMessages().First(p => p.EntryIdString.Equals(docProcess.UniqueUri));
                         }
                     }
 
@@ -747,7 +749,8 @@ namespace CEImport.BaseConnectors
                             {
                                 currFolder.DeleteChildItem(msgInfo.EntryId);
                                 message.SetMessageFlags(MapiMessageFlags.MSGFLAG_READ);
-                                currFolder.AddMessage(message);
+                                docProcess.UniqueUri = currFolder.AddMessage(message);
+                                msgInfo = currFolder.EnumerateMessages().First(p => p.EntryIdString.Equals(docProcess.UniqueUri));
                             }
                         }
                         catch (Exception ex)
