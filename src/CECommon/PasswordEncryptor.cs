@@ -38,5 +38,14 @@ namespace CECommon
                 return "";
             }
         }
+
+        /// <summary>Settings secrets (PassWord, ...Secret) are stored encrypted in the settings file.</summary>
+        public static bool IsSecret(string name) => name == "PassWord" || name.EndsWith("Secret");
+
+        public static string EncryptSetting(string text) => text.Length > 0 ? Encrypt(text, SettingsKey) : text;
+
+        public static string DecryptSetting(string text) => text.Length > 0 ? Decrypt(text, SettingsKey, false) : text;
+
+        private static byte[] SettingsKey => GenerateAPassKey("PASSKEY_PLACEHOLDER");
     }
 }

@@ -8,8 +8,8 @@ namespace CECommon
     /// <summary>
     /// Base of every settings profile (activity settings, workflows, rules). A profile is saved as
     /// an element named after its type's full name, carrying its AssemblyQualifiedName so the
-    /// loader can create it again, with the public read/write members of its type. Default
-    /// profiles (IsDefault) stand for "disabled" and are not saved.
+    /// loader can create it again, with the public read/write members of its type (secrets
+    /// encrypted). Default profiles (IsDefault) stand for "disabled" and are not saved.
     /// </summary>
     [Serializable]
     public abstract class SettingsProfile : ISettingsObject
@@ -44,6 +44,10 @@ namespace CECommon
             {
                 if (!IsBaseMember(node.Name))
                 {
+                    if (PasswordEncryptor.IsSecret(node.Name))
+                    {
+                        node.InnerText = PasswordEncryptor.EncryptSetting(node.InnerText);
+                    }
                     xe.AppendChild(xml.ImportNode(node, true));
                 }
             }
@@ -54,7 +58,15 @@ namespace CECommon
         public virtual ISettingsObject LoadFromXml(XmlNode xnMain, bool optional)
         {
             LoadBaseToXml(xnMain);
-            var loaded = Serializer.Deserialize(new XmlNodeReader(xnMain));
+            var xn = xnMain.CloneNode(true);
+            foreach (XmlNode node in xn.ChildNodes)
+            {
+                if (PasswordEncryptor.IsSecret(node.Name))
+                {
+                    node.InnerText = PasswordEncryptor.DecryptSetting(node.InnerText);
+                }
+            }
+            var loaded = Serializer.Deserialize(new XmlNodeReader(xn));
             foreach (var p in GetType().GetProperties().Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0
                 && !IsBaseMember(p.Name) && !p.IsDefined(typeof(XmlIgnoreAttribute), true)))
             {

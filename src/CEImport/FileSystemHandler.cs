@@ -256,6 +256,9 @@ namespace CEImport
                 progress.Report(new ProgressMessage("Files remaining after filename filter: " + listFiles.Count.ToString()));
                 listFiles.RemoveAll(p => !Regex.IsMatch(Path.GetDirectoryName(p.FullName), @"\A" + account.ParentPathPattern + @"\z", RegexOptions.IgnoreCase));
                 progress.Report(new ProgressMessage("Files remaining after foldername filter: " + listFiles.Count.ToString()));
+                // As for folders, a file written within the trigger's minimum seconds is left for a later polling.
+                listFiles.RemoveAll(p => DateTime.Now.Subtract(p.LastWriteTime).TotalSeconds < triggerConfig?.MinSecondsLastModified);
+                progress.Report(new ProgressMessage("Files remaining after date modified filter: " + listFiles.Count.ToString()));
 
                 switch (account.ImportSortType)
                 {

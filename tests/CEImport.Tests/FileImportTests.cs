@@ -69,13 +69,21 @@ namespace CEImport.Tests
         }
 
         [Fact]
-        public void DateModifiedAccountSkipsAFileStillBeingWrittenUntilItIsClosed()
+        public void DateModifiedAccountSkipsAFileWrittenWithinTheThresholdOrStillBeingWritten()
         {
-            using var host = new TestHost(configure: h => h.Account.TriggerType = TriggerTypes.MinTimeModified);
+            using var host = new TestHost(configure: h =>
+            {
+                h.Account.TriggerType = TriggerTypes.MinTimeModified;
+                ((CEImport.Triggers.TriggerDateModified)h.Account.Trigger).MinSecondsLastModified = 600;
+            });
             string done = host.AddFile("done.txt", rdy: false), busy = Path.Combine(host.InFolder, "busy.txt");
+            File.SetLastWriteTime(done, DateTime.Now.AddMinutes(-20));
+            string fresh = host.AddFile("fresh.txt", rdy: false);
             using (var writer = new FileStream(busy, FileMode.Create, FileAccess.Write, FileShare.Read))
             {
                 writer.WriteByte(1);
+                writer.Flush();
+                File.SetLastWriteTime(busy, DateTime.Now.AddMinutes(-20));
                 host.ImportFileSystem();
                 Assert.True(File.Exists(done + ".imp"), string.Join("\n", host.Log));
                 Assert.False(File.Exists(busy + ".imp") || File.Exists(busy + ".err") || File.Exists(busy + ".bsy"));
@@ -84,6 +92,7 @@ namespace CEImport.Tests
             host.ImportFileSystem();
 
             Assert.True(File.Exists(busy + ".imp"));
+            Assert.False(File.Exists(fresh + ".imp") || File.Exists(fresh + ".err") || File.Exists(fresh + ".bsy"));
             using var db = host.Db();
             Assert.Equal(2, db.StatsProcesses.Count(p => p.ProcessState == ProcessStates.Success));
         }

@@ -56,6 +56,23 @@ namespace CEImport.Tests
             Assert.Equal(new[] { "The account has no host or folder set" }, account.Validate(new List<Guid>()).Select(p => p.ErrString));
         }
 
+        [Fact]
+        public void WorkflowValuesAndProfileSecretsSurviveASaveAndLoadWithTheSecretsEncrypted()
+        {
+            string ocf = WriteProject(root);
+            var settings = new CEBaseSettings();
+            settings.LoadFromXml(ocf, false, false);
+            ProfilesCollection.WorkflowProfiles.OfType<Workflow>().Single(p => !p.IsDefault).OptimizeWorkingFolder = true;
+            ProfilesCollection.OutgoingMailSettingsProfiles.Add(new CEActMailNotification.Settings.OutgoingMailSettings { Id = Guid.NewGuid(), Name = "smtp", PassWord = "pw-1234" });
+
+            settings.SaveToXml(ocf);
+            new CEBaseSettings().LoadFromXml(ocf, false, false);
+
+            Assert.DoesNotContain("pw-1234", File.ReadAllText(ocf));
+            Assert.Equal("pw-1234", ProfilesCollection.OutgoingMailSettingsProfiles.OfType<CEActMailNotification.Settings.OutgoingMailSettings>().Single(p => p.Name == "smtp").PassWord);
+            Assert.True(ProfilesCollection.WorkflowProfiles.OfType<Workflow>().Single(p => !p.IsDefault).OptimizeWorkingFolder);
+        }
+
         public void Dispose()
         {
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();

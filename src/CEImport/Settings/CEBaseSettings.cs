@@ -287,10 +287,6 @@ internal static class SettingsXml
 
     private static Type ItemType(Type t) => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : null;
 
-    private static bool IsSecret(PropertyInfo p) => p.Name == "PassWord" || p.Name.EndsWith("Secret");
-
-    private static byte[] Key => PasswordEncryptor.GenerateAPassKey("PASSKEY_PLACEHOLDER");
-
     private static IEnumerable<PropertyInfo> Properties(Type t) => t.GetProperties(BindingFlags.Public | BindingFlags.Instance)
         .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && p.DeclaringType != typeof(SettingsProfile)
             && !p.IsDefined(typeof(XmlIgnoreAttribute)) && (IsPlain(p.PropertyType) || ItemType(p.PropertyType) != null));
@@ -320,7 +316,7 @@ internal static class SettingsXml
             else
             {
                 var text = ToText(value);
-                node.InnerText = IsSecret(p) && text.Length > 0 ? PasswordEncryptor.Encrypt(text, Key) : text;
+                node.InnerText = PasswordEncryptor.IsSecret(p.Name) ? PasswordEncryptor.EncryptSetting(text) : text;
             }
             xe.AppendChild(node);
         }
@@ -357,7 +353,7 @@ internal static class SettingsXml
             else
             {
                 var text = node.InnerText;
-                p.SetValue(o, FromText(IsSecret(p) && text.Length > 0 ? PasswordEncryptor.Decrypt(text, Key, false) : text, p.PropertyType));
+                p.SetValue(o, FromText(PasswordEncryptor.IsSecret(p.Name) ? PasswordEncryptor.DecryptSetting(text) : text, p.PropertyType));
             }
         }
     }

@@ -376,14 +376,11 @@ namespace CEImport.Settings
             return xnMain;
         }
 
-        /// <summary>
-        /// OptimizeWorkingFolder is saved but not read here, so after a load it keeps whatever
-        /// value it had before.
-        /// </summary>
         public override ISettingsObject LoadFromXml(XmlNode xnMain, bool optional)
         {
             LoadBaseToXml(xnMain);
             CriticalActivityId = SettingsLoader.LoadGuid(xnMain, "CriticalActivityId", optional);
+            OptimizeWorkingFolder = SettingsLoader.LoadBoolean(xnMain, "OptimizeWorkingFolder", optional);
             StoreBatchStates = SettingsLoader.LoadBoolean(xnMain, "StoreBatchStates", optional);
             IgnoreRuleBatchStateOnError = SettingsLoader.LoadBoolean(xnMain, "IgnoreRuleBatchStateOnError", optional);
             IgnoreErrorDocuments = SettingsLoader.LoadBoolean(xnMain, "IgnoreErrorDocuments", optional);
