@@ -57,5 +57,16 @@ namespace CEImport.Tests
             Assert.False(medium.ValidationPages[0].IsZoneSelectionConfirmed);
             Assert.Empty(att.DocumentTags);
         }
+
+        [Fact]
+        public void ADocumentWithoutOcrExportFileIsMappedAndKeepsNone()
+        {
+            var att = new WorkflowDocument("b.pdf", Path.Combine(root, "b.pdf"));
+
+            DossierManagerReprocessMapper.UpdateAttachment(att, new DossierManagerReprocessMetadata { MetaDataPath = root, PdfFilePath = Path.Combine(root, "doc.pdf") });
+
+            Assert.Equal(Path.Combine(root, "doc.pdf"), att.Media[0].FileName);
+            Assert.Null(att.Media[0].OcrResultsExportFile);
+        }
     }
 }

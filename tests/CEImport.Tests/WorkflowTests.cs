@@ -3,6 +3,9 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Emit;
 using CEActArchive.Settings;
+using CEActDocReview.Settings;
+using CEActExtraction.Settings;
+using CEActExtraction.Settings.ExtractionTypes;
 using CEActMailNotification.Settings;
 using CEActScripting.Settings;
 using CECommon;
@@ -133,6 +136,29 @@ namespace CEImport.Tests
             Assert.DoesNotContain(messages, m => m.Contains("will be processed"));
             using var db = host.Db();
             Assert.Equal(action, db.StatsProcesses.Single().InitProcessAction);
+        }
+
+        [Fact]
+        public void TrainingOnlyReviewOfASavedConfigurationExportsTheClassifierTrainingText()
+        {
+            var reviewId = Guid.NewGuid();
+            using var host = new TestHost(configure: h =>
+            {
+                var onnx = new OnnxClassifierLocator { Id = Guid.NewGuid(), Name = "onnx" };
+                LocatorsCollection.AllItems.Add(onnx);
+                ProfilesCollection.DocReviewSettingsProfiles.Add(new DocReviewSettings { Id = reviewId, Name = "review", IsTrainingOnlyMode = true, DocReviewFields = { new DocReviewField { Name = "Types > Invoice", Locator = onnx } } });
+            });
+            string file = host.AddFile("a.pdf", rdy: false);
+            var doc = new WorkflowDocument("a.pdf", new Medium(file) { IsMarkedforClassTrainer = true }) { DocumentTypes = { new DocumentType("Invoice") } };
+            doc.Media[0].OcrResults.Add(new OcrResult { Pages = { new OcrPage { Lines = { new OcrLine { Words = { new OcrWord { Text = "Invoice" }, new OcrWord { Text = "42" } } } } } } });
+            var batch = new BaseDocumentProcess { ConfigId = Global.LoadedConfigId, ExternalActivitySettingsId = reviewId, Attachments = { doc } };
+
+            host.Importer.ExecuteClassifierTraining(batch);
+
+            string exported = Path.Combine(host.InFolder, "a_Invoice.txt");
+            Assert.Contains(host.Log, m => m.EndsWith("Classifier training text exported: " + exported));
+            Assert.Equal("Invoice 42", File.ReadAllText(exported).Trim());
+            Assert.False(doc.Media[0].IsMarkedforClassTrainer);
         }
     }
 }

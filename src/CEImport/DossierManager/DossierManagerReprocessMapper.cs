@@ -60,8 +60,11 @@ namespace CEImport.DossierManager
 
             attMedium.FileNameUnmodified = metadata.PdfFilePath;
             // OCR export and page files keep their file names but move under MetaDataPath. OCR
-            // results go into its "z" subfolder.
-            attMedium.OcrResultsExportFile = Path.Combine(zPath, Path.GetFileName(attMedium.OcrResultsExportFile));
+            // results go into its "z" subfolder; a document without an OCR export file keeps none.
+            if (!string.IsNullOrEmpty(attMedium.OcrResultsExportFile))
+            {
+                attMedium.OcrResultsExportFile = Path.Combine(zPath, Path.GetFileName(attMedium.OcrResultsExportFile));
+            }
             foreach (var page in attMedium.ValidationPages)
             {
                 page.FileName = Path.Combine(metadata.MetaDataPath, Path.GetFileName(page.FileName));

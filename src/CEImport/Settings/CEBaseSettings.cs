@@ -99,6 +99,7 @@ public class CEBaseSettings
             ArchivePurgeSettings = new ArchivePurgeSettings().LoadFromXml(xnMain, optional);
             MainErrorHandlingSettings = new MainErrorHandlingSettings().LoadFromXml(xnMain, optional);
             AccountList.Clear();
+            LocatorsCollection.AllItems.Clear();
         }
 
         ProfilesCollection.LoadContentSettingsFromXml(xnMain, !isExternalProject, isExternalProject, configId, optional);
@@ -107,6 +108,11 @@ public class CEBaseSettings
             AddDefaultProfiles();
         }
         AccountGroupsCollection.LoadFromXml(xnMain, isExternalProject, configId, optional);
+
+        foreach (XmlElement xnLocator in xnMain.SelectNodes("Locators/*"))
+        {
+            LocatorsCollection.AllItems.Add((SettingsProfile)((SettingsProfile)Activator.CreateInstance(Type.GetType(xnLocator.GetAttribute("AssemblyQualifiedName")))).LoadFromXml(xnLocator, optional));
+        }
 
         foreach (XmlElement xnAccount in xnMain.SelectNodes("Accounts/*"))
         {
@@ -217,6 +223,11 @@ public class CEBaseSettings
         xnMain.AppendChild(MainErrorHandlingSettings.SaveToXml(xml));
         ProfilesCollection.SaveToXml(xml, xnMain.AppendChild(xml.CreateElement("Profiles")));
         AccountGroupsCollection.SaveToXml(xml, xnMain.AppendChild(xml.CreateElement("AccountGroups")));
+        var xnLocators = xnMain.AppendChild(xml.CreateElement("Locators"));
+        foreach (var locator in LocatorsCollection.AllItems)
+        {
+            xnLocators.AppendChild(locator.SaveToXml(xml));
+        }
         var xnAccounts = xnMain.AppendChild(xml.CreateElement("Accounts"));
         foreach (var account in AccountList)
         {

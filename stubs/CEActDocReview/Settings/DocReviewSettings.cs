@@ -1,5 +1,6 @@
 // Part of the CEActDocReview stand-in assembly (stubs/): the profile data the service loads and saves; no engine acts on it here.
 using System.Xml.Serialization;
+using CEActExtraction.Settings;
 using CECommon;
 using CECommon.Interfaces;
 
@@ -19,8 +20,14 @@ namespace CEActDocReview.Settings
     {
         public string Name { get; set; }
         public bool IsLockTraining { get; set; }
+        public Guid LocatorId { get; set; }
 
+        /// <summary>The loaded locator with LocatorId (stored by its id, as an extraction field's).</summary>
         [XmlIgnore]
-        public ILocator Locator { get; set; }
+        public ILocator Locator
+        {
+            get => LocatorsCollection.AllItems.FirstOrDefault(p => p.Id == LocatorId) as ILocator;
+            set => LocatorId = (value as SettingsProfile)?.Id ?? Guid.Empty;
+        }
     }
 }

@@ -58,13 +58,16 @@ namespace CEActExtraction.Settings.ExtractionTypes
 
     /// <summary>
     /// Stand-in: classifies documents with an ONNX model, which cannot be trained or run on this
-    /// machine.
+    /// machine; training only exports the text.
     /// </summary>
     public class OnnxClassifierLocator : SettingsProfile, ILocator
     {
+        /// <summary>Writes the document's recognised text, a line each, beside its file as "name_type.txt" and returns that file.</summary>
         public string ExportTraining(WorkflowDocument doc, string documentType, IProgress<ProgressMessage> progress, CancellationToken ct, int processId, IDocumentProcess docProcess)
         {
-            throw new NotSupportedException("The ONNX classifier cannot be trained on this machine");
+            var file = Path.Combine(Path.GetDirectoryName(doc.StoredFullName), Path.GetFileNameWithoutExtension(doc.StoredFullName) + "_" + documentType + ".txt");
+            File.WriteAllLines(file, doc.Media.SelectMany(p => p.OcrResults).SelectMany(p => p.Pages).SelectMany(p => p.Lines).Select(p => p.Text));
+            return file;
         }
     }
 }
