@@ -43,7 +43,7 @@ namespace CEImport.Settings;
 
 /// <summary>
 /// The settings file (.ocf) of a configuration as the service uses it: database, licence,
-/// logging, folders, purge and error mail settings, the profiles, account groups and accounts.
+/// logging, folders, purge and error mail settings, the profiles, account groups, locators and accounts.
 /// Loading also makes it the loaded configuration (Global.LoadedConfigId/LoadedProjectFolder).
 /// </summary>
 [Serializable]
@@ -111,7 +111,9 @@ public class CEBaseSettings
 
         foreach (XmlElement xnLocator in xnMain.SelectNodes("Locators/*"))
         {
-            LocatorsCollection.AllItems.Add((SettingsProfile)((SettingsProfile)Activator.CreateInstance(Type.GetType(xnLocator.GetAttribute("AssemblyQualifiedName")))).LoadFromXml(xnLocator, optional));
+            var locator = (SettingsProfile)Activator.CreateInstance(Type.GetType(xnLocator.GetAttribute("AssemblyQualifiedName")));
+            locator.LoadFromXml(xnLocator, optional);
+            LocatorsCollection.AllItems.Add(locator);
         }
 
         foreach (XmlElement xnAccount in xnMain.SelectNodes("Accounts/*"))
