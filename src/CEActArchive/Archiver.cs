@@ -7,8 +7,8 @@ namespace CEActArchive
 {
     /// <summary>
     /// Copies a batch to an archive folder: the imported message (when the batch came from a mail)
-    /// and the files of its documents. An existing name gets a number, so nothing in the archive is
-    /// overwritten.
+    /// and the files of its documents. Archived names start with the batch's process id, so no batch
+    /// reuses the name of an earlier one; an existing name gets a number, so nothing is overwritten.
     /// </summary>
     public class Archiver : ActivityBase
     {
@@ -28,7 +28,7 @@ namespace CEActArchive
             foreach (var file in docProcess.CurrentExportDocuments.Where(p => p.CanExecuteDocument).SelectMany(p => p.Media).Select(p => p.FileName).Where(File.Exists).Distinct())
             {
                 ct.ThrowIfCancellationRequested();
-                var target = FreeName(folder, Path.GetFileName(file));
+                var target = FreeName(folder, processId + "_" + Path.GetFileName(file));
                 File.Copy(file, target);
                 batch.StatsExportDocs.Add(new StatsExportDoc { ArchivedOrgPage = target });
             }
@@ -68,7 +68,7 @@ namespace CEActArchive
             {
                 return false;
             }
-            var target = FreeName(folder, Path.GetFileName(message));
+            var target = FreeName(folder, processId + "_" + Path.GetFileName(message));
             File.Copy(message, target);
             docProcess.ArchivedImportObjectFileName = target;
             return true;

@@ -83,9 +83,15 @@ namespace CEImport.Tests
             purge.PurgeMonths = 6;
             purge.PurgeServerId = LicenseSettings.ServerId;
 
-            typeof(Importer).GetMethod("PurgeArchives", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(host.Importer, new object[] { new ReportDataHandler(null, host.Progress, host.Cts.Token) });
+            void Purge() => typeof(Importer).GetMethod("PurgeArchives", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(host.Importer, new object[] { new ReportDataHandler(null, host.Progress, host.Cts.Token) });
 
+            Purge();
             Assert.Equal("new", File.ReadAllText(Assert.Single(Directory.GetFiles(archive))));
+            // A batch archived after the purge never takes the purged batch's name, so the next purge keeps it.
+            host.AddFile("newer.txt", "newer");
+            host.ImportFileSystem();
+            Purge();
+            Assert.Equal(new[] { "new", "newer" }, Directory.GetFiles(archive).Select(File.ReadAllText).OrderBy(p => p));
         }
     }
 }
