@@ -186,9 +186,9 @@ namespace CEImport
                         default:
                             throw new System.Exception("Unhandled FileImportSortType: " + account.ImportSortType.ToString());
                     }
-                    // The loop casts each entry to FileInfo, so a subfolder inside the folder
-                    // throws InvalidCastException.
-                    foreach (FileInfo file in fileInfoArray)
+                    // Subfolder entries are skipped; with recursive import their files are listed
+                    // themselves.
+                    foreach (FileInfo file in fileInfoArray.OfType<FileInfo>())
                     {
                         if (!account.PreventLockedFileCheck)
                         {
@@ -470,8 +470,9 @@ namespace CEImport
             {
                 try
                 {
-                    // Attempt to open the file exclusively.
-                    using (FileStream fs = File.Open(filePath, FileMode.Open))
+                    // Attempt to open the file exclusively; read access is enough, so a read-only
+                    // file opens too.
+                    using (FileStream fs = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.None))
                     {
                         // If we can open the file exclusively, it is not locked
                         // as long as default FileShare.None is used

@@ -22,7 +22,7 @@ namespace CEImport
             {
                 return false;
             }
-            Regex _regex = new Regex(pattern, RegexOptions.IgnoreCase);
+            Regex _regex = new Regex(isRegex ? pattern : Regex.Escape(pattern), RegexOptions.IgnoreCase);
             return _regex.Match(File.ReadAllText(ocrFile)).Success;
         }
     }

@@ -31,8 +31,8 @@ namespace CEImport
         private int processId;
 
         /// <summary>
-        /// Each RESULT line replaces this list entirely, so the last RESULT line printed by a
-        /// helper wins.
+        /// Each call starts with a new empty list and each RESULT line replaces it entirely, so
+        /// the last RESULT line printed by this call's helper wins.
         /// </summary>
         private List<string> results = new List<string>();
         #endregion
@@ -48,7 +48,7 @@ namespace CEImport
         {
             // Unescaping the URI path turns escapes such as %20 back into the real characters of
             // the directory path.
-            UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().Location);
+            UriBuilder uri = new UriBuilder(new Uri(Assembly.GetExecutingAssembly().Location));
             string path = Uri.UnescapeDataString(uri.Path);
             return Path.GetDirectoryName(path);
         }
@@ -68,6 +68,7 @@ namespace CEImport
                 Guid.NewGuid().ToString() + ".ConvertSettings.xml");
 
             ObjectXmlSerializer.SerializeObjectToFile(settings, settingsPath);
+            results = new List<string>();
 
             try
             {
@@ -220,7 +221,8 @@ namespace CEImport
         {
             settings.LoadProfilesToObject();
             ObjectXmlSerializer.SerializeObjectToFile<ConvertSettings>(settings, srcFile + ".xml");
-            Process process = new Process()
+            results = new List<string>();
+            using Process process = new Process()
             {
                 StartInfo =
                 {
@@ -250,7 +252,8 @@ namespace CEImport
         {
             settings.LoadProfilesToObject();
             ObjectXmlSerializer.SerializeObjectToFile<CEActRecognition.Settings.OcrSettings>(settings, srcFile + ".xml");
-            Process process = new Process()
+            results = new List<string>();
+            using Process process = new Process()
             {
                 StartInfo = { FileName = "CEActRecognitionExe.exe", Arguments = string.Format("\"{0}\" \"{1}\" {2} {3}", srcFile, srcFile + ".xml", processId, (int)action) }
             };
@@ -303,7 +306,7 @@ namespace CEImport
             // Every non-empty stderr line is reported as a conversion error.
             if (!string.IsNullOrEmpty(e.Data))
             {
-                progress.Report(new ProgressMessage(e.Data, new CEActFileConverter.ConversionException(e.Data, ""), false, 0));
+                progress.Report(new ProgressMessage(e.Data, new CEActFileConverter.ConversionException(e.Data, ""), false, processId));
             }
         }
         #endregion

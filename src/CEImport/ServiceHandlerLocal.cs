@@ -133,7 +133,10 @@ namespace CEImport
                 {
 
                     string keyPath = @"SYSTEM\CurrentControlSet\Services\" + sc.ServiceName;
-                    return (string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyPath).GetValue("ObjectName");
+                    using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyPath))
+                    {
+                        return (string)key.GetValue("ObjectName");
+                    }
                 }
             }
         }
@@ -199,7 +202,7 @@ namespace CEImport
         {
             try
             {
-                sc.Stop();
+                sc?.Stop();
             }
             catch (Exception ex)
             {
@@ -212,11 +215,11 @@ namespace CEImport
         public ServiceErrorCodes ChangeServiceCredentials(string userName, string passWord, string startMode, string ServiceName, bool bAuto)
         {
 
-            sc.Refresh();
+            sc?.Refresh();
             object returnValue = null;
 
             //check if the service has stopped running (otherwise credentials cannot be updated)
-            var sDescription = sc.Status;
+            var sDescription = sc?.Status;
             if (!sDescription.ToString().Equals("Stopped"))
             {
                 return ServiceErrorCodes.Ignored;

@@ -85,7 +85,7 @@ namespace CEImport
         private void GetEventLogsWmi(ref string query, ref ManagementObjectSearcher searcher, ref ManagementObjectCollection retObjectCollection)
         {
             query = string.Format("select TimeGenerated, Type, Message from Win32_NTLogEvent where LogFile = '{0}' AND SourceName = '{1}' AND TimeGenerated > '{2}'",
-                     "Application", EscapeWql(serviceName), DateTime.Now.AddDays(-1).ToString());
+                     "Application", EscapeWql(serviceName), ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now.AddDays(-1)));
 
             searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query));
             retObjectCollection = searcher.Get();
@@ -95,7 +95,7 @@ namespace CEImport
             {
                 EventLogInfos.Add(new EventLogInfo()
                 {
-                    Date = (DateTime)obj.GetPropertyValue("TimeGenerated"),
+                    Date = ManagementDateTimeConverter.ToDateTime((string)obj.GetPropertyValue("TimeGenerated")),
                     Message = obj.GetPropertyValue("Message").ToString(),
                     Type = obj.GetPropertyValue("Type").ToString()
                 });
@@ -306,8 +306,9 @@ namespace CEImport
         public ServiceErrorCodes ChangeServiceCredentials(string userName, string passWord, string startMode, string ServiceName, bool bAuto)
         {
 
-            System.ServiceProcess.ServiceController scm = new System.ServiceProcess.ServiceController();
+            using System.ServiceProcess.ServiceController scm = new System.ServiceProcess.ServiceController();
             scm.ServiceName = ServiceName;
+            scm.MachineName = serverName;
             object returnValue = null;
 
             //check if the service has stopped running (otherwise credentials cannot be updated)

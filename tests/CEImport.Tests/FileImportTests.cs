@@ -117,6 +117,23 @@ namespace CEImport.Tests
         }
 
         [Fact]
+        public void FolderWithASubfolderIsImportedWithTheSubfoldersFiles()
+        {
+            using var host = new TestHost(configure: h => { h.Account.StructureType = StructureTypes.FolderAsObject; h.Account.ImportRecursive = true; });
+            host.AddFile("batch/a.txt", rdy: false);
+            host.AddFile("batch/sub/b.txt", rdy: false);
+            string folder = Path.Combine(host.InFolder, "batch");
+            File.WriteAllText(folder + ".rdy", "");
+
+            host.ImportFileSystem();
+
+            Assert.True(File.Exists(folder + ".imp"), string.Join("\n", host.Log));
+            using var db = host.Db();
+            var stats = db.StatsProcesses.Single();
+            Assert.Equal((ProcessStates.Success, 2), (stats.ProcessState, stats.DocCount));
+        }
+
+        [Fact]
         public void CompletionRemovesTheSourceOnSuccessAndAnUnsupportedFileEndsAsErrInPlace()
         {
             using var host = new TestHost(configure: h =>

@@ -160,5 +160,30 @@ namespace CEImport.Tests
             Assert.Equal("Invoice 42", File.ReadAllText(exported).Trim());
             Assert.False(doc.Media[0].IsMarkedforClassTrainer);
         }
+
+        [Fact]
+        public void HelperProgramsOnAReusedInitializerReturnNoEarlierResult()
+        {
+            using var host = new TestHost();
+            string mail = Path.Combine(host.Root, "a.eml"), body = Path.Combine(host.Root, "a_body.html"), gone = Path.Combine(host.Root, "gone.eml");
+            EwsImportTests.Mail("body", DateTime.Now).WriteTo(mail);
+            var helper = new ProcessInitializer(new Progress<ProgressMessage>(), 1);
+
+            Assert.Equal(Path.ChangeExtension(body, ".pdf"), helper.ConvertHtmlBody(mail, body, null, false));
+            Assert.Empty(helper.RecognizeFile(gone, "", 1, new CEActRecognition.Settings.OcrSettings(), default));
+            Assert.Empty(helper.ConvertFile(mail, new CEActFileConverter.Settings.ConvertSettings(), null, 1));
+            Assert.Throws<CEActFileConverter.ConversionException>(() => helper.ConvertHtmlBody(gone, body, null, false));
+        }
+
+        [Fact]
+        public void OcrTextSearchTakesAPlainTextLiterally()
+        {
+            using var host = new TestHost();
+            string ocr = host.AddFile("a.txt", "Total (EUR) 1+1", rdy: false);
+
+            Assert.True(new OcrAnalyzer().RegexExists("a.pdf", "total (eur) 1+1", false, ocr));
+            Assert.False(new OcrAnalyzer().RegexExists("a.pdf", "total (usd", false, ocr));
+            Assert.True(new OcrAnalyzer().RegexExists("a.pdf", @"total \(eur\) \d", true, ocr));
+        }
     }
 }
