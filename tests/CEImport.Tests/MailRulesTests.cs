@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Headers;
+using CECommon.Structures;
 using CEImport.BaseConnectors;
+using CEImport.Settings;
 using Xunit;
 
 namespace CEImport.Tests
@@ -31,6 +33,28 @@ namespace CEImport.Tests
             Assert.Equal(sent, MailMessageDateResolver.Resolve(sent, created));
             Assert.Equal(created, MailMessageDateResolver.Resolve(DateTime.MinValue, created));
             Assert.Equal(DateTime.MinValue, MailMessageDateResolver.Resolve(DateTime.MinValue, null));
+        }
+
+        [Theory]
+        [InlineData(RulePatternTypes.From)]
+        [InlineData(RulePatternTypes.To)]
+        public void AddressWithAnUnclosedAngleBracketMatchesTheTextAfterIt(RulePatternTypes field)
+        {
+            var info = new ImportInfo(ImportObjectTypes.Mail_Incomming) { From = "Bob <bob@test.local", To = "Ann <bob@test.local" };
+            var rule = new RuleSettings(CECommon.Applications.Mail);
+            var pattern = (RulePattern)rule.Pattern.Patterns[0];
+            pattern.PatternType = field;
+            pattern.MatchObject = "bob@test.local";
+
+            Assert.True(rule.MatchToRule(info, null, default, null));
+            Assert.False(new MailPatternTypeSimple().IsMatch(info, true, field.ToString(), MatchObjectTypes.Text, MatchComparators.Equal, "other@test.local", null, null, default, Guid.Empty, null));
+        }
+
+        [Fact]
+        public void ParentFolderLevel1OfAFolderAtTheDriveRootIsEmpty()
+        {
+            var info = new ImportInfo(ImportObjectTypes.Folder) { FolderNameFull = Path.GetPathRoot(Path.GetTempPath()) };
+            Assert.True(new RulePatternTypeSimple().IsMatch(info, true, "ParentFolderLvl1", MatchObjectTypes.Text, MatchComparators.Equal, "", null, null, default, Guid.Empty, null));
         }
     }
 }

@@ -73,6 +73,13 @@ namespace CEImport.Tests
             Assert.True(ProfilesCollection.WorkflowProfiles.OfType<Workflow>().Single(p => !p.IsDefault).OptimizeWorkingFolder);
         }
 
+        [Fact]
+        public void NewFolderSettingsWithAnExistingWorkingFolderValidateClean()
+        {
+            Directory.CreateDirectory(root);
+            Assert.Empty(new FolderSettings { TempFolder = root }.Validate(new List<Guid>()));
+        }
+
         public void Dispose()
         {
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();

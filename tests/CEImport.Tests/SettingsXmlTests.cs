@@ -1,5 +1,6 @@
 using System.Xml;
 using CECommon;
+using CEImport.Settings;
 using CEImport.Triggers;
 using Xunit;
 
@@ -25,6 +26,18 @@ namespace CEImport.Tests
             saved.RemoveChild(saved["IncludeAllInFolder"]);
             Assert.False(((TriggerFileXml)new TriggerFileXml().LoadFromXml(saved, true)).IncludeAllInFolder);
             Assert.ThrowsAny<Exception>(() => new TriggerFileXml().LoadFromXml(saved, false));
+        }
+
+        [Fact]
+        public void ScriptConditionWithoutItsScriptObjectSavesLoadsAndUsesNoScript()
+        {
+            var condition = new ActivityConditionSettings { ActivityConditionTypeString = "Script" };
+            XmlElement saved = condition.SaveToXml(new XmlDocument());
+
+            var loaded = (ActivityConditionSettings)new ActivityConditionSettings().LoadFromXml(saved, false);
+            Assert.Equal(ActivityConditionTypes.Script, loaded.ActivityConditionType);
+            Assert.Equal(0, loaded.HasScriptCnt("SampleActivityCondition"));
+            loaded.ReplaceScript("SampleActivityCondition", "Other");
         }
     }
 }

@@ -59,10 +59,10 @@ namespace CEImport.Settings
             // for saved settings to load.
             xeTypeFile.InnerText = ((int)ActivityConditionType).ToString();
             xe.AppendChild(xeTypeFile);
-            if (ActivityConditionType != ActivityConditionTypes.None)
+            if (ActivityConditionType != ActivityConditionTypes.None && ActivityConditionTypeObject != null)
             {
-                // Assumes the type object exists whenever the type is not None; it is written as a
-                // child element that the load finds as ActivityProcessType.
+                // The type object, when there is one, is written as a child element that the load
+                // finds as ActivityProcessType.
                 xe.AppendChild(ActivityConditionTypeObject.SaveToXml(xml));
             }
             return xe;
@@ -104,13 +104,13 @@ namespace CEImport.Settings
 
         /// <summary>
         /// Counts 1 when the condition uses the named script class, compared with invariant culture
-        /// and ignoring case, and 0 otherwise.
+        /// and ignoring case, and 0 otherwise (also when no condition object exists).
         /// </summary>
         public override int HasScriptCnt(string name)
         {
             if (this.ActivityConditionType == ActivityConditionTypes.Script
                 &&
-                (this.ActivityConditionTypeObject as ActivityConditionTypeScript).ScriptClass.Equals(name, System.StringComparison.InvariantCultureIgnoreCase))
+                string.Equals((this.ActivityConditionTypeObject as ActivityConditionTypeScript)?.ScriptClass, name, System.StringComparison.InvariantCultureIgnoreCase))
                 return 1;
             else
                 return 0;
@@ -123,7 +123,7 @@ namespace CEImport.Settings
         {
             if (this.ActivityConditionType == ActivityConditionTypes.Script
                 &&
-                (this.ActivityConditionTypeObject as ActivityConditionTypeScript).ScriptClass.Equals(oldName, System.StringComparison.InvariantCultureIgnoreCase))
+                string.Equals((this.ActivityConditionTypeObject as ActivityConditionTypeScript)?.ScriptClass, oldName, System.StringComparison.InvariantCultureIgnoreCase))
                 (this.ActivityConditionTypeObject as ActivityConditionTypeScript).ScriptClass = newName;
         }
 

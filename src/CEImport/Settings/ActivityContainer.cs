@@ -452,8 +452,7 @@ namespace CEImport.Settings
         bool ProcessPluginActivity(ActivityPluginBase act, IDocumentProcess docProcess, SettingsProfile baseSettings, IFieldPopulator pop, IProgress<ProgressMessage> progress, int processId, CancellationToken ct)
         {
             Action<string> logMsg = (s) => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Update));
-            // LogInfo reports with the Error type, so plugin info messages show as errors.
-            Action<string> logInfo = (s) => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Error));
+            Action<string> logInfo = (s) => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Info));
             Func<string, string> getPath = (s) => pop.ConvertPath(s, docProcess);
             Func<string, string> getText = (s) => pop.ConvertText(s, docProcess);
 

@@ -95,7 +95,7 @@ public class FolderSettings : IValidate, IMigrate
 
         // A path starting with a double backslash is a UNC network path, which is rejected for the
         // recognition folder.
-        if (AbbyyTempFolder.StartsWith(@"\\"))
+        if (AbbyyTempFolder != null && AbbyyTempFolder.StartsWith(@"\\"))
         {
             res.Add(new ValidateResult("The advanced recognition working folder '" + AbbyyTempFolder + "' cannot be set to a network path"));
         }

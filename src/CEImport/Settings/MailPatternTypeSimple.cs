@@ -21,7 +21,7 @@ namespace CEImport.Settings
             // importInfo is used without a null check below, so iinfo is expected to be an
             // ImportInfo.
             var importInfo = iinfo as ImportInfo;
-            if (base.IsMatch(iinfo, bReturn, patternTypeString, matchObjectType, matchComparator, matchObject, dict, progress, ct, projectId, docProcess, false)) return true;
+            if (base.IsMatch(iinfo, bReturn, patternTypeString, matchObjectType, matchComparator, matchObject, dict, progress, ct, projectId, docProcess, ignorePageRestrictions)) return true;
 
             // An unhandled pattern type leaves this empty, so it is matched as an empty string.
             string strToCheck = "";
@@ -47,9 +47,9 @@ namespace CEImport.Settings
                         strToCheck = importInfo.From;
                     else
                     {
-                        posEndFrom = importInfo.From.IndexOf('>');
-                        // Assumes a '>' follows the '<'. If none is present, the length comes out
-                        // negative and Substring throws.
+                        posEndFrom = importInfo.From.IndexOf('>', posStartFrom);
+                        // Without a '>' after the '<', the rest of the field is taken.
+                        if (posEndFrom == -1) posEndFrom = importInfo.From.Length;
                         strToCheck = importInfo.From.Substring(posStartFrom + 1, posEndFrom - (posStartFrom + 1));
                     }
                     break;
@@ -70,7 +70,8 @@ namespace CEImport.Settings
                         strToCheck = importInfo.To;
                     else
                     {
-                        posEndTo = importInfo.To.IndexOf('>');
+                        posEndTo = importInfo.To.IndexOf('>', posStartTo);
+                        if (posEndTo == -1) posEndTo = importInfo.To.Length;
                         strToCheck = importInfo.To.Substring(posStartTo + 1, posEndTo - (posStartTo + 1));
                     }
                     break;

@@ -1090,9 +1090,8 @@ namespace CEImport.Settings
             else
             {
                 var properties = typeof(ProfilesCollection).GetProperties(BindingFlags.Public | BindingFlags.Static);
-                // This selects every static property except the three composite ones, compared by
-                // their current values.
-                var profiles = properties.Where(p => p.GetValue(null) != PluginProfiles && p.GetValue(null) != AllProfiles && p.GetValue(null) != AllFlowProfiles);
+                // This selects every static property except the three composite ones.
+                var profiles = properties.Where(p => !p.Name.Equals("PluginProfiles") && !p.Name.Equals("AllProfiles") && !p.Name.Equals("AllFlowProfiles"));
                 foreach (var outer in profiles)
                 {
                     var tempColl = outer.GetValue(null) as List<SettingsProfile>;
@@ -1174,7 +1173,7 @@ namespace CEImport.Settings
             else
             {
                 var properties = typeof(ProfilesCollection).GetProperties(BindingFlags.Public | BindingFlags.Static);
-                var profiles = properties.Where(p => p.GetValue(null) != PluginProfiles && p.GetValue(null) != AllProfiles && p.GetValue(null) != AllFlowProfiles);
+                var profiles = properties.Where(p => !p.Name.Equals("PluginProfiles") && !p.Name.Equals("AllProfiles") && !p.Name.Equals("AllFlowProfiles"));
                 foreach (var outer in profiles)
                 {
                     var tempColl = outer.GetValue(null) as List<SettingsProfile>;

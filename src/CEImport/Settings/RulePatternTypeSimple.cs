@@ -65,7 +65,9 @@ namespace CEImport.Settings
                             break;
                         }
 
-                        var lastAt = info.From.IndexOf(">");
+                        // Without a ">" after the "<", the rest of the field is taken.
+                        var lastAt = info.From.IndexOf(">", firstAt);
+                        if (lastAt == -1) lastAt = info.From.Length;
                         matchString = info.From.Substring(firstAt + 1,
                             lastAt - firstAt - 1);
                         break;
@@ -87,7 +89,8 @@ namespace CEImport.Settings
                             break;
                         }
 
-                        var lastAt2 = info.To.IndexOf(">");
+                        var lastAt2 = info.To.IndexOf(">", firstAt2);
+                        if (lastAt2 == -1) lastAt2 = info.To.Length;
                         matchString = info.To.Substring(firstAt2 + 1,
                             lastAt2 - firstAt2 - 1);
                         break;
@@ -176,10 +179,14 @@ namespace CEImport.Settings
 
                         // Level 1 for a file is the folder that contains it. For a folder it is
                         // that folder's parent. For example, "C:\a\b\c.txt" gives "b", and the
-                        // folder "C:\a\b" gives "a".
+                        // folder "C:\a\b" gives "a". A folder at the drive root has no parent, so
+                        // matchString stays empty.
                         if (String.IsNullOrEmpty(info.FileNameFull))
                         {
-                            matchString = Directory.GetParent(info.FolderNameFull).Name;
+                            if (Directory.GetParent(info.FolderNameFull) != null)
+                            {
+                                matchString = Directory.GetParent(info.FolderNameFull).Name;
+                            }
 
                         }
                         else

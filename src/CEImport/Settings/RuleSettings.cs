@@ -94,14 +94,14 @@ namespace CEImport.Settings
             // Disabled rules report nothing, whatever their pattern holds.
             if (Enabled)
             {
-                foreach (var vr in results)
-                {
-                    vr.ObjectTypeString = "Rule";
-                }
-
                 if (Pattern != null)
                 {
                     results.AddRange(Pattern.Validate(null));
+                }
+
+                foreach (var vr in results)
+                {
+                    vr.ObjectTypeString = "Rule";
                 }
 
                 // Tags every result from the pattern with this rule's name.

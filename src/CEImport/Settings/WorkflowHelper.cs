@@ -40,8 +40,8 @@ namespace CEImport.Settings
 
         /// <summary>
         /// Splices the new activity after source: it takes over all of source's outgoing targets,
-        /// and every source endpoint is redirected to it. ToList snapshots the endpoints while they
-        /// are being edited.
+        /// and every source endpoint is redirected to it; a source without endpoints gets one to it.
+        /// ToList snapshots the endpoints while they are being edited.
         /// </summary>
         private static void InsertActivityBetween(Workflow workflow, IActivityContainer source, Guid newActivityId, Guid newActivitySettingsId, ActivityTypes newActivityType, string newActivityName, bool storeBatchState)
         {
@@ -58,6 +58,8 @@ namespace CEImport.Settings
                 newActivity.EndPoints.Add(new WorkflowEndPoint() { TargetId = endPoint.TargetId });
                 endPoint.TargetId = newActivity.Id;
             }
+            if (source.EndPoints.Count == 0)
+                source.EndPoints.Add(new WorkflowEndPoint() { TargetId = newActivity.Id });
             workflow.Activities.Add(newActivity);
         }
 
