@@ -1539,9 +1539,8 @@ namespace CEImport
                     }
                     catch(Exception ex) 
                     {
-                        // A failed project insert ends the whole sync quietly, with no exception
-                        // to the caller.
-                        return; }
+                        // A failed project insert ends the whole sync with the error to the caller.
+                        throw; }
                 }
                 else
                 {
@@ -1656,9 +1655,9 @@ namespace CEImport
                             }
                             catch(Exception ex) 
                             {
-                                // A failed insert ends the sync quietly; the remaining accounts,
-                                // containers, workflows and profiles are not synced.
-                                return; }
+                                // A failed insert ends the sync with the error to the caller; the
+                                // remaining accounts, containers, workflows and profiles are not synced.
+                                throw; }
                         }
                         else
                         {
@@ -1689,10 +1688,9 @@ namespace CEImport
 
                 foreach (BaseAccountSettings acc in CEBaseSettings.AccountList.Where(p => p.Enabled))
                 {
-                    // Looks up the account in other projects only, so dbacc is null for accounts
-                    // of this project.
+                    // The account's row in this project (accounts in other projects were rejected above).
                     var dbacc = context.Accounts.Include(p => p.Project)
-                                .FirstOrDefault(p => p.AccountGuid == acc.Id && p.Project.Id != project.Id);
+                                .FirstOrDefault(p => p.AccountGuid == acc.Id && p.Project.Id == project.Id);
                     //start values
                     foreach (IActivityContainer act in acc.Rulesflow.Activities)
                     {
@@ -1747,7 +1745,7 @@ namespace CEImport
                                 context.SaveChanges();
                             }catch(Exception ex) 
                             {
-                                return; }
+                                throw; }
                     }
                         else
                         {
@@ -1808,7 +1806,7 @@ namespace CEImport
                         }
                         catch(Exception ex) 
                         {
-                            return; }
+                            throw; }
                     }
                     else
                     {
@@ -1864,7 +1862,7 @@ namespace CEImport
                         }
                         catch (Exception ex)
                         {
-                            return; }
+                            throw; }
                         
                     }
                     else
@@ -2201,8 +2199,8 @@ namespace CEImport
                     }
                     catch(Exception ex) 
                     {
-                        // A failed insert returns quietly instead of throwing.
-                        return; }
+                        // A failed insert ends the registration with the error to the caller.
+                        throw; }
                 }
                 else
                 {
@@ -2262,7 +2260,7 @@ namespace CEImport
                     }
                     catch(Exception ex) 
                     {
-                        return; }
+                        throw; }
                     
                 }
                 else
@@ -2302,9 +2300,9 @@ namespace CEImport
                     // UpdateDbException.
                     throw new UpdateDbException($"Process {docProcess.ProcessId} cannot be found");
                 }
-                // Picks the step with the highest ActivityId, not the most recent Id, among
-                // non-monitor steps that have an object path. Upload steps are never chosen.
-                var processStep = context.ProcessSteps.OrderByDescending(p => p.ActivityId)
+                // Picks the most recent step (highest Id) among non-monitor steps that have an
+                // object path. Upload steps are never chosen.
+                var processStep = context.ProcessSteps.OrderByDescending(p => p.Id)
                     .FirstOrDefault(p => p.Process.Id == docProcess.ProcessId && p.ActivityType != ActivityTypes.MonitorAction
                     && !string.IsNullOrWhiteSpace(p.ObjectPath) && p.ActivityId != new Guid("22222222-2222-2222-2222-222222222222"));
 
@@ -2601,16 +2599,15 @@ namespace CEImport
                 }
                 
                 p.LastUpdateTime = newLastUpdateTime;
-                p.ActivityState = newState;
 
                 if (newPriority > 0 || newState != p.ActivityState)
                 {
                     if (!string.IsNullOrEmpty(user))
                     {
-                        // The monitor entry copies the end counts of the step with the highest
-                        // ActivityId, and it is added only when a user is given.
+                        // The monitor entry copies the end counts of the most recent step, and it
+                        // is added only when a user is given.
                         ProcessStep processStepInfo = context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.MonitorAction)
-                                        .OrderByDescending(p => p.ActivityId).First();
+                                        .OrderByDescending(p => p.Id).First();
                         p.Priority = newPriority;
                         DateTime dt = DateTime.Now;
                         ProcessStep step = new ProcessStep()
@@ -2633,6 +2630,7 @@ namespace CEImport
                         SetLastActiveUser(p, step);
                     }
                 }
+                p.ActivityState = newState;
 
                 if (processStepId > 0)
                 {

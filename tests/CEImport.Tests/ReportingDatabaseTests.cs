@@ -90,6 +90,50 @@ namespace CEImport.Tests
         }
 
         [Fact]
+        public void ProcessRollsBackToItsLatestStepAndAUsersStateChangeIsLoggedAsMonitorStep()
+        {
+            Register();
+            var account = CEBaseSettings.AccountList.Single();
+            var info = new ImportInfo(ImportObjectTypes.File) { FileName = "a.pdf", FileNameFull = Path.Combine(root, "a.pdf"), DateCreated = DateTime.Now, DateModified = DateTime.Now };
+            db.LogInitialObject(DbSettings, info);
+            var docProcess = new BaseDocumentProcess(0, DbSettings) { Info = info, StartProcessTime = DateTime.Now };
+            var (rules, container) = docProcess.GetDocProcessExecutionBlock(info, account, null, CancellationToken.None, false, false, db);
+            docProcess.SetDocProcessRules(account, rules, container);
+            db.LogInitialProcess(DbSettings, info, docProcess, false);
+            var later = new ActivityContainer { Id = new Guid("0aaaaaaa-0000-0000-0000-000000000000"), Name = "later", ActivityType = ActivityTypes.Archive };
+            foreach (var act in new[] { new ActivityContainer { Id = new Guid("9aaaaaaa-0000-0000-0000-000000000000"), Name = "first", ActivityType = ActivityTypes.Archive }, later })
+            {
+                db.LogStartProcessStep(null, DbSettings, docProcess, act, "Service", false, act.Name + ".xml");
+                db.LogEndProcessStep(null, DbSettings, docProcess, ActivityStates.Ok, ActivityStates.Ok);
+            }
+
+            Assert.True(db.RollBackToLastState(docProcess, DbSettings));
+            DateTime read;
+            using (var context = Db())
+            {
+                var process = context.Processes.Single();
+                Assert.Equal((later.Id, "later.xml"), (process.NextActivityId, process.ExternalProcessObjectPath));
+                read = process.LastUpdateTime.Value;
+            }
+
+            Assert.True(db.UpdateStateChanged(null, DbSettings, docProcess.ProcessId, ActivityStates.Suspended, 0, 0, read, DateTime.Now, false, "held", "tester"));
+            using var db2 = Db();
+            Assert.Equal("tester", db2.ProcessSteps.Single(p => p.ActivityType == ActivityTypes.MonitorAction).User);
+        }
+
+        [Fact]
+        public void SyncThatCannotStoreANewProjectOrAccountFails()
+        {
+            Register();
+            DbSettings.ConnectionString += ";Mode=ReadOnly";
+            CEBaseSettings.AccountList.Add(new BaseAccountSettings { Name = "second", Enabled = true, AccountType = AccountTypes.FileSystem, HostName = root });
+            Assert.Throws<CEImport.Exceptions.UpdateDbException>(() => db.SynchronizeDatabase(settings));
+
+            Global.LoadedConfigId = Guid.NewGuid();
+            Assert.Throws<CEImport.Exceptions.UpdateDbException>(() => db.SynchronizeDatabase(settings));
+        }
+
+        [Fact]
         public void ConnectionStringValidation()
         {
             Assert.Contains("Invalid connection string: Database not set", new DataBaseSettings { ConnectionString = "Data Source=sql01;Integrated Security=True" }.Validate(null).Select(p => p.ErrString));
