@@ -344,7 +344,6 @@ namespace CEImport
                                 {
                                     Global.ActiveServiceId = dataHandler.GetActiveServiceId(BaseSettings.DataBaseSettings, hostName, serviceIndex, ServiceTypes.Import);
                                 }
-                                isFirstPolling = false;
                                 ActiveServiceSettings = dataHandler.GetActiveServiceSettings(baseSettings.DataBaseSettings);
 
                                 foreach (Settings.BaseAccountSettings account in CEBaseSettings.AccountList.Where(p => p.Enabled))
@@ -363,6 +362,7 @@ namespace CEImport
                                         }
                                     }
                                 }
+                                isFirstPolling = false;
                             }
                         }
                         catch (Exception e)
@@ -694,7 +694,7 @@ namespace CEImport
                                         catch (Exception ex)
                                         {
                                             AddErrMessage("ERROR: " + ex.Message + " : " + ex.StackTrace, ex, null, false);
-                                            break;
+                                            continue;
                                         }
                                     }
                                 }
@@ -1635,7 +1635,7 @@ namespace CEImport
                     if (!File.Exists(path))
                     {
                         progress.Report(new ProgressMessage("Blacklist file '" + path + "' no longer exists and will be recreated", docProcess.ProcessId));
-                        File.WriteAllLines(path, importedWords.Distinct().ToArray(), Encoding.GetEncoding("iso-8859-1"));
+                        File.WriteAllLines(path, new string[0], Encoding.GetEncoding("iso-8859-1"));
                     }
                     else
                     {
@@ -1690,8 +1690,8 @@ namespace CEImport
                     path = Path.Combine(pop.ConvertPath(prof.BWListsPath, docProcess), fieldName.Replace("BL_", "WL_") + ".txt");
                     if (!File.Exists(path))
                     {
-                        progress.Report(new ProgressMessage("Blacklist file '" + path + "' no longer exists and will be recreated", docProcess.ProcessId));
-                        File.WriteAllLines(path, importedWords.Distinct().ToArray(), Encoding.GetEncoding("iso-8859-1"));
+                        progress.Report(new ProgressMessage("Whitelist file '" + path + "' no longer exists and will be recreated", docProcess.ProcessId));
+                        File.WriteAllLines(path, new string[0], Encoding.GetEncoding("iso-8859-1"));
                     }
                     else
                     {
@@ -2095,14 +2095,14 @@ namespace CEImport
                         // with all geometry set to zero.
                         foreach (var field in doc.ExtractionResults.Results.Where(p => p.TrainingState == CECommon.Interfaces.TrainingStates.PreventExtraction || p.TrainingState == CECommon.Interfaces.TrainingStates.Template))
                         {
-                            var locator = loc;
+                            var locator = field.ExtractionField.Locator as ITrainable;
 
-                            if (loc is CEActExtraction.Settings.ExtractionTypes.ComboLocator combo)
+                            if (field.ExtractionField.Locator is CEActExtraction.Settings.ExtractionTypes.ComboLocator combo)
                             {
                                 locator = combo.ComboItems.FirstOrDefault(p => p.Locator is ITrainable)?.Locator as ITrainable;
                             }
 
-                            if (locator != null)
+                            if (locator != null && locator == loc)
                             {
                                 unchangedFields.Add(field);
                             }
@@ -2944,7 +2944,7 @@ namespace CEImport
             foreach (System.Text.RegularExpressions.Match iv in matches)
             {
                 var imgPath = iv.Value.Replace("<img src=", "").Replace("'", "").Replace("\"", "").ToLower();
-                if (!iv.Value.ToLower().Contains("http://"))
+                if (!iv.Value.ToLower().Contains("http://") && !iv.Value.ToLower().Contains("https://"))
                 {
                     if (!System.IO.File.Exists(imgPath))
                     {

@@ -191,6 +191,14 @@ namespace CEImport.Tests
         }
 
         [Fact]
+        public void ErrorMailWhoseTemplateShowsAnImageFromASecureAddressIsSent()
+        {
+            host.Importer.SendGlobalErrorMailOther(new Exception("refused"), null, host.Account, "<html><img src=\"https://127.0.0.1/logo.png\"></html>");
+
+            Assert.Contains("https://127.0.0.1/logo.png", Assert.Single(Mails()).HtmlBody);
+        }
+
+        [Fact]
         public void ErrorMailsWithANotificationIntervalAreMailedOrHeldBackWithAndWithoutAnAccount()
         {
             CEBaseSettings.MainErrorHandlingSettings.ErrorNotificationInterval = 600;
