@@ -81,5 +81,49 @@ namespace CEImport.Tests
                 Environment.SetEnvironmentVariable("CE_EWS_ROOT", oldRoot);
             }
         }
+
+        [Fact]
+        public void SubfolderListingThatFailsOnceListsTheInboxMailOnce()
+        {
+            string oldRoot = Environment.GetEnvironmentVariable("CE_EWS_ROOT");
+            using var host = new TestHost(AccountTypes.Exchange, h =>
+            {
+                h.Account.ExchangeMailProtocol = ExchangeMailProtocols.Ews;
+                h.Account.HostName = "https://exch/EWS/Exchange.asmx";
+                h.Account.ImportRecursive = true;
+                h.Account.MailAccountUsers.Add(new MailAccountUser { Enabled = true, UserName = "u", PassWord = "p" });
+                Completion(h);
+            });
+            try
+            {
+                Environment.SetEnvironmentVariable("CE_EWS_ROOT", host.Root);
+                string box = Path.Combine(host.Root, "exch"), sub = Path.Combine(box, "Inbox", "Sub"), unwritten = Path.Combine(sub, "c.eml");
+                Directory.CreateDirectory(sub);
+                Directory.CreateDirectory(Path.Combine(box, "Processed"));
+                Mail("top", new DateTime(2026, 2, 1)).WriteTo(Path.Combine(box, "Inbox", "a.eml"));
+                Mail("sub", new DateTime(2026, 2, 2)).WriteTo(Path.Combine(sub, "b.eml"));
+                // A mail not yet stored cannot be read, so the subfolder's listing fails until it is.
+                File.CreateSymbolicLink(unwritten, Path.Combine(host.Root, "pending.eml"));
+                var progress = new ConsoleProgress<ProgressMessage>(m =>
+                {
+                    host.Progress.Report(m);
+                    if (m.Text?.StartsWith("Listing message infos failed on attempt 2") == true)
+                    {
+                        Mail("late", new DateTime(2026, 2, 3)).WriteTo(Path.Combine(host.Root, "pending.eml"));
+                    }
+                });
+
+                new EwsConnector(host.Importer, false, progress, host.Cts.Token).Import(host.Account, 0, true, "", new List<ImportedObject>());
+
+                Assert.Contains(host.Log, p => p.EndsWith(" : Mail count: 3"));
+                Assert.Contains(host.Log, p => p.Contains("Listing message infos failed on attempt 0"));
+                using var db = host.Db();
+                Assert.Equal(3, db.StatsProcesses.Count());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CE_EWS_ROOT", oldRoot);
+            }
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using CECommon;
 using CECommon.Structures;
 using CEImport.BaseConnectors;
@@ -49,6 +50,39 @@ namespace CEImport.Tests
             Assert.Equal(TimeSpan.FromSeconds(1), Assert.Single(delays));
             using var db = host.Db();
             Assert.Equal(2, db.StatsProcesses.Count(p => p.ProcessState == ProcessStates.Completed));
+        }
+
+        [Fact]
+        public void MailsSinceTheAccountDateAreImportedUnderAThaiCulture()
+        {
+            using var host = new TestHost(AccountTypes.Exchange, h =>
+            {
+                h.Account.ExchangeMailProtocol = ExchangeMailProtocols.MSGraph;
+                h.Account.MaxDateReceived = new DateTime(2025, 1, 1);
+                h.Account.MailAccountUsers.Add(new MailAccountUser { Enabled = true, UserName = "u", Mailbox = "box@test" });
+                EwsImportTests.Completion(h);
+            });
+            using var server = new GraphMailServer(Path.Combine(host.Root, "graph"));
+            string inbox = Path.Combine(server.RootFolder, "Inbox"), processed = Path.Combine(server.RootFolder, "Processed");
+            Directory.CreateDirectory(processed);
+            EwsImportTests.Mail("new", new DateTime(2026, 2, 1)).WriteTo(Path.Combine(inbox, "a.eml"));
+            EwsImportTests.Mail("old", new DateTime(2024, 6, 1)).WriteTo(Path.Combine(inbox, "b.eml"));
+
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                new MsGraphConnector(host.Importer, false, host.Progress, host.Cts.Token,
+                    (i, a, _) => new MsGraphMailClient(server.Credential, new[] { "Mail.ReadWrite" }, a.MailAccountUsers[i].MailboxFilled, server.BaseUrl, a.MsGraphAuthType, null, (t, _) => { }))
+                    .Import(host.Account, 0, true, "", new List<ImportedObject>());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            Assert.Equal(new[] { "a.eml" }, Directory.GetFiles(processed).Select(Path.GetFileName));
+            Assert.Equal(new[] { "b.eml" }, Directory.GetFiles(inbox).Select(Path.GetFileName));
         }
     }
 }

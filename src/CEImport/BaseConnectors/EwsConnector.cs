@@ -110,11 +110,6 @@ namespace CEImport.BaseConnectors
                         throw new Exception($"Error creating EWSClient, please make sure the mailserver can be reached. Message: {ex.Message}");
                     }
 
-                    if (!string.IsNullOrWhiteSpace(account.Proxy))
-                    {
-                        client.Proxy = new WebProxy(account.Proxy);
-                    }
-
                     // This returns instead of throwing, so a stop requested here ends quietly with
                     // a warning and does not reach the "Rule matching was cancelled" handler.
                     if (ct.IsCancellationRequested)
@@ -368,11 +363,17 @@ namespace CEImport.BaseConnectors
 
                                 // The listing can lack a MessageId or sender. The full message is
                                 // then fetched early to fill them in, and in a real run it is
-                                // reused below so it is not downloaded twice.
+                                // reused below so it is not downloaded twice. A message no longer
+                                // there is skipped.
                                 if (string.IsNullOrEmpty(info.MessageID) || string.IsNullOrEmpty(info.From))
                                 {
                                     progress.Report(new ProgressMessage("MessageID is empty, Downloading message " + (i + 1).ToString(), 0, ProgressTypes.Warning));
                                     mailMessage = FetchMessage(userIndex, account, msgInfo, i);
+                                    if (mailMessage == null)
+                                    {
+                                        progress.Report(new ProgressMessage("Message was already moved by a user or another service and is no longer available.", 0, ProgressTypes.SubItem));
+                                        continue;
+                                    }
                                     info.From = mailMessage.From != null ? mailMessage.From.ToString() : "";
                                     info.MessageID = mailMessage.MessageId;
                                 }
@@ -429,6 +430,11 @@ namespace CEImport.BaseConnectors
                                     {
                                         progress.Report(new ProgressMessage("Downloading message " + (i + 1).ToString(), 0, ProgressTypes.Warning));
                                         mailMessage = FetchMessage(userIndex, account, msgInfo, i);
+                                        if (mailMessage == null)
+                                        {
+                                            progress.Report(new ProgressMessage("Message was already moved by a user or another service and is no longer available.", 0, ProgressTypes.SubItem));
+                                            continue;
+                                        }
                                         info.From = mailMessage.From != null ? mailMessage.From.ToString() : "";
                                         progress.Report(new ProgressMessage("[*] From: " + info.From, 0));
 
@@ -1009,8 +1015,7 @@ namespace CEImport.BaseConnectors
 
                 ExchangeMessageInfo exchMessageInfo = null;
 
-                // With a known URI the search is skipped entirely. This path returns without
-                // calling Disconnect.
+                // With a known URI the search is skipped entirely.
                 if (!string.IsNullOrWhiteSpace(uniqueUri))
                 {
                     client.SetReadFlag(uniqueUri, false);
@@ -1053,6 +1058,10 @@ namespace CEImport.BaseConnectors
             {
                 this.Disconnect();
                 throw;
+            }
+            finally
+            {
+                this.Disconnect();
             }
         }
 
@@ -1278,9 +1287,9 @@ namespace CEImport.BaseConnectors
         }
 
         /// <summary>
-        /// Builds a client for the chosen auth type with 2 attempts, 2 s apart. A test run fails on
-        /// the first error. allowCancellation false lets finalization and cleanup connect even
-        /// after a stop was requested.
+        /// Builds a client for the chosen auth type, with the account's proxy when one is set, with
+        /// 2 attempts, 2 s apart. A test run fails on the first error. allowCancellation false lets
+        /// finalization and cleanup connect even after a stop was requested.
         /// </summary>
         private IEWSClient InitializeClient(int userIndex, BaseAccountSettings account, bool allowCancellation = true)
         {
@@ -1338,6 +1347,10 @@ namespace CEImport.BaseConnectors
                     }
 
                     client = EWSClient.GetEWSClient(account.HostName, netCredentials);
+                    if (!string.IsNullOrWhiteSpace(account.Proxy))
+                    {
+                        client.Proxy = new WebProxy(account.Proxy);
+                    }
                     // App-only tokens have no user context, so the target mailbox is chosen by
                     // impersonation through its SMTP address. Without a mailbox, no impersonation
                     // is set.
@@ -1450,7 +1463,7 @@ namespace CEImport.BaseConnectors
         /// <summary>
         /// Lists matching messages in a folder, and in its subfolders when recursive is set,
         /// tagging each message with a path of the form "name/sub". A failed listing discards any
-        /// partial results in the retry, because the list is only filled on success. When the error
+        /// partial results in the retry, because the list is cleared at each attempt. When the error
         /// is the MoveNext failure that InvalidOperationException reports, the messages in this
         /// folder are given up, the subfolders are still tried, and no retry happens.
         /// </summary>
@@ -1464,6 +1477,7 @@ namespace CEImport.BaseConnectors
                 try
                 {
                     ct.ThrowIfCancellationRequested();
+                    exchMessageInfos.Clear();
 
                     foreach (var msgInfo in client.ListMessages(folderUri, query))
                     {
@@ -1724,10 +1738,6 @@ namespace CEImport.BaseConnectors
                     if (client == null)
                     {
                         client = InitializeClient(indexUser, account, false);
-                        if (!string.IsNullOrWhiteSpace(account.Proxy))
-                        {
-                            client.Proxy = new WebProxy(account.Proxy);
-                        }
                     }
                 }
                 catch (Exception ex)

@@ -234,11 +234,16 @@ namespace CEImport.BaseConnectors
                         // The listing can come back without Internet-Message-Id or sender, and
                         // both are needed to log the initial object, so the full message is
                         // downloaded early; later branches reuse mm instead of downloading it
-                        // again.
+                        // again. A message no longer there is skipped.
                         if (string.IsNullOrEmpty(mo.MessageID) || string.IsNullOrEmpty(mo.From))
                         {
                             Progress.Report(new ProgressMessage("MessageID is empty, Downloading message " + (i + 1), 0, ProgressTypes.Error));
                             mm = FetchMessage(userIndex, account, msgInfo, i);
+                            if (mm == null)
+                            {
+                                Progress.Report(new ProgressMessage("Message was already moved by a user or another service and is no longer available.", 0, ProgressTypes.Light));
+                                continue;
+                            }
                             mo.From = mm.From?.ToString() ?? "";
                             mo.MessageID = mm.MessageId;
                         }
@@ -284,6 +289,11 @@ namespace CEImport.BaseConnectors
                             {
                                 Progress.Report(new ProgressMessage("Downloading message " + (i + 1), 0, ProgressTypes.Error));
                                 mm = FetchMessage(userIndex, account, msgInfo, i);
+                                if (mm == null)
+                                {
+                                    Progress.Report(new ProgressMessage("Message was already moved by a user or another service and is no longer available.", 0, ProgressTypes.Light));
+                                    continue;
+                                }
                                 mo.From = mm.From?.ToString() ?? "";
                                 Progress.Report(new ProgressMessage(@"[*] From: " + mo.From, 0));
                                 docProcess.CurrentMessage = mm;
@@ -681,6 +691,10 @@ namespace CEImport.BaseConnectors
             {
                 Disconnect();
                 throw;
+            }
+            finally
+            {
+                Disconnect();
             }
         }
 

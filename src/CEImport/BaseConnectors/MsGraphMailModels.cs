@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.Json;
 using Aspose.Email;
 
@@ -188,7 +189,7 @@ namespace CEImport.BaseConnectors
     {
       // Unspecified kinds are treated as local before converting; seconds precision with a Z
       // suffix, for example 2024-03-01T08:00:00Z.
-      return value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+      return value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
     }
   }
 }
