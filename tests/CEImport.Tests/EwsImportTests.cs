@@ -42,6 +42,47 @@ namespace CEImport.Tests
             h.Workflow.Activities.Add(new ActivityContainer { ActivityType = ActivityTypes.CompletionError, Name = "error", ActivitySettingsId = err.Id });
         }
 
+        static MimePart Part(string name) => new("application", "octet-stream") { FileName = name, Content = new MimeContent(new MemoryStream(new byte[] { 1, 2, 3 })) };
+
+        [Fact]
+        public void IgnoredArchiveAttachmentIsLeftOutAndASplitArchiveBesideAFileWithoutExtensionIsImported()
+        {
+            string oldRoot = Environment.GetEnvironmentVariable("CE_EWS_ROOT");
+            using var host = new TestHost(AccountTypes.Exchange, h =>
+            {
+                h.Account.ExchangeMailProtocol = ExchangeMailProtocols.Ews;
+                h.Account.HostName = "https://exch/EWS/Exchange.asmx";
+                h.Account.MailAccountUsers.Add(new MailAccountUser { Enabled = true, UserName = "u", PassWord = "p" });
+                Completion(h);
+                var content = ProfilesCollection.ContentSettingsProfiles.OfType<BaseContentSettings>().Single();
+                content.ImportContentStructure = MailImportContentStructures.BodyAndAttachments;
+                content.ZipFileHandling = ZipFileHandling.Ignore;
+            });
+            try
+            {
+                Environment.SetEnvironmentVariable("CE_EWS_ROOT", host.Root);
+                string box = Path.Combine(host.Root, "exch"), inbox = Path.Combine(box, "Inbox");
+                Directory.CreateDirectory(inbox);
+                Directory.CreateDirectory(Path.Combine(box, "Processed"));
+                var zipped = Mail("zipped", new DateTime(2026, 2, 1), Pdf("invoice.pdf"));
+                ((Multipart)zipped.Body).Add(Part("docs.zip"));
+                zipped.WriteTo(Path.Combine(inbox, "a.eml"));
+                var split = Mail("split", new DateTime(2026, 2, 2), Part("scan"));
+                ((Multipart)split.Body).Add(Part("docs.7z.001"));
+                split.WriteTo(Path.Combine(inbox, "b.eml"));
+
+                MailConnectorFactory.Create(host.Account, host.Importer, false, host.Progress, host.Cts.Token).Import(host.Account, 0, true, "", new List<ImportedObject>());
+
+                Assert.Equal(new[] { "a.eml", "b.eml" }, Directory.GetFiles(Path.Combine(box, "Processed")).Select(Path.GetFileName).Order());
+                using var db = host.Db();
+                Assert.Equal(new[] { 2, 3 }, db.StatsProcesses.OrderBy(p => p.Id).Select(p => p.DocCount));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CE_EWS_ROOT", oldRoot);
+            }
+        }
+
         [Fact]
         public void InboxMailsAreImportedAndMovedToProcessedButOlderMailIsLeft()
         {

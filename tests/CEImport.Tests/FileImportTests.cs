@@ -1,7 +1,10 @@
+using System.Reflection;
+using System.Reflection.Emit;
 using CECommon;
 using CECommon.Structures;
 using System.Xml;
 using CEImport.Settings;
+using CEScriptObjects;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 
@@ -66,6 +69,75 @@ namespace CEImport.Tests
             var xml = new XmlDocument();
             xml.Load(invoice + ".imp");
             Assert.Equal(stats.Id.ToString(), xml.DocumentElement.GetAttribute("ProcessId"));
+        }
+
+        /// <summary>A rule whose script pattern waits on a failed task, as a script calling a service does.</summary>
+        static void AddRuleWhoseScriptFails(TestHost h)
+        {
+            var ab = new PersistedAssemblyBuilder(new AssemblyName("CEScripts." + Global.LoadedConfigId), typeof(object).Assembly);
+            var tb = ab.DefineDynamicModule("m").DefineType("WaitsOnService", TypeAttributes.Public, typeof(RulePatternScriptBase));
+            tb.DefineDefaultConstructor(MethodAttributes.Public);
+            var il = tb.DefineMethod("IsMatch", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig, typeof(bool), new[] { typeof(SCIImportInfo) }).GetILGenerator();
+            il.Emit(OpCodes.Ldstr, "service unreachable");
+            il.Emit(OpCodes.Newobj, typeof(Exception).GetConstructor(new[] { typeof(string) }));
+            il.Emit(OpCodes.Call, typeof(Task).GetMethods().Single(p => p.Name == nameof(Task.FromException) && !p.IsGenericMethod));
+            il.Emit(OpCodes.Callvirt, typeof(Task).GetMethod(nameof(Task.Wait), Type.EmptyTypes));
+            il.Emit(OpCodes.Ldc_I4_1);
+            il.Emit(OpCodes.Ret);
+            tb.CreateType();
+            using var ms = new MemoryStream();
+            ab.Save(ms);
+            Assembly.Load(ms.ToArray());
+
+            var rule = new RuleSettings(Applications.Folder) { Id = Guid.NewGuid(), Name = "scripted", Enabled = true };
+            var pattern = (RulePattern)rule.Pattern.Patterns[0];
+            pattern.PatternType = RulePatternTypes.Script;
+            ((CEActExtraction.Settings.Patterns.PatternTypes.PatternTypeScript)pattern.PatternTypeObject).ScriptClass = "WaitsOnService";
+            ProfilesCollection.RuleProfiles.Add(rule);
+            var flow = h.Account.Rulesflow.Activities;
+            var condition = new ActivityContainer { ActivityType = ActivityTypes.ConditionNode, Name = "scripted", ActivitySettingsId = rule.Id };
+            condition.EndPoints.Add(new WorkflowEndPoint { TargetId = flow[1].Id });
+            condition.EndPoints.Add(new WorkflowEndPoint { TargetId = flow[1].Id });
+            flow[0].SingleEndPoint.TargetId = condition.Id;
+            flow.Add(condition);
+        }
+
+        [Theory]
+        [InlineData(StructureTypes.FolderSeparate)]
+        [InlineData(StructureTypes.FolderAsObject)]
+        public void RuleScriptFailingWithAnAggregateErrorEndsTheObjectAsErr(StructureTypes structure)
+        {
+            using var host = new TestHost(configure: h => { h.Account.StructureType = structure; AddRuleWhoseScriptFails(h); });
+            string source = structure == StructureTypes.FolderSeparate ? host.AddFile("a.txt") : Path.GetDirectoryName(host.AddFile("batch/a.txt", rdy: false));
+            File.WriteAllText(source + ".rdy", "");
+
+            host.ImportFileSystem();
+
+            Assert.True(File.Exists(source + ".err"), string.Join("\n", host.Log));
+            Assert.False(File.Exists(source + ".bsy"));
+            Assert.Contains("service unreachable", File.ReadAllText(source + ".err"));
+        }
+
+        [Fact]
+        public void XmlTriggerWithoutImpMarkerIsRemovedWithItsFileByTheCompletion()
+        {
+            using var host = new TestHost(configure: h =>
+            {
+                h.Account.TriggerType = TriggerTypes.TriggerXml;
+                h.Account.PreventImpFile = true;
+                var done = new CompletionProcessedSettings { Id = Guid.NewGuid(), Name = "done", FinalizeLogicFile = FinalizeLogic.MoveWhenSuccess };
+                ProfilesCollection.CompletionProcessedSettingsProfiles.Add(done);
+                h.Complete.ActivitySettingsId = done.Id;
+            });
+            string media = host.AddFile("a.pdf", rdy: false);
+            host.AddFile("t.xml", $"<OctoboxImport><Batch><Documents><Document><Files><File ImportFileName=\"{media}\"/></Files></Document></Documents></Batch></OctoboxImport>", rdy: false);
+
+            host.ImportFileSystem();
+
+            Assert.Empty(Directory.GetFiles(host.InFolder));
+            using var db = host.Db();
+            var stats = db.StatsProcesses.Single();
+            Assert.Equal((ProcessStates.Success, true), (stats.ProcessState, stats.ObjectDeleted));
         }
 
         [Fact]

@@ -77,6 +77,33 @@ namespace CEImport.Tests
         }
 
         [Fact]
+        public void ActivityTimeoutAlertIsMailedWithInitialErrorAlertsOff()
+        {
+            int port = FreePort();
+            using var smtp = new LocalSmtpServer();
+            string mails = null;
+            using var host = new TestHost(configure: h =>
+            {
+                smtp.Start(port, mails = Path.Combine(h.Root, "mails"));
+                var outgoing = new OutgoingMailSettings { Id = Guid.NewGuid(), Name = "smtp", Host = "127.0.0.1", Port = port, From = "service@test.local" };
+                ProfilesCollection.OutgoingMailSettingsProfiles.Add(outgoing);
+                CEBaseSettings.MainErrorHandlingSettings = new() { SendAlertMailOnActivityTimeout = true, OutgoingMailSettingsErrorId = outgoing.Id, OutgoingMailErrorTo = "ops@test.local" };
+            });
+            try
+            {
+                new FileSystemConnector(host.Importer, false, host.Progress, host.Cts.Token).SendNotificationActivityTimeout(null, host.Complete);
+
+                var mail = MimeKit.MimeMessage.Load(Assert.Single(Directory.GetFiles(mails)));
+                Assert.Equal("ops@test.local", mail.To.Mailboxes.Single().Address);
+                Assert.EndsWith("has exceeded the maximum process time", mail.Subject);
+            }
+            finally
+            {
+                CEBaseSettings.MainErrorHandlingSettings = new();
+            }
+        }
+
+        [Fact]
         public void StepWhoseConditionScriptSaysNoArchivesNothing()
         {
             using var host = new TestHost(configure: h =>

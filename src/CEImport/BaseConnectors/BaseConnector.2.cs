@@ -351,6 +351,8 @@ namespace CEImport.BaseConnectors
                     {
                         progress.Report(new ProgressMessage(ex.Message, ex, docProcess, false));
                         progress.Report(new ProgressMessage("Suspending batch in error state", docProcess.ProcessId));
+                        ctToken.Cancel();
+                        timeoutNotificationTimer.Stop();
                         this.ReportDataHandler.LogEndProcessStep(null, imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Error, ActivityStates.Error, ex.Message);
                     }
                     else

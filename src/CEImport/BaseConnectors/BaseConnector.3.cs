@@ -123,7 +123,7 @@ namespace CEImport.BaseConnectors
         }
 
         /// <summary>
-        /// Always sends activity timeout notification mail. Can be used directly for just sending the mail.
+        /// Sends the activity timeout notification mail when activity timeout alerts are on. Can be used directly for just sending the mail.
         /// </summary>
         public void SendNotificationActivityTimeout(BaseDocumentProcess docProcess, IActivityContainer act)
         {
@@ -138,9 +138,9 @@ namespace CEImport.BaseConnectors
                 if (docProcess != null)
                     processId = docProcess.EntityProcess.Id;
 
-                // Sending depends on SendAlertMailOnInitialError. SendAlertMailOnActivityTimeout
-                // only decides whether the timer is started.
-                if (settings.SendAlertMailOnInitialError)
+                // Sending depends on SendAlertMailOnActivityTimeout, the same setting that
+                // starts the timer.
+                if (settings.SendAlertMailOnActivityTimeout)
                 {
                     progress.Report(new ProgressMessage($"Sending activity timeout alert mail to {settings.OutgoingMailErrorTo}", processId));
 
@@ -404,7 +404,7 @@ namespace CEImport.BaseConnectors
             var messageType = (importInfo as ImportInfo).ObjectType;
             if (messageType == ImportObjectTypes.Email || messageType == ImportObjectTypes.EntityEmail)
             {
-                var id = (importInfo as ImportInfo).MessageID?.Substring(0, Math.Max(importInfo.MessageID.IndexOf('@'), importInfo.MessageID.Length));
+                var id = (importInfo as ImportInfo).MessageID?.Split('@')[0];
                 switch (type)
                 {
                     case LogMessages.RuleDelete:

@@ -294,9 +294,9 @@ public abstract partial class BaseConnector
 						continue;
 					}
 					ProcessTriggerScript(files[i], account, i + 1, includeRuleMatching, ct, testWrkFolder, importLimit);
-					// This branch stores the index instead of incrementing, so the summary shows
-					// the last processed batch index + 1. Skipped batches are not subtracted.
-					processed = i;
+					// ProcessTriggerScript reports no result, so every batch handed to it counts,
+					// failed ones too; skipped batches do not.
+					processed++;
 				}
 				progress.Report(new ProgressMessage($"Batches processed: {processed + 1}"));
 				break;
@@ -549,12 +549,8 @@ public abstract partial class BaseConnector
 			baseDocumentProcess.CurrentFolder = di;
 			RollBackProcess(baseDocumentProcess, removeProcess: true);
 		}
-		catch (AggregateException aggregateException)
+		catch (AggregateException aggregateException) when (aggregateException.InnerException is OperationCanceledException)
 		{
-			if (!(aggregateException.InnerException is OperationCanceledException))
-			{
-				throw;
-			}
 			progress.Report(new ProgressMessage("Rule matching was cancelled."));
 			baseDocumentProcess.CurrentFolder = di;
 			RollBackProcess(baseDocumentProcess, removeProcess: true);

@@ -116,14 +116,11 @@ namespace CEImport.BaseConnectors
                 progress.Report(new ProgressMessage("Rule matching was cancelled."));
                 RollBackProcess(docProcess, true);
             }
-            catch (AggregateException ex)
+            // Only an aggregate whose inner exception is a cancellation counts as cancellation. Any
+            // other aggregate goes to the general handler below.
+            catch (AggregateException ex) when (ex.InnerException is OperationCanceledException)
             {
                 if (!handleErrors)
-                    throw;
-                // Only an aggregate whose inner exception is a cancellation counts as
-                // cancellation. Any other aggregate is rethrown.
-                bool isInnerOceException = ex.InnerException is OperationCanceledException;
-                if (!isInnerOceException)
                     throw;
                 progress.Report(new ProgressMessage("Rule matching was cancelled."));
                 RollBackProcess(docProcess, true);
@@ -295,7 +292,7 @@ namespace CEImport.BaseConnectors
                                             throw new Exception($"ProcessId node '{id}' does not exist in the trigger file");
                                         }
 
-                                        ((XmlElement)baseNode).SetAttribute(xmlTrigger.XPathProcessIdAttribute.Substring(xmlTrigger.XPathProcessIdAttribute.IndexOf("@") + 1), "0");
+                                        ((XmlElement)baseNode).SetAttribute(xmlTrigger.XPathProcessIdAttribute.Substring(xmlTrigger.XPathProcessIdAttribute.LastIndexOf("@") + 1), "0");
                                     }
                                     catch (Exception)
                                     {
@@ -304,7 +301,9 @@ namespace CEImport.BaseConnectors
                                         progress.Report(new ProgressMessage(msg, 0));
                                         // A trigger with no usable process id node is moved aside
                                         // as ".err", so it is not picked up again on the next
-                                        // poll.
+                                        // poll. The own exclusive stream is closed first, or the
+                                        // rename would fail on it.
+                                        fs.Close();
                                         File.Move(activeTriggerFile, triggerFile.FullName + ".err");
                                         return false;
                                     }
@@ -545,11 +544,8 @@ namespace CEImport.BaseConnectors
                 docProcess.CurrentFile = triggerFile;
                 RollBackProcess(docProcess, true);
             }
-            catch (AggregateException ex)
+            catch (AggregateException ex) when (ex.InnerException is OperationCanceledException)
             {
-                bool isInnerOceException = ex.InnerException is OperationCanceledException;
-                if (!isInnerOceException)
-                    throw;
                 progress.Report(new ProgressMessage("Rule matching was cancelled."));
                 docProcess.CurrentFile = triggerFile;
                 RollBackProcess(docProcess, true);

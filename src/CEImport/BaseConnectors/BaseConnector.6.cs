@@ -230,19 +230,14 @@ namespace CEImport.BaseConnectors
 
                 RollBackProcess(docProcess);
             }
-            catch (AggregateException ex)
+            catch (AggregateException ex) when (ex.InnerException is OperationCanceledException)
             {
                 // Cancellation may arrive wrapped by task code; only that case is rolled back, and
-                // other aggregate errors are rethrown.
-                if (ex.InnerException is OperationCanceledException)
-                {
-                    progress.Report(new ProgressMessage("Rule matching was cancelled."));
-                    docProcess.CurrentFileGroup = allFiles;
+                // other aggregate errors go to the general handler below.
+                progress.Report(new ProgressMessage("Rule matching was cancelled."));
+                docProcess.CurrentFileGroup = allFiles;
 
-                    RollBackProcess(docProcess);
-                }
-                else
-                    throw;
+                RollBackProcess(docProcess);
             }
             catch (Exception ex)
             {
@@ -281,9 +276,7 @@ namespace CEImport.BaseConnectors
             var xmlDoc = new XmlDocument { XmlResolver = null };
             var count = 0;
             // Up to eleven load attempts are made with a 100 ms pause after each sharing or lock
-            // failure. If every attempt fails, the loop still ends and parsing continues on
-            // whatever the document holds, so the missing root node surfaces as a null reference
-            // rather than an IOException.
+            // failure. If every attempt fails, the IOException of the last one is thrown.
             while (count <= 10)
             {
                 try
@@ -298,8 +291,9 @@ namespace CEImport.BaseConnectors
                     // sharing and lock violations, which mean another process still has the file
                     // open, so the load is retried.
                     var exceptionCode = Marshal.GetHRForException(ioExc) & ((1 << 16) - 1);
-                    // If the file is processed, the file is read, just wait for a while.
-                    if (exceptionCode == 32 || exceptionCode == 33)
+                    // If the file is processed, the file is read, just wait for a while. The last
+                    // failed attempt is rethrown.
+                    if ((exceptionCode == 32 || exceptionCode == 33) && count < 10)
                     {
                         Thread.Sleep(100);
                         count++;

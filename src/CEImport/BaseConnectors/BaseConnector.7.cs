@@ -287,6 +287,11 @@ namespace CEImport.BaseConnectors
                                 // as handled, so later scans skip it at the marker check above.
                                 File.Move(fi.FullName + ".bsy", fi.FullName + ".imp");                           
                             }
+                            else
+                            {
+                                // PreventImpFile keeps no marker: the claim is only released.
+                                File.Delete(fi.FullName + ".bsy");
+                            }
                             // Returns true although nothing was imported, because an out-of-period
                             // file counts as handled and not as an error.
                             return true;
@@ -354,7 +359,7 @@ namespace CEImport.BaseConnectors
                         importInfo.Children.Add(newDoc);
 
                         // Take over the recognition results of the orf file
-                        if (orfDoc?.Media?.FirstOrDefault().OcrResults != null)
+                        if (orfDoc?.Media?.FirstOrDefault()?.OcrResults != null)
                         {
                             newDoc.Media[0].OcrResults = orfDoc.Media[0].OcrResults;
                         }
@@ -489,19 +494,12 @@ namespace CEImport.BaseConnectors
                 RollBackProcess(docProcess, true);
                 return false;
             }
-            catch (AggregateException ex)
+            catch (AggregateException ex) when (ex.InnerException is OperationCanceledException)
             {
-                if (ex.InnerException is OperationCanceledException)
-                {
-                    progress.Report(new ProgressMessage("Rule matching was cancelled."));
-                    docProcess.CurrentFolder = fi;
-                    RollBackProcess(docProcess, true);
-                    return false;
-                }
-                else
-                {
-                    throw;
-                }
+                progress.Report(new ProgressMessage("Rule matching was cancelled."));
+                docProcess.CurrentFolder = fi;
+                RollBackProcess(docProcess, true);
+                return false;
             }
             catch (Exception exp)
             {
@@ -655,7 +653,7 @@ namespace CEImport.BaseConnectors
                     {
                         progress.Report(new ProgressMessage("Deleting file from group: " + fi.FullName, processId));
                         File.Delete(fi.FullName);
-                        sys.ClearStateFiles(rdyFileName);
+                        sys.ClearStateFiles(fi.FullName + ".bsy");
                         docProcess.ObjectDeleted = true;
                     }
                 }

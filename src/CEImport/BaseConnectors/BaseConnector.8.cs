@@ -271,6 +271,7 @@ namespace CEImport.BaseConnectors
                                                 using (MemoryStream ms = new MemoryStream())
                                                 {
                                                     attachment.Save(ms);
+                                                    ms.Position = 0;
                                                     string origFile = System.IO.Path.Combine(dirAtt, attachmentCount.ToString());
 
                                                     MailMessage attMessage = MailMessage.Load(ms);
@@ -295,6 +296,7 @@ namespace CEImport.BaseConnectors
                                                 using (MemoryStream ms = new MemoryStream())
                                                 {
                                                     attachment.Save(ms);
+                                                    ms.Position = 0;
                                                     string origFile = System.IO.Path.Combine(dirAtt, attachmentCount.ToString());
 
                                                     MailMessage attMessage = MailMessage.Load(ms);
@@ -335,7 +337,7 @@ namespace CEImport.BaseConnectors
                                     // Extensions listed in ZipFileFormats make the attachment an
                                     // archive. ZipFileHandling then decides whether it is ignored,
                                     // rejected or extracted.
-                                    if (CECommon.EnumHelper.GetAllValuesAndDescriptions<ZipFileFormats>().Any(p => p.Value.ToLower().Equals("." + tempExtension.ToLower())))
+                                    if (CECommon.EnumHelper.GetAllValuesAndDescriptions<ZipFileFormats>().Any(p => p.Value.ToLower().Equals(tempExtension.ToLower().TrimStart('.'))))
                                     {
                                         nextOriginType = OriginTypes.Zip;
                                         switch (workflow.ContentSettings.ZipFileHandling)
@@ -345,7 +347,10 @@ namespace CEImport.BaseConnectors
                                                 continue;
                                             case ZipFileHandling.Error:
                                                 throw new UnsupportedTypeException("Zip files are not allowed: " + messageFile);
+                                            // Every other handling keeps the archive and leaves
+                                            // extraction to CheckExtractZipFile.
                                             case ZipFileHandling.Parse:
+                                            default:
                                                 // The Medium path is set before the file is saved.
                                                 // Both use the same numbered name in dirAtt.
                                                 string attFullPath = System.IO.Path.Combine(dirAtt, attachmentCount.ToString() + tempExtension);
@@ -355,8 +360,6 @@ namespace CEImport.BaseConnectors
                                                 {
                                                     doc.Children.Add(nextDoc);
                                                 }
-                                                continue;
-                                            default:
                                                 continue;
                                         }
                                     }
@@ -420,7 +423,7 @@ namespace CEImport.BaseConnectors
                                     }
                                     // Inline archives are marked as Zip and handed to ProcessDoc.
                                     // ZipFileHandling is not checked for them.
-                                    if (CECommon.EnumHelper.GetAllValuesAndDescriptions<ZipFileFormats>().Any(p => p.Value.ToLower().Equals("." + tempExtension.ToLower())))
+                                    if (CECommon.EnumHelper.GetAllValuesAndDescriptions<ZipFileFormats>().Any(p => p.Value.ToLower().Equals(tempExtension.ToLower().TrimStart('.'))))
                                     {
                                         nextOriginType = OriginTypes.Zip;
                                     }
@@ -474,7 +477,7 @@ namespace CEImport.BaseConnectors
                                             }
                                             nextOriginType = OriginTypes.Email;
                                         }
-                                        if (CECommon.EnumHelper.GetAllValuesAndDescriptions<ZipFileFormats>().Any(p => p.Value.ToLower().Equals("." + tempExtension.ToLower())))
+                                        if (CECommon.EnumHelper.GetAllValuesAndDescriptions<ZipFileFormats>().Any(p => p.Value.ToLower().Equals(tempExtension.ToLower().TrimStart('.'))))
                                         {
                                             nextOriginType = OriginTypes.Zip;
                                         }
@@ -665,7 +668,7 @@ namespace CEImport.BaseConnectors
                         int fileNo = 0;
                         foreach (string file in files)
                         {
-                            string ext1 = System.IO.Path.GetExtension(file).Substring(1);
+                            string ext1 = System.IO.Path.GetExtension(file).TrimStart('.');
                             // Only files in the same folder with a three-digit numeric extension
                             // above 1 are copied next to the first part. A copy that already
                             // exists is reused.

@@ -29,8 +29,8 @@ namespace CEImport.BaseConnectors
         /// <summary>
         /// Saves the incoming message, builds the document list, carries earlier OCR results over,
         /// fills in process tags, then either runs the workflow or stores it. When
-        /// IgnoreErrorDocuments is set, a document that throws ends the method early, so neither
-        /// tags nor workflow are handled for that call.
+        /// IgnoreErrorDocuments is set, a document that throws is kept as an error document and
+        /// the remaining documents are still processed.
         /// </summary>
         protected void ParseMessage(BaseDocumentProcess docProcess)
         {
@@ -136,8 +136,8 @@ namespace CEImport.BaseConnectors
                         // over it.
                         doc.DocumentState.State = DocumentState.DocumentStates.ExportError;
                         doc.DocumentState.Note = $"General error: {ex.Message}";
-                        //If we are processing with ignore error, do not fail - return.
-                        return;
+                        //If we are processing with ignore error, do not fail - go on with the next document.
+                        continue;
                     }
                     else
                     {

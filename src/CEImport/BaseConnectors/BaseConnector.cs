@@ -217,7 +217,7 @@ namespace CEImport.BaseConnectors
                     SendNotificationMailsError(docProcess);
                     // Volume exhaustion is rethrown whether or not finalization succeeded, so the
                     // caller can stop importing; every other exception ends here.
-                    if (ex is CEImport.Exceptions.OutOfVolumeException) throw;
+                    if (ex is CEImport.Exceptions.OutOfVolumeException) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex).Throw();
                 }
                 if (ex is CEImport.Exceptions.OutOfVolumeException) throw;
             }
@@ -331,7 +331,7 @@ namespace CEImport.BaseConnectors
                 // the process id.
                 if (processedNode == null)
                     throw new Exception("Processed node " + processedNodePath + " does not exist in the trigger file");
-                ((System.Xml.XmlElement)processedNode).SetAttribute(trigger.XPathProcessIdAttribute.Substring(trigger.XPathProcessIdAttribute.IndexOf("@") + 1), docProcess.ProcessId.ToString());
+                ((System.Xml.XmlElement)processedNode).SetAttribute(trigger.XPathProcessIdAttribute.Substring(trigger.XPathProcessIdAttribute.LastIndexOf("@") + 1), docProcess.ProcessId.ToString());
             }
             else
             {

@@ -139,7 +139,7 @@ namespace CEImport.BaseConnectors
                                     progress.Report(new ProgressMessage("Setting 'bsy' state to 'imp'", processid));
                                     // Path.ChangeExtension swaps only the final ".bsy". For
                                     // example "scan.pdf.bsy" becomes "scan.pdf.imp".
-                                    File.Move(bsyFile, Path.ChangeExtension(bsyFile, "imp"));
+                                    File.Move(bsyFile, Path.ChangeExtension(bsyFile, "imp"), true);
                                 }
                             }
                             else
@@ -191,7 +191,7 @@ namespace CEImport.BaseConnectors
                                 else
                                 {
                                     progress.Report(new ProgressMessage("Setting 'bsy' state to 'imp'", processid));
-                                    File.Move(bsyFile, Path.ChangeExtension(bsyFile, "imp"));
+                                    File.Move(bsyFile, Path.ChangeExtension(bsyFile, "imp"), true);
                                 }
                             }
                             else
@@ -261,7 +261,7 @@ namespace CEImport.BaseConnectors
                                         if (isError)
                                         {
                                             ((XmlElement)errorNode).SetAttribute(
-                                                trigger.XPathErrorAttribute.Substring(trigger.XPathErrorAttribute.IndexOf("@") + 1),
+                                                trigger.XPathErrorAttribute.Substring(trigger.XPathErrorAttribute.LastIndexOf("@") + 1),
                                                 BaseFieldPop.ConvertText("{CEErrorMessage}", docProcess));
                                         }
                                     }
@@ -418,11 +418,13 @@ namespace CEImport.BaseConnectors
                     else
                     {
                         // XML trigger: the trigger now ends in .err or .imp after the rename
-                        // above. It is removed with the original imported files it listed.
-                        var parentFolder = Directory.GetParent(docProcess.CurrentFile.FullName + (isError ? ".err" : ".imp"));
+                        // above, or has its original name back with PreventErrFile or
+                        // PreventImpFile. It is removed with the original imported files it listed.
+                        string triggerName = docProcess.CurrentFile.FullName + (isError ? (deleteSourceFilesWhenErrors ? "" : ".err") : (deleteSourceFiles ? "" : ".imp"));
+                        var parentFolder = Directory.GetParent(triggerName);
 
                         progress.Report(new ProgressMessage("Deleting imported files", processid));
-                        File.Delete(docProcess.CurrentFile.FullName + (isError ? ".err" : ".imp"));
+                        File.Delete(triggerName);
 
                         foreach (var doc in docProcess.OriginalImportedFiles)
                         {
@@ -552,7 +554,7 @@ namespace CEImport.BaseConnectors
                             // On success a missing marker is skipped, so a second call does not
                             // throw.
                             if (File.Exists(bsyFile))
-                                File.Move(bsyFile, Path.ChangeExtension(bsyFile, "imp"));
+                                File.Move(bsyFile, Path.ChangeExtension(bsyFile, "imp"), true);
                         }
                         else
                         {
@@ -569,7 +571,7 @@ namespace CEImport.BaseConnectors
                     {
                         progress.Report(new ProgressMessage("Setting 'bsy' state to 'imp'", processid));
                         if (File.Exists(bsyFile))
-                            File.Move(bsyFile, Path.ChangeExtension(bsyFile, "imp"));
+                            File.Move(bsyFile, Path.ChangeExtension(bsyFile, "imp"), true);
                     }
                     else
                     {
@@ -600,7 +602,7 @@ namespace CEImport.BaseConnectors
                                             var errorNode = doc.SelectSingleNode(errorNodePath);
                                             if (errorNode == null)
                                                 throw new Exception("Error node '" + errorNodePath + "' does not exist in the trigger file");
-                                            ((XmlElement)errorNode).SetAttribute(xpathErr.Substring(xpathErr.IndexOf("@") + 1), "0");
+                                            ((XmlElement)errorNode).SetAttribute(xpathErr.Substring(xpathErr.LastIndexOf("@") + 1), "0");
                                         }
                                         catch (Exception ex)
                                         {
