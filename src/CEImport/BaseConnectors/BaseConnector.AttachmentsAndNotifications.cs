@@ -404,7 +404,7 @@ namespace CEImport.BaseConnectors
             var messageType = (importInfo as ImportInfo).ObjectType;
             if (messageType == ImportObjectTypes.Email || messageType == ImportObjectTypes.EntityEmail)
             {
-                var id = (importInfo as ImportInfo).MessageID?.Split('@')[0];
+                var id = importInfo.MessageID?.Split('@')[0];
                 switch (type)
                 {
                     case LogMessages.RuleDelete:
@@ -461,14 +461,14 @@ namespace CEImport.BaseConnectors
 
         protected void StoreAttachments(Aspose.Email.MailMessage msg, ImportInfo mo, BaseDocumentProcess docProcess, MailAttachmentTypes attachmentType)
         {
-            int x = 0;
+            int fileCounter = 0;
             string ext = "";
             foreach (Aspose.Email.Attachment att in msg.Attachments)
             {
                 // Every attachment name is recorded, including embedded mails that are not stored
                 // below.
                 mo.RootAttachmentNames.Add(att.Name);
-                x += 1;
+                fileCounter += 1;
                 ext = Path.GetExtension(removeInvalidPathChars(att.Name));
 
                 //emb mails will not be saved as attachments since they are unsupported and useless
@@ -478,7 +478,7 @@ namespace CEImport.BaseConnectors
                     // resources and alternate-view resources, so names in the working folder never
                     // collide. Skipped embedded mails still advance the counter, so numbering can
                     // have gaps, for example 1.pdf, 3.png.
-                    string path = Path.Combine(docProcess.AttachmentWorkingFolder, ((x).ToString()) + ext);
+                    string path = Path.Combine(docProcess.AttachmentWorkingFolder, ((fileCounter).ToString()) + ext);
                     att.Save(path);
                     string name = att.Name;
 
@@ -508,7 +508,7 @@ namespace CEImport.BaseConnectors
             //try to save LinkedResource
             foreach (Aspose.Email.LinkedResource resource in msg.LinkedResources)
             {
-                x += 1;
+                fileCounter += 1;
                 string name = null;
                 if (!string.IsNullOrWhiteSpace(resource.ContentType.Name))
                 {
@@ -528,7 +528,7 @@ namespace CEImport.BaseConnectors
                 }
 
                 ext = Path.GetExtension(removeInvalidPathChars(name));
-                string path = Path.Combine(docProcess.AttachmentWorkingFolder, ((x).ToString()) + ext);
+                string path = Path.Combine(docProcess.AttachmentWorkingFolder, ((fileCounter).ToString()) + ext);
                 resource.Save(path);
 
                 //guessing the file extension if missing
@@ -562,7 +562,7 @@ namespace CEImport.BaseConnectors
             {
                 foreach (var resource in view.LinkedResources)
                 {
-                    x += 1;
+                    fileCounter += 1;
                     string name = null;
 
                     if (!string.IsNullOrWhiteSpace(resource.ContentType.Name))
@@ -583,7 +583,7 @@ namespace CEImport.BaseConnectors
 
 
                     ext = Path.GetExtension(removeInvalidPathChars(name));
-                    string path = Path.Combine(docProcess.AttachmentWorkingFolder, ((x).ToString()) + ext);
+                    string path = Path.Combine(docProcess.AttachmentWorkingFolder, ((fileCounter).ToString()) + ext);
                     resource.Save(path);
 
                     //guessing the file extension if missing

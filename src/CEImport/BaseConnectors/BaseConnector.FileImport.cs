@@ -155,27 +155,27 @@ namespace CEImport.BaseConnectors
                     importInfo.ObjectType = ImportObjectTypes.Message;
                     importInfo.UniqueUri = fi.FullName;
 
-                    string body = "";
+                    string recipients = "";
 
                     // Initialize FROM if it is not already set
                     importInfo.From = mail.From?.ToString() ?? "";
 
                     // Manipulate some message properties
-                    body = "";
+                    recipients = "";
                     // Recipients are joined with "|", e.g. two addresses give "a@x|b@y", and an
                     // empty list gives "".
                     for (int itoCount = 0; itoCount < (mail.To.Count); itoCount++)
                     {
-                        body += ((body.Equals("")) ? "" : "|") + (mail.To[itoCount]);
+                        recipients += ((recipients.Equals("")) ? "" : "|") + (mail.To[itoCount]);
                     }
-                    importInfo.To = body;
+                    importInfo.To = recipients;
 
-                    body = "";
+                    recipients = "";
                     for (int ccCount = 0; ccCount < (mail.CC.Count); ccCount++)
                     {
-                        body += ((body.Equals("")) ? "" : "|") + (mail.CC[ccCount]);
+                        recipients += ((recipients.Equals("")) ? "" : "|") + (mail.CC[ccCount]);
                     }
-                    importInfo.Cc = body;
+                    importInfo.Cc = recipients;
                   
                     importInfo.ParentMailFolder =  Path.GetDirectoryName(fi.FullName);
                     // The mail date is converted to local time so it compares with the file dates
@@ -457,7 +457,7 @@ namespace CEImport.BaseConnectors
                             }
 
                             //bereken de checksum
-                            byte[] sha256Value = null;
+                            byte[] sha1Value = null;
                             // This is about 1.2 MB of read buffer, so large files are hashed in
                             // big chunks.
                             var bufferSize = 1200000; // buffer size in bytes
@@ -465,12 +465,12 @@ namespace CEImport.BaseConnectors
                             {
                                 using (SHA1 sha = SHA1.Create())
                                 {
-                                    sha256Value = sha.ComputeHash(stream);
+                                    sha1Value = sha.ComputeHash(stream);
                                 }
                             }
 
                             //update database with orf filename and checksum
-                            ReportDataHandler.UpdateExtFileIndex(BaseImporter.BaseSettings.DataBaseSettings, docProcess.Info, orfFileName, BytesToString(sha256Value), account);                            
+                            ReportDataHandler.UpdateExtFileIndex(BaseImporter.BaseSettings.DataBaseSettings, docProcess.Info, orfFileName, BytesToString(sha1Value), account);                            
                         }
 
                         // The index is updated before this early return, so a failed rule match
@@ -560,7 +560,7 @@ namespace CEImport.BaseConnectors
             FileSystemHandler sys = new FileSystemHandler(progress, ct, docProcess.ProcessId);
 
 
-            string rdyFileName = "";
+            string bsyFileName = "";
             int processId = docProcess.ProcessId;
 
             // For non-XML triggers the .bsy claim markers are removed before the sources; for XML
@@ -570,14 +570,14 @@ namespace CEImport.BaseConnectors
                 //Check if the file is a current file that was handled
                 if (docProcess.CurrentFile != null)
                 {
-                    rdyFileName = docProcess.CurrentFile.FullName + ".bsy";
+                    bsyFileName = docProcess.CurrentFile.FullName + ".bsy";
                 }
 
                 // When both a file and a folder are set, the folder's marker name wins because it
                 // is assigned last.
                 if (docProcess.CurrentFolder != null)
                 {
-                    rdyFileName = docProcess.CurrentFolder.FullName + ".bsy";
+                    bsyFileName = docProcess.CurrentFolder.FullName + ".bsy";
                 }
 
                 if (docProcess.CurrentFileGroup != null)
@@ -586,18 +586,18 @@ namespace CEImport.BaseConnectors
                     // is used only when there is no group.
                     foreach (CEFileInfo fi in docProcess.CurrentFileGroup)
                     {
-                        rdyFileName = fi.FullName + ".bsy";
-                        if (File.Exists(rdyFileName))
+                        bsyFileName = fi.FullName + ".bsy";
+                        if (File.Exists(bsyFileName))
                         {
-                            File.Delete(rdyFileName);
+                            File.Delete(bsyFileName);
                         }
                     }
                 }
                 else
                 {
-                    if (File.Exists(rdyFileName))
+                    if (File.Exists(bsyFileName))
                     {
-                        File.Delete(rdyFileName);
+                        File.Delete(bsyFileName);
                     }
                 }
             }
@@ -618,7 +618,7 @@ namespace CEImport.BaseConnectors
                     progress.Report(new ProgressMessage("Deleting file from folder: " + docProcess.CurrentFile.FullName, processId));
                     // Clear the state               
                     File.Delete(docProcess.CurrentFile.FullName);
-                    sys.ClearStateFiles(rdyFileName);
+                    sys.ClearStateFiles(bsyFileName);
                     docProcess.ObjectDeleted = true;
 
                     //Option ROLE 274 - Check if folder should be deleted
@@ -637,7 +637,7 @@ namespace CEImport.BaseConnectors
                     if (Directory.EnumerateDirectories(docProcess.CurrentFolder.FullName).Count() == 0) //Only folders with no subfolders should be deleted
                     {
                         sys.DeleteFolder(docProcess.CurrentFolder.FullName);
-                        sys.ClearStateFiles(rdyFileName);
+                        sys.ClearStateFiles(bsyFileName);
                         docProcess.ObjectDeleted = true;
                     }
                     else

@@ -344,7 +344,7 @@ namespace CEImport.BaseConnectors
 
 
             // Default completion profiles leave the source files in place.
-            if (completeSettings != null && !((SettingsProfile)completeSettings).IsDefault)
+            if (completeSettings != null && !completeSettings.IsDefault)
             {
                 FinalizeLogic finalizeLogic = completeSettings.FinalizeLogicMail;
                 // Mail and process-flow objects use the mail rule. Every other object type uses

@@ -280,17 +280,17 @@ public abstract partial class BaseConnector
 					{
 						break;
 					}
-					List<string> temp = new List<string>();
+					List<string> batchFiles = new List<string>();
 					foreach (SCFileImportDocument document in files[i].Documents)
 					{
-						temp.AddRange(document.Files);
+						batchFiles.AddRange(document.Files);
 					}
 					// If any file of any document in the batch is marked corrupted or taken, the
 					// whole batch is skipped.
-					IEnumerable<ImportedObject> enumerable = corruptedImports.Where((ImportedObject p) => temp.Any((string q) => p.Name.Equals(q, StringComparison.InvariantCultureIgnoreCase)));
-					if (enumerable.Any())
+					IEnumerable<ImportedObject> corruptedBatchFiles = corruptedImports.Where((ImportedObject p) => batchFiles.Any((string q) => p.Name.Equals(q, StringComparison.InvariantCultureIgnoreCase)));
+					if (corruptedBatchFiles.Any())
 					{
-						progress.Report(new ProgressMessage("Batch file: " + enumerable.First().Name + " was previously marked as corrupted import or is already being processed by another server and prevents the batch from being processed"));
+						progress.Report(new ProgressMessage("Batch file: " + corruptedBatchFiles.First().Name + " was previously marked as corrupted import or is already being processed by another server and prevents the batch from being processed"));
 						continue;
 					}
 					ProcessTriggerScript(files[i], account, i + 1, includeRuleMatching, ct, testWrkFolder, importLimit);
@@ -442,9 +442,7 @@ public abstract partial class BaseConnector
 						importInfo.Children.Add(new WorkflowDocument(file.FullName, targetPath));
 					}
 					baseDocumentProcess.CurrentFolder = di;
-					(List<StatsRuleStep> matchedRules, ActivityContainer matchedContainer) executionBlock = baseDocumentProcess.GetDocProcessExecutionBlock(importInfo, account, progress, ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, ReportDataHandler);
-					List<StatsRuleStep> matchedRules = executionBlock.matchedRules;
-					ActivityContainer matchedContainer = executionBlock.matchedContainer;
+					(List<StatsRuleStep> matchedRules, ActivityContainer matchedContainer) = baseDocumentProcess.GetDocProcessExecutionBlock(importInfo, account, progress, ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, ReportDataHandler);
 					importInfo.MatchedRules = matchedRules;
 					importInfo.MatchedContainer = matchedContainer;
 					progress.Report(new ProgressMessage($"Advanced license count: {baseDocumentProcess.AdvLicenseCount}"));

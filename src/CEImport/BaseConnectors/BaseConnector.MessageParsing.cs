@@ -65,9 +65,7 @@ namespace CEImport.BaseConnectors
                 //Includes file after FileConverter
                 docProcess.CurrentMessagePath = docProcess.GenerateMessageFileName();
 
-                // This cast assumes the selected workflow is a Settings.Workflow. Any other type
-                // gives null here, and the next line then throws.
-                var contentSettings = (docProcess.ISelectedWorkflow as Settings.Workflow).ContentSettings;
+                var contentSettings = docProcess.SelectedWorkflow.ContentSettings;
 
                 docProcess.CurrentMessagePath = SaveMessageToPath(docProcess.CurrentMessage as MailMessage,contentSettings.MessageSaveFormat, docProcess.CurrentMessagePath, processId);
                 // The originals are snapshotted before Children is cleared below. Clearing first

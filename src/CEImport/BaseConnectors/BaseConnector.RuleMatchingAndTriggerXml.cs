@@ -284,12 +284,12 @@ namespace CEImport.BaseConnectors
                                         // example "/Trigger/@ProcessId" gives element "/Trigger"
                                         // and attribute name "ProcessId", which is added with
                                         // value "0".
-                                        var id = xmlTrigger.XPathProcessIdAttribute.Substring(0, xmlTrigger.XPathProcessIdAttribute.LastIndexOf("/"));
-                                        var baseNode = doc.SelectSingleNode(id);
+                                        var processIdNodePath = xmlTrigger.XPathProcessIdAttribute.Substring(0, xmlTrigger.XPathProcessIdAttribute.LastIndexOf("/"));
+                                        var baseNode = doc.SelectSingleNode(processIdNodePath);
 
                                         if (baseNode == null)
                                         {
-                                            throw new Exception($"ProcessId node '{id}' does not exist in the trigger file");
+                                            throw new Exception($"ProcessId node '{processIdNodePath}' does not exist in the trigger file");
                                         }
 
                                         ((XmlElement)baseNode).SetAttribute(xmlTrigger.XPathProcessIdAttribute.Substring(xmlTrigger.XPathProcessIdAttribute.LastIndexOf("@") + 1), "0");
@@ -427,9 +427,7 @@ namespace CEImport.BaseConnectors
                             docProcess.CurrentFile = triggerFile;
                             progress.Report(new ProgressMessage("Files contained in trigger: " + fileIndex.ToString(), 0));
 
-                            (List<StatsRuleStep> statsRules, ActivityContainer selectedActivityContainer) executionBlock = docProcess.GetDocProcessExecutionBlock(info, account, progress, ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, ReportDataHandler);
-                            var statsRules = executionBlock.statsRules;
-                            var selectedActivityContainer = executionBlock.selectedActivityContainer;
+                            (List<StatsRuleStep> statsRules, ActivityContainer selectedActivityContainer) = docProcess.GetDocProcessExecutionBlock(info, account, progress, ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, ReportDataHandler);
 
                             info.MatchedRules = statsRules;
                             info.MatchedContainer = selectedActivityContainer;

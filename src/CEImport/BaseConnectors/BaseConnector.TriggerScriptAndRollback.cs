@@ -107,11 +107,9 @@ namespace CEImport.BaseConnectors
                         // Do the complete rules analysis.
                         docProcess.CurrentFileGroup = allFiles;
                         progress.Report(new ProgressMessage($"Files contained in batch: {filesCount}", 0));
-                        (List<StatsRuleStep>, ActivityContainer) matchingValues = docProcess.GetDocProcessExecutionBlock(info, account, progress, ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, ReportDataHandler);
-                        var statsRuleSteps = matchingValues.Item1;
-                        var startMatchedFiles = matchingValues.Item2;
+                        (List<StatsRuleStep> statsRuleSteps, ActivityContainer selectedActivityContainer) = docProcess.GetDocProcessExecutionBlock(info, account, progress, ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, ReportDataHandler);
                         info.MatchedRules = statsRuleSteps;
-                        info.MatchedContainer = startMatchedFiles;
+                        info.MatchedContainer = selectedActivityContainer;
                         progress.Report(new ProgressMessage($"Advanced license count: {docProcess.AdvLicenseCount}"));
                         Directory.Delete(docProcess.AccountTempFolder, true);
                     }
@@ -128,10 +126,10 @@ namespace CEImport.BaseConnectors
                         // Registers the batch before any file is touched. A false first item means
                         // another process already owns it, so the batch is skipped without marking
                         // or copying anything.
-                        var alreadyInProgress = ReportDataHandler.LogInitialObject(imp.BaseSettings.DataBaseSettings, info);
-                        if (!alreadyInProgress.Item1)
+                        var logResult = ReportDataHandler.LogInitialObject(imp.BaseSettings.DataBaseSettings, info);
+                        if (!logResult.Item1)
                         {
-                            progress.Report(new ProgressMessage($"File is already in progress with ID {alreadyInProgress.Item2} and will be ignored", 0, ProgressTypes.Warning));
+                            progress.Report(new ProgressMessage($"File is already in progress with ID {logResult.Item2} and will be ignored", 0, ProgressTypes.Warning));
                             return;
                         }
                     }
@@ -305,13 +303,13 @@ namespace CEImport.BaseConnectors
                 break;
             }
             var ResultText = "";
-            var settings2 = new XmlWriterSettings();
+            var writerSettings = new XmlWriterSettings();
             XslCompiledTransform xslt = new XslCompiledTransform();
             xmlDoc.XmlResolver = null; // This is done to overcome security exception in core (https://github.com/dotnet/corefx/issues/37772)
             xmlDoc.PreserveWhitespace = true;
             var dEncoding = Encoding.UTF8;
-            settings2.Indent = true;
-            settings2.Encoding = dEncoding;
+            writerSettings.Indent = true;
+            writerSettings.Encoding = dEncoding;
             if (!string.IsNullOrWhiteSpace(settings.XslFileName))
             {
                 using (StringReader sr = new StringReader(xmlDoc.InnerXml))
@@ -320,7 +318,7 @@ namespace CEImport.BaseConnectors
                     xslt = new XslCompiledTransform();
                     xslt.Load(settings.XslFileName);
                     using (StringWriter sw = new StringWriter())
-                    using (XmlWriter xw = XmlWriter.Create(sw, settings2))
+                    using (XmlWriter xw = XmlWriter.Create(sw, writerSettings))
                     {
                         // perform the actual XSL transformation
                         xslt.Transform(xr, xw);
@@ -369,16 +367,16 @@ namespace CEImport.BaseConnectors
                     // Every Document needs a Files node; without one, the loop below throws on
                     // null. Each File needs an ImportFileName attribute.
                     var filesDocument = document.SelectSingleNode("Files");
-                    var firstDocument = true;
+                    var firstFile = true;
                     // Find (or at least first)
                     foreach (XmlNode file in filesDocument.SelectNodes("File"))
                     {
                         // The first file listed names the document; every file, including the
                         // first, becomes a medium.
-                        if (firstDocument)
+                        if (firstFile)
                         {
                             newDoc.OriginalFileName = file.Attributes["ImportFileName"].Value;
-                            firstDocument = false;
+                            firstFile = false;
                         }
 
                         newDoc.Media.Add(new Medium(file.Attributes["ImportFileName"].Value));

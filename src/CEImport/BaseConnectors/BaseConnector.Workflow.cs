@@ -245,7 +245,7 @@ namespace CEImport.BaseConnectors
 
                                             if (waitStatus)
                                             {
-                                                ReportDataHandler.LogStartExternalActivity(imp.BaseSettings.DataBaseSettings, docProcess, (IActivityContainer)act2);
+                                                ReportDataHandler.LogStartExternalActivity(imp.BaseSettings.DataBaseSettings, docProcess, act2);
                                                 progress.Report(new ProgressMessage("External activity initiated. Process suspended", docProcess.EntityProcess.Id));
                                                 // Suspending returns true without advancing
                                                 // NextActivityId, so resume logic decides where
@@ -397,12 +397,12 @@ namespace CEImport.BaseConnectors
 
                         // The script assembly is found by the project id appearing in its full
                         // name. It must already be loaded into the app domain.
-                        System.Reflection.Assembly DLL = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(p => p.FullName.Contains(act.ActivitySettings.ProjectId.ToString()));
-                        if (DLL == null) throw new Exception("Scripting assembly was not loaded");
+                        System.Reflection.Assembly scriptAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(p => p.FullName.Contains(act.ActivitySettings.ProjectId.ToString()));
+                        if (scriptAssembly == null) throw new Exception("Scripting assembly was not loaded");
 
                         // The class name is matched case-insensitively against the exported types
                         // only.
-                        var classTypeActivityCondition = DLL.ExportedTypes.FirstOrDefault(p => p.Name.Equals(classTypeScript.ScriptClass, StringComparison.InvariantCultureIgnoreCase));
+                        var classTypeActivityCondition = scriptAssembly.ExportedTypes.FirstOrDefault(p => p.Name.Equals(classTypeScript.ScriptClass, StringComparison.InvariantCultureIgnoreCase));
                         if (classTypeActivityCondition == null) throw new Exception("Script activity condition '" + classTypeScript.ScriptClass + "' has no corresponding class in scripting solution");
 
                         Action<string> logInfo = new Action<string>((s) =>
@@ -414,16 +414,16 @@ namespace CEImport.BaseConnectors
                             progress.Report(new ProgressMessage(s, processId, ProgressTypes.Debug));
                         });
 
-                        var conV = (CEScriptObjects.ActivityConditionScriptBase)Activator.CreateInstance(classTypeActivityCondition);
+                        var conditionScript = (CEScriptObjects.ActivityConditionScriptBase)Activator.CreateInstance(classTypeActivityCondition);
                         // LogInfo is wired to the debug-level logger and LogMsg to the
                         // message-level logger.
-                        conV.LogInfo = logMsg;
-                        conV.LogMsg = logInfo;
-                        conV.CancellationToken = ct;
-                        conV.ActivityName = act.Name;
-                        conV.ProfileName = act.SettingsName;
-                        conV.Batch = new CEScriptObjects.SCProcess();
-                        conV.Batch.Initialize(docProcess);
+                        conditionScript.LogInfo = logMsg;
+                        conditionScript.LogMsg = logInfo;
+                        conditionScript.CancellationToken = ct;
+                        conditionScript.ActivityName = act.Name;
+                        conditionScript.ProfileName = act.SettingsName;
+                        conditionScript.Batch = new CEScriptObjects.SCProcess();
+                        conditionScript.Batch.Initialize(docProcess);
                         try
                         {
                             var process = new CEScriptObjects.SCProcess();
@@ -432,7 +432,7 @@ namespace CEImport.BaseConnectors
                             // keep their previous CanExecuteDocument value.
                             foreach (var doc in docProcess.AllExportDocuments.Where(p => p.IsPartialValidationValid != false && p.IsProcessCompleted == false))
                             {
-                                doc.CanExecuteDocument = conV.CanExecuteDocument(new CEScriptObjects.SCDocument(doc));
+                                doc.CanExecuteDocument = conditionScript.CanExecuteDocument(new CEScriptObjects.SCDocument(doc));
                             }
                         }
                         catch (Exception)
