@@ -398,12 +398,12 @@ namespace CEImport
 
         public override List<SCFileImportBatch> ListFilesByScript(BaseAccountSettings account, string parentFolder, string scriptClass, bool isTest)
         {
-            Type myType = null;
+            Type scriptType = null;
             if (Global.ExecutingAssembly == ExecutingAssembly.CESERVICE)
             {
                 // In the service process the scripting assembly comes from the compiler; blocking
                 // on Result waits for compilation to finish.
-                myType = Scripting.GetCompilationAssembly(ct).Result.ExportedTypes.FirstOrDefault(p => p.Name.Equals(scriptClass, StringComparison.InvariantCultureIgnoreCase));
+                scriptType = Scripting.GetCompilationAssembly(ct).Result.ExportedTypes.FirstOrDefault(p => p.Name.Equals(scriptClass, StringComparison.InvariantCultureIgnoreCase));
 
             }
             else
@@ -411,14 +411,14 @@ namespace CEImport
 
                 // Otherwise the scripting assembly is found among those already loaded by its full
                 // name containing the loaded configuration id.
-                Assembly ass = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(p => p.FullName.Contains(Global.LoadedConfigId.ToString()));
-                if (ass == null)
+                Assembly scriptAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(p => p.FullName.Contains(Global.LoadedConfigId.ToString()));
+                if (scriptAssembly == null)
                 {
                     throw new Exception("Scripting assembly was not loaded");
                 }
-                myType = ass.ExportedTypes.FirstOrDefault(p => p.Name.Equals(scriptClass, StringComparison.InvariantCultureIgnoreCase));
+                scriptType = scriptAssembly.ExportedTypes.FirstOrDefault(p => p.Name.Equals(scriptClass, StringComparison.InvariantCultureIgnoreCase));
             }
-            if (myType == null)
+            if (scriptType == null)
             {
                 throw new Exception("Script FileImport '" + scriptClass + "' has no corresponding class in scripting solution");
             }
@@ -427,19 +427,19 @@ namespace CEImport
 
             // The names are crossed over: LogMsg reports at the default level and LogInfo at
             // DEBUG.
-            Action<string> debugMethod = delegate (string s)
+            Action<string> logMsgMethod = delegate (string s)
             {
                 progress.Report(new ProgressMessage(s, processId));
             };
-            Action<string> logMethod = delegate (string s)
+            Action<string> logInfoMethod = delegate (string s)
             {
                 progress.Report(new ProgressMessage(s, processId, ProgressTypes.DEBUG));
             };
             // The script class must derive from FileImportScriptBase and have a public
             // parameterless constructor, otherwise this cast or creation throws.
-            var script = (FileImportScriptBase)Activator.CreateInstance(myType);
-            script.LogInfo = logMethod;
-            script.LogMsg = debugMethod;
+            var script = (FileImportScriptBase)Activator.CreateInstance(scriptType);
+            script.LogInfo = logInfoMethod;
+            script.LogMsg = logMsgMethod;
             script.CancellationToken = ct;
             List<SCFileImportBatch> fileInfos = null;
             try
