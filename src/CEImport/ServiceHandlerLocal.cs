@@ -219,8 +219,8 @@ namespace CEImport
             object returnValue = null;
 
             //check if the service has stopped running (otherwise credentials cannot be updated)
-            var sDescription = sc?.Status;
-            if (!sDescription.ToString().Equals("Stopped"))
+            var status = sc?.Status;
+            if (!status.ToString().Equals("Stopped"))
             {
                 return ServiceErrorCodes.Ignored;
 

@@ -260,8 +260,7 @@ namespace CEImport
                     foreach (ManagementObject objResult in
                     (new ManagementObjectSearcher(scope, selectQuery)).Get())
                     {
-                        ManagementObject obj = (ManagementObject)objResult;
-                        return (ServiceErrorCodes)(uint)obj.InvokeMethod("StartService", new object[0]);
+                        return (ServiceErrorCodes)(uint)objResult.InvokeMethod("StartService", new object[0]);
 
 
                     }
@@ -290,8 +289,7 @@ namespace CEImport
                     (new ManagementObjectSearcher(scope, selectQuery)).Get())
                     {
 
-                        ManagementObject obj = (ManagementObject)objResult;
-                        return (ServiceErrorCodes)(uint)obj.InvokeMethod("StopService", new object[0]);
+                        return (ServiceErrorCodes)(uint)objResult.InvokeMethod("StopService", new object[0]);
                     }
                 }
                 catch (Exception ex)
@@ -312,8 +310,8 @@ namespace CEImport
             object returnValue = null;
 
             //check if the service has stopped running (otherwise credentials cannot be updated)
-            var sDescription = scm.Status;
-            if (!sDescription.ToString().Equals("Stopped"))
+            var status = scm.Status;
+            if (!status.ToString().Equals("Stopped"))
             {
                 return ServiceErrorCodes.Ignored;
 
