@@ -187,33 +187,33 @@ namespace CEImport
 
             if (!Directory.Exists(root)) return workingFolders;
 
-            var rx1 = new Regex("^[0-9a-fA-F]{8}-[0-9a-fA-F]+$");
+            var sessionFolderRegex = new Regex("^[0-9a-fA-F]{8}-[0-9a-fA-F]+$");
             // "20" plus 15 digits makes 17 digits in all after "_0_".
-            var rx2 = new Regex(@"^.+_0_20\d{15}$");
+            var messageFolderRegex = new Regex(@"^.+_0_20\d{15}$");
 
-            foreach (var c in Directory.GetDirectories(root))
+            foreach (var accountFolder in Directory.GetDirectories(root))
             {
-                foreach (var dir1 in Directory.GetDirectories(c))
+                foreach (var sessionFolder in Directory.GetDirectories(accountFolder))
                 {
-                    if (!rx1.IsMatch(Path.GetFileName(dir1))) continue;                    
-                    foreach (var dir2 in Directory.GetDirectories(dir1))
+                    if (!sessionFolderRegex.IsMatch(Path.GetFileName(sessionFolder))) continue;                    
+                    foreach (var messageFolder in Directory.GetDirectories(sessionFolder))
                     {
-                        if (!rx2.IsMatch(Path.GetFileName(dir2))) continue;
+                        if (!messageFolderRegex.IsMatch(Path.GetFileName(messageFolder))) continue;
 
-                        string wf = Path.Combine(dir2, "0");                        
-                        if (Directory.Exists(wf))
+                        string workingFolder = Path.Combine(messageFolder, "0");                        
+                        if (Directory.Exists(workingFolder))
                         {
                             int folderSize = 0;
                             if (addSize)
                             {
-                                folderSize = GetFolderSizeInKB(wf);
+                                folderSize = GetFolderSizeInKB(workingFolder);
                             }
-                            DateTime lastWriteTime = Directory.GetLastWriteTime(wf);
+                            DateTime lastWriteTime = Directory.GetLastWriteTime(workingFolder);
                             // ProcessId and IsDelete stay unset here; the database check fills
                             // them in.
                             workingFolders.Add(new WorkingFolderInstance()
                             {
-                                Path = wf,
+                                Path = workingFolder,
                                 LastWriteTime = lastWriteTime,
                                 Size = folderSize
                             });
