@@ -82,13 +82,13 @@ namespace CEScripting
         {
             if (ct.IsCancellationRequested)
                 return Task.FromCanceled<Assembly>(ct);
-            var ass = FindLoaded();
-            if (ass == null)
+            var assembly = FindLoaded();
+            if (assembly == null)
             {
                 new ScriptAssemblyLoader().LoadScriptAssemblies(Path.Combine(Global.LoadedProjectFolder, "Assemblies"), Global.LoadedConfigId);
-                ass = FindLoaded();
+                assembly = FindLoaded();
             }
-            return ass != null ? Task.FromResult(ass) : Task.FromException<Assembly>(new Exception("Scripting assembly was not loaded"));
+            return assembly != null ? Task.FromResult(assembly) : Task.FromException<Assembly>(new Exception("Scripting assembly was not loaded"));
         }
 
         static Assembly FindLoaded()
