@@ -121,22 +121,22 @@ namespace CEImport
                 // The folder must have the same name as the ready marker without ".rdy", e.g.
                 // "Batch1.rdy" selects folder "Batch1". Dates and size come from the marker file,
                 // not the folder.
-                DirectoryInfo[] parentStructure = rdyFileInfo.Directory.GetDirectories(Path.GetFileNameWithoutExtension(rdyFileInfo.Name));
+                DirectoryInfo[] markedFolders = rdyFileInfo.Directory.GetDirectories(Path.GetFileNameWithoutExtension(rdyFileInfo.Name));
                 switch (account.ImportSortType)
                 {
                     case FileImportSortTypes.FileName:
-                        parentStructure = parentStructure.OrderBy(p => p.Name).ToArray();
+                        markedFolders = markedFolders.OrderBy(p => p.Name).ToArray();
                         break;
                     case FileImportSortTypes.DateCreated:
-                        parentStructure = parentStructure.OrderBy(p => p.CreationTime).ToArray();
+                        markedFolders = markedFolders.OrderBy(p => p.CreationTime).ToArray();
                         break;
                     default:
                         throw new Exception("Unhandled FileImportSortType: " + account.ImportSortType.ToString());
                 }
                 // A marker with no matching folder is ignored until the folder appears.
-                if (parentStructure.Count() == 1)
+                if (markedFolders.Count() == 1)
                 {
-                    ret.Add(new CEFileInfo(parentStructure[0].FullName) { DateCreated = rdyFileInfo.CreationTime, DateModified = rdyFileInfo.LastWriteTime, Size = rdyFileInfo.Length });
+                    ret.Add(new CEFileInfo(markedFolders[0].FullName) { DateCreated = rdyFileInfo.CreationTime, DateModified = rdyFileInfo.LastWriteTime, Size = rdyFileInfo.Length });
                 }
             }
             return ret.Where(p => Regex.IsMatch(p.Name, @"\A" + account.FileNamePattern + @"\z", RegexOptions.IgnoreCase) && Regex.IsMatch(Path.GetDirectoryName(p.FullName), @"\A" + account.ParentPathPattern + @"\z", RegexOptions.IgnoreCase)).ToList();
@@ -317,27 +317,27 @@ namespace CEImport
                 // The data file is the marker name without ".rdy", e.g. "scan.pdf.rdy" selects
                 // "scan.pdf". GetFiles treats the name as a search pattern, so wildcard characters
                 // in it could match more than one file, and then nothing is added.
-                FileInfo[] parentStructure = rdyFileInfo.Directory.GetFiles(Path.GetFileNameWithoutExtension(rdyFileInfo.Name));
+                FileInfo[] markedFiles = rdyFileInfo.Directory.GetFiles(Path.GetFileNameWithoutExtension(rdyFileInfo.Name));
                 switch (account.ImportSortType)
                 {
                     case FileImportSortTypes.FileName:
-                        parentStructure = parentStructure.OrderBy(p => p.Name).ToArray();
+                        markedFiles = markedFiles.OrderBy(p => p.Name).ToArray();
                         break;
                     case FileImportSortTypes.DateCreated:
-                        parentStructure = parentStructure.OrderBy(p => p.CreationTime).ToArray();
+                        markedFiles = markedFiles.OrderBy(p => p.CreationTime).ToArray();
                         break;
                     default:
                         throw new Exception("Unhandled FileImportSortType: " + account.ImportSortType.ToString());
                 }
-                if (parentStructure.Count() == 1)
+                if (markedFiles.Count() == 1)
                 {
                     //Exclude if the file is locked
-                    if (IsFileLocked(parentStructure[0].FullName))
+                    if (IsFileLocked(markedFiles[0].FullName))
                     {
-                        progress.Report(new ProgressMessage("File is locked and will not be processed: " + parentStructure[0].FullName));
+                        progress.Report(new ProgressMessage("File is locked and will not be processed: " + markedFiles[0].FullName));
                         continue;
                     }
-                    ret.Add(new CEFileInfo(parentStructure[0].FullName) { DateCreated = rdyFileInfo.CreationTime, DateModified = rdyFileInfo.LastWriteTime, Size = rdyFileInfo.Length });
+                    ret.Add(new CEFileInfo(markedFiles[0].FullName) { DateCreated = rdyFileInfo.CreationTime, DateModified = rdyFileInfo.LastWriteTime, Size = rdyFileInfo.Length });
                 }
             }
             // Folder-as-object mode skips the name and parent path filters for marker-triggered
