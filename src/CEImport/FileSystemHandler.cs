@@ -121,22 +121,22 @@ namespace CEImport
                 // The folder must have the same name as the ready marker without ".rdy", e.g.
                 // "Batch1.rdy" selects folder "Batch1". Dates and size come from the marker file,
                 // not the folder.
-                DirectoryInfo[] parentStructure = rdyFileInfo.Directory.GetDirectories(Path.GetFileNameWithoutExtension(rdyFileInfo.Name));
+                DirectoryInfo[] markedFolders = rdyFileInfo.Directory.GetDirectories(Path.GetFileNameWithoutExtension(rdyFileInfo.Name));
                 switch (account.ImportSortType)
                 {
                     case FileImportSortTypes.FileName:
-                        parentStructure = parentStructure.OrderBy(p => p.Name).ToArray();
+                        markedFolders = markedFolders.OrderBy(p => p.Name).ToArray();
                         break;
                     case FileImportSortTypes.DateCreated:
-                        parentStructure = parentStructure.OrderBy(p => p.CreationTime).ToArray();
+                        markedFolders = markedFolders.OrderBy(p => p.CreationTime).ToArray();
                         break;
                     default:
                         throw new Exception("Unhandled FileImportSortType: " + account.ImportSortType.ToString());
                 }
                 // A marker with no matching folder is ignored until the folder appears.
-                if (parentStructure.Count() == 1)
+                if (markedFolders.Count() == 1)
                 {
-                    ret.Add(new CEFileInfo(parentStructure[0].FullName) { DateCreated = rdyFileInfo.CreationTime, DateModified = rdyFileInfo.LastWriteTime, Size = rdyFileInfo.Length });
+                    ret.Add(new CEFileInfo(markedFolders[0].FullName) { DateCreated = rdyFileInfo.CreationTime, DateModified = rdyFileInfo.LastWriteTime, Size = rdyFileInfo.Length });
                 }
             }
             return ret.Where(p => Regex.IsMatch(p.Name, @"\A" + account.FileNamePattern + @"\z", RegexOptions.IgnoreCase) && Regex.IsMatch(Path.GetDirectoryName(p.FullName), @"\A" + account.ParentPathPattern + @"\z", RegexOptions.IgnoreCase)).ToList();
@@ -317,27 +317,27 @@ namespace CEImport
                 // The data file is the marker name without ".rdy", e.g. "scan.pdf.rdy" selects
                 // "scan.pdf". GetFiles treats the name as a search pattern, so wildcard characters
                 // in it could match more than one file, and then nothing is added.
-                FileInfo[] parentStructure = rdyFileInfo.Directory.GetFiles(Path.GetFileNameWithoutExtension(rdyFileInfo.Name));
+                FileInfo[] markedFiles = rdyFileInfo.Directory.GetFiles(Path.GetFileNameWithoutExtension(rdyFileInfo.Name));
                 switch (account.ImportSortType)
                 {
                     case FileImportSortTypes.FileName:
-                        parentStructure = parentStructure.OrderBy(p => p.Name).ToArray();
+                        markedFiles = markedFiles.OrderBy(p => p.Name).ToArray();
                         break;
                     case FileImportSortTypes.DateCreated:
-                        parentStructure = parentStructure.OrderBy(p => p.CreationTime).ToArray();
+                        markedFiles = markedFiles.OrderBy(p => p.CreationTime).ToArray();
                         break;
                     default:
                         throw new Exception("Unhandled FileImportSortType: " + account.ImportSortType.ToString());
                 }
-                if (parentStructure.Count() == 1)
+                if (markedFiles.Count() == 1)
                 {
                     //Exclude if the file is locked
-                    if (IsFileLocked(parentStructure[0].FullName))
+                    if (IsFileLocked(markedFiles[0].FullName))
                     {
-                        progress.Report(new ProgressMessage("File is locked and will not be processed: " + parentStructure[0].FullName));
+                        progress.Report(new ProgressMessage("File is locked and will not be processed: " + markedFiles[0].FullName));
                         continue;
                     }
-                    ret.Add(new CEFileInfo(parentStructure[0].FullName) { DateCreated = rdyFileInfo.CreationTime, DateModified = rdyFileInfo.LastWriteTime, Size = rdyFileInfo.Length });
+                    ret.Add(new CEFileInfo(markedFiles[0].FullName) { DateCreated = rdyFileInfo.CreationTime, DateModified = rdyFileInfo.LastWriteTime, Size = rdyFileInfo.Length });
                 }
             }
             // Folder-as-object mode skips the name and parent path filters for marker-triggered
@@ -398,12 +398,12 @@ namespace CEImport
 
         public override List<SCFileImportBatch> ListFilesByScript(BaseAccountSettings account, string parentFolder, string scriptClass, bool isTest)
         {
-            Type myType = null;
+            Type scriptType = null;
             if (Global.ExecutingAssembly == ExecutingAssembly.CESERVICE)
             {
                 // In the service process the scripting assembly comes from the compiler; blocking
                 // on Result waits for compilation to finish.
-                myType = Scripting.GetCompilationAssembly(ct).Result.ExportedTypes.FirstOrDefault(p => p.Name.Equals(scriptClass, StringComparison.InvariantCultureIgnoreCase));
+                scriptType = Scripting.GetCompilationAssembly(ct).Result.ExportedTypes.FirstOrDefault(p => p.Name.Equals(scriptClass, StringComparison.InvariantCultureIgnoreCase));
 
             }
             else
@@ -411,14 +411,14 @@ namespace CEImport
 
                 // Otherwise the scripting assembly is found among those already loaded by its full
                 // name containing the loaded configuration id.
-                Assembly ass = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(p => p.FullName.Contains(Global.LoadedConfigId.ToString()));
-                if (ass == null)
+                Assembly scriptAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(p => p.FullName.Contains(Global.LoadedConfigId.ToString()));
+                if (scriptAssembly == null)
                 {
                     throw new Exception("Scripting assembly was not loaded");
                 }
-                myType = ass.ExportedTypes.FirstOrDefault(p => p.Name.Equals(scriptClass, StringComparison.InvariantCultureIgnoreCase));
+                scriptType = scriptAssembly.ExportedTypes.FirstOrDefault(p => p.Name.Equals(scriptClass, StringComparison.InvariantCultureIgnoreCase));
             }
-            if (myType == null)
+            if (scriptType == null)
             {
                 throw new Exception("Script FileImport '" + scriptClass + "' has no corresponding class in scripting solution");
             }
@@ -427,19 +427,19 @@ namespace CEImport
 
             // The names are crossed over: LogMsg reports at the default level and LogInfo at
             // DEBUG.
-            Action<string> debugMethod = delegate (string s)
+            Action<string> logMsgMethod = delegate (string s)
             {
                 progress.Report(new ProgressMessage(s, processId));
             };
-            Action<string> logMethod = delegate (string s)
+            Action<string> logInfoMethod = delegate (string s)
             {
                 progress.Report(new ProgressMessage(s, processId, ProgressTypes.DEBUG));
             };
             // The script class must derive from FileImportScriptBase and have a public
             // parameterless constructor, otherwise this cast or creation throws.
-            var script = (FileImportScriptBase)Activator.CreateInstance(myType);
-            script.LogInfo = logMethod;
-            script.LogMsg = debugMethod;
+            var script = (FileImportScriptBase)Activator.CreateInstance(scriptType);
+            script.LogInfo = logInfoMethod;
+            script.LogMsg = logMsgMethod;
             script.CancellationToken = ct;
             List<SCFileImportBatch> fileInfos = null;
             try
