@@ -22,7 +22,7 @@ namespace CEImport.BaseConnectors
 {
     public abstract class BaseMailConnector : BaseConnector
     {
-        public abstract void Import(BaseAccountSettings account, int userIndex, bool includeRuleMatching, string testWrkFolder, List<ImportedObject> corrupedImports);
+        public abstract void Import(BaseAccountSettings account, int userIndex, bool includeRuleMatching, string testWrkFolder, List<ImportedObject> corruptedImports);
 
         private object thisLock = new object();
 
@@ -84,9 +84,9 @@ namespace CEImport.BaseConnectors
                 if (!string.IsNullOrWhiteSpace(docProcess.ProcessingMailFolder))
                 {
                     var account = docProcess.AccountSettings;
-                    var t = account.AccountType;
+                    var accountType = account.AccountType;
 
-                    if (t == AccountTypes.Exchange)
+                    if (accountType == AccountTypes.Exchange)
                     {
                         BaseMailConnector mailConnector = MailConnectorFactory.Create(account, null, false, null, default);
                         // The user index is found by matching both UserName and MailboxFilled. If
@@ -97,7 +97,7 @@ namespace CEImport.BaseConnectors
                         // not found.
                         mailConnector.MoveMessageManualAction(docProcess, account, index, docProcess.UniqueUri, docProcess.ProcessingMailFolder, docProcess.SrcMailFolder, docProcess.ProcessId, true);
                     }
-                    else if (t == AccountTypes.Pst)
+                    else if (accountType == AccountTypes.Pst)
                     {
                         // PST-based accounts cannot be rolled back and throw here.
                         throw new NotImplementedException();

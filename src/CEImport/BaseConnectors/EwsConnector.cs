@@ -66,10 +66,8 @@ namespace CEImport.BaseConnectors
         /// them and starts rule matching. Outside a test run, FinalizeAccountProcess always runs in
         /// the finally block, whether the method returns early, is cancelled or fails.
         /// </summary>
-        public override void Import(BaseAccountSettings baseAccount, int userIndex, bool includeRuleMatching, string testWrkFolder, List<ImportedObject> corruptedImports)
+        public override void Import(BaseAccountSettings account, int userIndex, bool includeRuleMatching, string testWrkFolder, List<ImportedObject> corruptedImports)
         {
-            BaseAccountSettings account = baseAccount;
-
             removableMailfolderUriList.Clear();
 
             ExchangeMessageInfo msgInfo;
@@ -153,7 +151,7 @@ namespace CEImport.BaseConnectors
                             Object = mailFolders
                         });
 
-                        string ruleMatchingFolderUri = null;
+                        string ruleMatchingFolderName = null;
 
                         var ruleFolders = account.GetStoredMailFolders(account, true);
 
@@ -172,7 +170,7 @@ namespace CEImport.BaseConnectors
                                 {
                                     // createFolderIfNotExists is false, so an unknown rule folder
                                     // throws here and reaches the catch below.
-                                    GetFolderUri(ruleMatchingFolder, mailboxInfo.RootUri, account.MailFolderAliases, out ruleMatchingFolderUri, false);
+                                    GetFolderUri(ruleMatchingFolder, mailboxInfo.RootUri, account.MailFolderAliases, out ruleMatchingFolderName, false);
                                 }
                             }
                         }
@@ -182,16 +180,16 @@ namespace CEImport.BaseConnectors
                             // of each rule path is compared, case-insensitively, so only rules
                             // whose top-level folder is absent get reported. Rules whose top-level
                             // folder exists but whose deeper segment is missing are not named.
-                            List<string> ruleMailfolderList = new List<string>();
+                            List<string> existingMailfolderList = new List<string>();
                             foreach (MailFolder mailFolder in mailFolders)
                             {
-                                ruleMailfolderList.AddRange(mailFolder.FullPathString(""));
+                                existingMailfolderList.AddRange(mailFolder.FullPathString(""));
                             }
 
                             var ruleMailfolders = ruleFolders.Select(p => p.Key).Distinct();
                             foreach (var ruleMailFolder in ruleMailfolders)
                             {
-                                if (!ruleMailfolderList.Any(p => p.Equals(ruleMailFolder.Split('/')[0], StringComparison.InvariantCultureIgnoreCase)))
+                                if (!existingMailfolderList.Any(p => p.Equals(ruleMailFolder.Split('/')[0], StringComparison.InvariantCultureIgnoreCase)))
                                 {
                                     foreach (var folder in account.GetStoredMailFolders(account, false).Where(p => p.Key.Equals(ruleMailFolder)))
                                     {
@@ -336,7 +334,6 @@ namespace CEImport.BaseConnectors
                                 // same way. For example, two To recipients a and b become "a|b".
                                 // An empty list gives "".
                                 string recipient = "";
-                                recipient = "";
                                 for (int j = 0; j < msgInfo.To.Count; j++)
                                 {
                                     recipient = recipient + (recipient.Equals("") ? "" : "|") + msgInfo.To[j].ToString();
@@ -1239,7 +1236,7 @@ namespace CEImport.BaseConnectors
         /// failures are retried with a reconnect: 3 attempts in total, 2 s apart, and the last
         /// failure is rethrown.
         /// </summary>
-        private MailMessage FetchMessage(int userIndex, BaseAccountSettings account, ExchangeMessageInfo msgInfo, int i)
+        private MailMessage FetchMessage(int userIndex, BaseAccountSettings account, ExchangeMessageInfo msgInfo, int messageIndex)
         {
             int attempt = 0;
             MailMessage mailMessage;
@@ -1295,7 +1292,7 @@ namespace CEImport.BaseConnectors
         {
             IEWSClient client = null;
 
-            var mailAccountUsers = account.MailAccountUsers[userIndex];
+            var mailAccountUser = account.MailAccountUsers[userIndex];
 
             int i = 0;
             while (i < 2)
@@ -1320,27 +1317,27 @@ namespace CEImport.BaseConnectors
                     {
                         case ExchangeAuthTypes.Default:
 
-                            if(mailAccountUsers.IsWindowsAuthentication)
+                            if(mailAccountUser.IsWindowsAuthentication)
                             {
                                 netCredentials = CredentialCache.DefaultNetworkCredentials;
                             }
                             else
                             {
-                                netCredentials = new NetworkCredential(mailAccountUsers.UserName, mailAccountUsers.PassWord, account.Domain);
+                                netCredentials = new NetworkCredential(mailAccountUser.UserName, mailAccountUser.PassWord, account.Domain);
                             }
                             break;
                         case ExchangeAuthTypes.ResourceOwnerPasswordCredentialFlow:
                             // This flow signs in with the user's own credentials, scoped to EWS
                             // access as that user. The credential's UserName is then replaced with
                             // the mailbox.
-                            string[] _scopes = { @"EWS.AccessAsUser.All" };
+                            string[] scopes = { @"EWS.AccessAsUser.All" };
 
-                            netCredentials = new OAuthNetworkCredential(new AzureROPCTokenProvider(mailAccountUsers.TenantId?.Trim(), mailAccountUsers.ClientId?.Trim(), mailAccountUsers.ClientSecret?.Trim(), mailAccountUsers.UserName, mailAccountUsers.PassWord, _scopes));
-                            netCredentials.UserName = mailAccountUsers.Mailbox;
+                            netCredentials = new OAuthNetworkCredential(new AzureROPCTokenProvider(mailAccountUser.TenantId?.Trim(), mailAccountUser.ClientId?.Trim(), mailAccountUser.ClientSecret?.Trim(), mailAccountUser.UserName, mailAccountUser.PassWord, scopes));
+                            netCredentials.UserName = mailAccountUser.Mailbox;
                             break;
                         case ExchangeAuthTypes.ClientCredentialsFlow:
-                            netCredentials = new OAuthNetworkCredential(new AzureClientCredsTokenProvider(mailAccountUsers.TenantId, mailAccountUsers.ClientId, mailAccountUsers.ClientSecret));
-                            netCredentials.UserName = mailAccountUsers.Mailbox;
+                            netCredentials = new OAuthNetworkCredential(new AzureClientCredsTokenProvider(mailAccountUser.TenantId, mailAccountUser.ClientId, mailAccountUser.ClientSecret));
+                            netCredentials.UserName = mailAccountUser.Mailbox;
                             break;
                         default:
                             throw new Exception("Unhandled ExchangeAuthType: " + account.ExchangeAuthType.ToString());
@@ -1356,9 +1353,9 @@ namespace CEImport.BaseConnectors
                     // is set.
                     if(account.ExchangeAuthType == ExchangeAuthTypes.ClientCredentialsFlow)
                     {
-                        if (!string.IsNullOrWhiteSpace(mailAccountUsers.Mailbox))
+                        if (!string.IsNullOrWhiteSpace(mailAccountUser.Mailbox))
                         {
-                            client.ImpersonateUser(ItemChoice.SmtpAddress, mailAccountUsers.Mailbox);
+                            client.ImpersonateUser(ItemChoice.SmtpAddress, mailAccountUser.Mailbox);
                         }
                     }
 
@@ -1406,7 +1403,7 @@ namespace CEImport.BaseConnectors
         private ExchangeMailboxInfo GetMailboxInfo(int userIndex, BaseAccountSettings account, bool allowCancellation = true)
         {
             ExchangeMailboxInfo mailboxInfo = null;
-            var mailAccountUsers = account.MailAccountUsers[userIndex];
+            var mailAccountUser = account.MailAccountUsers[userIndex];
 
             int i = 0;
             while (i < 3)
@@ -1417,13 +1414,13 @@ namespace CEImport.BaseConnectors
                     {
                         ct.ThrowIfCancellationRequested();
                     }
-                    if (string.IsNullOrWhiteSpace(mailAccountUsers.Mailbox))
+                    if (string.IsNullOrWhiteSpace(mailAccountUser.Mailbox))
                     {
                         mailboxInfo = client.GetMailboxInfo();
                     }
                     else
                     {
-                        mailboxInfo = client.GetMailboxInfo(mailAccountUsers.Mailbox);
+                        mailboxInfo = client.GetMailboxInfo(mailAccountUser.Mailbox);
                     }
                     break;
                 }
@@ -1598,14 +1595,14 @@ namespace CEImport.BaseConnectors
         /// The parameter is the item URI of the message and not a folder. Up to 3 attempts, with a
         /// reconnect that ignores cancellation.
         /// </summary>
-        internal void SetReadFlag(int userIndex, BaseAccountSettings account, string folderUri, int processId)
+        internal void SetReadFlag(int userIndex, BaseAccountSettings account, string messageUri, int processId)
         {
             int i = 0;
             while (i < 3)
             {
                 try
                 {
-                    client.SetReadFlag(folderUri);
+                    client.SetReadFlag(messageUri);
 
                     break;
                 }
@@ -1661,7 +1658,7 @@ namespace CEImport.BaseConnectors
             throw new InvalidOperationException("This point should never be reached");
         }
 
-        internal void DeleteMessage(int userIndex, BaseAccountSettings account, string folderUri, int processId, CompletionSettings comp)
+        internal void DeleteMessage(int userIndex, BaseAccountSettings account, string messageUri, int processId, CompletionSettings comp)
         {
             // The two permanent variants hard-delete the message. All others move it to Deleted
             // Items.
@@ -1674,7 +1671,7 @@ namespace CEImport.BaseConnectors
             {
                 try
                 {
-                    client.DeleteItem(folderUri, new DeletionOptions(permanentDeletion ? DeletionType.HardDelete : DeletionType.MoveToDeletedItems));
+                    client.DeleteItem(messageUri, new DeletionOptions(permanentDeletion ? DeletionType.HardDelete : DeletionType.MoveToDeletedItems));
                     break;
                 }
                 catch (Exception)
