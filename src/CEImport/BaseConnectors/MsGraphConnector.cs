@@ -53,9 +53,8 @@ namespace CEImport.BaseConnectors
         }
 
         [SupportedOSPlatform("windows")]
-        public override void Import(BaseAccountSettings baseAccount, int userIndex, bool includeRuleMatching, string testWrkFolder, List<ImportedObject> corruptedImports)
+        public override void Import(BaseAccountSettings account, int userIndex, bool includeRuleMatching, string testWrkFolder, List<ImportedObject> corruptedImports)
         {
-            var account = baseAccount;
             _removableMailfolderIdList.Clear();
             _folderChildrenCache.Clear();
             Progress.Report(new ProgressMessage($"***** Connecting to mailbox: {account.MailAccountUsers[userIndex].MailboxFilled} *****"));
@@ -111,20 +110,20 @@ namespace CEImport.BaseConnectors
                     // Each stored rule folder is resolved without creating it. All missing folders
                     // are reported, and then only the first error is rethrown with its original
                     // stack trace.
-                    foreach (var f in ruleFolders.Select(p => p.Key).Distinct())
+                    foreach (var ruleFolder in ruleFolders.Select(p => p.Key).Distinct())
                     {
-                        Progress.Report(new ProgressMessage($"Checking rule folder {f}"));
+                        Progress.Report(new ProgressMessage($"Checking rule folder {ruleFolder}"));
                         try
                         {
                             // The default folder always maps to the inbox, so it needs no lookup.
-                            if (f.Equals(MailFolder.DefaultFolder))
+                            if (ruleFolder.Equals(MailFolder.DefaultFolder))
                                 continue;
-                            GetFolderId(f, mailboxInfo.RootId, account.MailFolderAliases, out var displayPath, false);
+                            GetFolderId(ruleFolder, mailboxInfo.RootId, account.MailFolderAliases, out var displayPath, false);
                         }
                         catch (Exception ex)
                         {
                             ruleFolderMissingException ??= ex;
-                            foreach (var rule in rulesByMissingFolder.Where(p => p.Key.Equals(f)))
+                            foreach (var rule in rulesByMissingFolder.Where(p => p.Key.Equals(ruleFolder)))
                             {
                                 Progress.Report(new ProgressMessage($@"Rule folder '{rule.Key}' does not exist. Rule '{rule.Value}'"));
                             }
@@ -221,42 +220,42 @@ namespace CEImport.BaseConnectors
                             throw new OutOfVolumeException();
                     }
 
-                    var mo = new ImportInfo(ImportObjectTypes.Mail);
+                    var info = new ImportInfo(ImportObjectTypes.Mail);
                     BaseDocumentProcess docProcess = null;
                     try
                     {
                         var msgInfo = msgInfoList[i].Info;
-                        var dtStartOpMsg = DateTime.Now;
-                        var dtEndOpMsg = DateTime.Now;
-                        MailMessage mm = null;
-                        FillImportInfoFromMessage(mo, msgInfo, account, userIndex, msgInfoList[i]);
+                        var downloadStart = DateTime.Now;
+                        var downloadEnd = DateTime.Now;
+                        MailMessage mailMessage = null;
+                        FillImportInfoFromMessage(info, msgInfo, account, userIndex, msgInfoList[i]);
 
                         // The listing can come back without Internet-Message-Id or sender, and
                         // both are needed to log the initial object, so the full message is
-                        // downloaded early; later branches reuse mm instead of downloading it
+                        // downloaded early; later branches reuse mailMessage instead of downloading it
                         // again. A message no longer there is skipped.
-                        if (string.IsNullOrEmpty(mo.MessageID) || string.IsNullOrEmpty(mo.From))
+                        if (string.IsNullOrEmpty(info.MessageID) || string.IsNullOrEmpty(info.From))
                         {
                             Progress.Report(new ProgressMessage("MessageID is empty, Downloading message " + (i + 1), 0, ProgressTypes.Error));
-                            mm = FetchMessage(userIndex, account, msgInfo, i);
-                            if (mm == null)
+                            mailMessage = FetchMessage(userIndex, account, msgInfo, i);
+                            if (mailMessage == null)
                             {
                                 Progress.Report(new ProgressMessage("Message was already moved by a user or another service and is no longer available.", 0, ProgressTypes.Light));
                                 continue;
                             }
-                            mo.From = mm.From?.ToString() ?? "";
-                            mo.MessageID = mm.MessageId;
+                            info.From = mailMessage.From?.ToString() ?? "";
+                            info.MessageID = mailMessage.MessageId;
                         }
 
                         if (!IsTest)
                         {
-                            var initResult = new ReportDataHandler(null, Progress, Ct).LogInitialObject(BaseImporter.BaseSettings.DataBaseSettings, mo);
+                            var initResult = new ReportDataHandler(null, Progress, Ct).LogInitialObject(BaseImporter.BaseSettings.DataBaseSettings, info);
                             if (!initResult.Result)
                             {
                                 Progress.Report(new ProgressMessage($@"=== Parsing message {i + 1} of {maxImports} ===", 0, ProgressTypes.Light));
-                                Progress.Report(new ProgressMessage(@"MailFolder: " + mo.ParentMailFolder, 0, ProgressTypes.Light));
-                                Progress.Report(new ProgressMessage(@"[*] Subject: " + mo.Subject, 0, ProgressTypes.Light));
-                                Progress.Report(new ProgressMessage(@"[*] From: " + mo.From, 0, ProgressTypes.Light));
+                                Progress.Report(new ProgressMessage(@"MailFolder: " + info.ParentMailFolder, 0, ProgressTypes.Light));
+                                Progress.Report(new ProgressMessage(@"[*] Subject: " + info.Subject, 0, ProgressTypes.Light));
+                                Progress.Report(new ProgressMessage(@"[*] From: " + info.From, 0, ProgressTypes.Light));
                                 Progress.Report(new ProgressMessage($"Message is already in progress with ID {initResult.ProcessId} and will be ignored", 0, ProgressTypes.Light));
                                 // A message skipped because another process owns it does not use
                                 // up a slot, so the window widens by one; the cap is
@@ -269,7 +268,7 @@ namespace CEImport.BaseConnectors
                         }
 
                         Progress.Report(new ProgressMessage($@"=== Parsing message {i + 1} of {maxImports} ===", 0, ProgressTypes.Light));
-                        Progress.Report(new ProgressMessage(@"MailFolder: " + mo.ParentMailFolder, 0));
+                        Progress.Report(new ProgressMessage(@"MailFolder: " + info.ParentMailFolder, 0));
                         // Only messages from nested folders (paths containing '/') are recorded,
                         // because RemoveEmptyParentFolders never deletes top-level folders. Each
                         // folder id is stored once.
@@ -280,7 +279,7 @@ namespace CEImport.BaseConnectors
                         }
 
                         if (IsTest || BaseImporter.BaseSettings.LoggingSettings.IsStoreInfoSubject)
-                            Progress.Report(new ProgressMessage(@"[*] Subject: " + mo.Subject, 0));
+                            Progress.Report(new ProgressMessage(@"[*] Subject: " + info.Subject, 0));
 
                         if (IsTest)
                         {
@@ -288,64 +287,64 @@ namespace CEImport.BaseConnectors
                             if (includeRuleMatching)
                             {
                                 Progress.Report(new ProgressMessage("Downloading message " + (i + 1), 0, ProgressTypes.Error));
-                                mm = FetchMessage(userIndex, account, msgInfo, i);
-                                if (mm == null)
+                                mailMessage = FetchMessage(userIndex, account, msgInfo, i);
+                                if (mailMessage == null)
                                 {
                                     Progress.Report(new ProgressMessage("Message was already moved by a user or another service and is no longer available.", 0, ProgressTypes.Light));
                                     continue;
                                 }
-                                mo.From = mm.From?.ToString() ?? "";
-                                Progress.Report(new ProgressMessage(@"[*] From: " + mo.From, 0));
-                                docProcess.CurrentMessage = mm;
+                                info.From = mailMessage.From?.ToString() ?? "";
+                                Progress.Report(new ProgressMessage(@"[*] From: " + info.From, 0));
+                                docProcess.CurrentMessage = mailMessage;
                                 docProcess.UniqueUri = msgInfo.Id; 
                                 docProcess.GenerateWorkingFolder(testWrkFolder, DateTime.Now.ToString(@"yyyyMMddHHmmss"), i.ToString());
-                                StoreAttachments(mm, mo, docProcess, account.AttachmentType);
-                                mo.Body = mm.Body;
-                                mo.BodyHtml = mm.HtmlBody;
-                                mo.Subject = mm.Subject ?? "";
-                                mo.Priority = mm.Priority;
-                                mo.CurrentMailMessage = mm;
+                                StoreAttachments(mailMessage, info, docProcess, account.AttachmentType);
+                                info.Body = mailMessage.Body;
+                                info.BodyHtml = mailMessage.HtmlBody;
+                                info.Subject = mailMessage.Subject ?? "";
+                                info.Priority = mailMessage.Priority;
+                                info.CurrentMailMessage = mailMessage;
                                 Progress.Report(new ProgressMessage(@"Performing rule matching..."));
-                                var (statsRuleSteps, pAct) = docProcess.GetDocProcessExecutionBlock(mo, account, Progress, Ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, ReportDataHandler);
-                                mo.CurrentMailMessage = null;
+                                var (statsRuleSteps, containerSettings) = docProcess.GetDocProcessExecutionBlock(info, account, Progress, Ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, ReportDataHandler);
+                                info.CurrentMailMessage = null;
                                 Progress.Report(new ProgressMessage($"Advanced license count: {docProcess.AdvLicenseCount}"));
-                                mo.MatchedRules = statsRuleSteps;
-                                mo.MatchedContainer = pAct;
-                                Progress.Report(new ProgressMessage(@"Message matched to: " + string.Join(@"; ", mo.MatchedContainer?.Name)));
+                                info.MatchedRules = statsRuleSteps;
+                                info.MatchedContainer = containerSettings;
+                                Progress.Report(new ProgressMessage(@"Message matched to: " + string.Join(@"; ", info.MatchedContainer?.Name)));
                                 // A test run writes attachments to a throwaway working folder,
                                 // which is removed once rule matching has finished.
                                 Directory.Delete(docProcess.AccountTempFolder, true);
                             }
 
-                            Progress.Report(new ProgressMessage { Object = mo });
+                            Progress.Report(new ProgressMessage { Object = info });
                         }
                         else
                         {
                             docProcess = new BaseDocumentProcess(i, account.MailAccountUsers[userIndex], BaseImporter.BaseSettings.DataBaseSettings) { AccountSettings = account, StartDownloadTime = DateTime.Now, StartProcessTime = DateTime.Now };
                             try
                             {
-                                if (mm == null)
+                                if (mailMessage == null)
                                 {
-                                    mm = FetchMessage(userIndex, account, msgInfo, i);
+                                    mailMessage = FetchMessage(userIndex, account, msgInfo, i);
                                 }
 
                                 // FetchMessage returns null when Graph reports ErrorItemNotFound,
                                 // meaning the message left the folder between listing and
                                 // download. It is skipped without an error mail.
-                                if (mm == null)
+                                if (mailMessage == null)
                                 {
                                     Progress.Report(new ProgressMessage("Message was already moved by a user or another service and is no longer available.", 0, ProgressTypes.Light));
                                     continue;
                                 }
 
-                                mo.From = mm.From?.ToString() ?? "";
-                                mo.Subject = mm.Subject ?? "";
-                                mo.CurrentMailMessage = mm;
+                                info.From = mailMessage.From?.ToString() ?? "";
+                                info.Subject = mailMessage.Subject ?? "";
+                                info.CurrentMailMessage = mailMessage;
                                 if (IsTest || BaseImporter.BaseSettings.LoggingSettings.IsStoreInfoFrom)
-                                    Progress.Report(new ProgressMessage($"From: {mo.From}", 0));
+                                    Progress.Report(new ProgressMessage($"From: {info.From}", 0));
                                 if (!BaseImporter.BaseSettings.LicenseSettings.CheckLicenseVolume())
                                     throw new OutOfVolumeException();
-                                dtEndOpMsg = DateTime.Now;
+                                downloadEnd = DateTime.Now;
                             }
                             catch (OperationCanceledException) { throw; }
                             catch (Exception ex)
@@ -354,29 +353,29 @@ namespace CEImport.BaseConnectors
                                 Progress.Report(new ProgressMessage(docProcess.InitProcessNote, 0));
                                 if (!IsTest)
                                 {
-                                    docProcess.StartProcessTime = dtStartOpMsg;
-                                    docProcess.StartDownloadTime = dtStartOpMsg;
+                                    docProcess.StartProcessTime = downloadStart;
+                                    docProcess.StartDownloadTime = downloadStart;
                                     docProcess.AddException(new ProcessException(new ActivityContainer(), new Exception($"Error downloading email with index{i} Error: {ex.Message}{Environment.NewLine}{ex.StackTrace}")));
                                     docProcess.AccountSettings = account;
-                                    docProcess.InitProcessAction = InitProcessActions.RollbackInitError;
-                                    ReportDataHandler.LogInitialProcess(BaseImporter.BaseSettings.DataBaseSettings, mo, docProcess, false);
+                                    docProcess.InitProcessAction = InitProcessActions.MessageDownloadError;
+                                    ReportDataHandler.LogInitialProcess(BaseImporter.BaseSettings.DataBaseSettings, info, docProcess, false);
                                     if (CEBaseSettings.MainErrorHandlingSettings.SendAlertMailOnInitialError)
                                         BaseImporter.SendGlobalErrorMailOther(null, docProcess, account);
                                 }
                                 continue;
                             }
 
-                            docProcess.CurrentMessage = mm;
+                            docProcess.CurrentMessage = mailMessage;
                             docProcess.UniqueUri = msgInfo.Id; 
                             docProcess.GenerateWorkingFolder(BaseImporter.FolderSettings.TempFolder, account.Name.Replace(@" ", @""), i.ToString());
-                            StoreAttachments(mm, mo, docProcess, account.AttachmentType);
-                            mo.Priority = mm.Priority;
-                            mo.Body = mm.Body;
-                            mo.BodyHtml = mm.HtmlBody;
-                            mo.Subject = mm.Subject ?? "";
-                            docProcess.SrcMailFolder = mo.ParentMailFolder;
-                            docProcess.Info = mo;
-                            docProcess.EndDownloadTime = dtEndOpMsg;
+                            StoreAttachments(mailMessage, info, docProcess, account.AttachmentType);
+                            info.Priority = mailMessage.Priority;
+                            info.Body = mailMessage.Body;
+                            info.BodyHtml = mailMessage.HtmlBody;
+                            info.Subject = mailMessage.Subject ?? "";
+                            docProcess.SrcMailFolder = info.ParentMailFolder;
+                            docProcess.Info = info;
+                            docProcess.EndDownloadTime = downloadEnd;
                             docProcess.ProcessTagDescription = $"[FROM] {docProcess.Info.From} - [SUBJECT] {docProcess.Info.Subject}";
 
                             if (BaseImporter.ActiveServiceSettings.IsProcessPendingRuleMatching)
@@ -386,7 +385,7 @@ namespace CEImport.BaseConnectors
                                 // is selected. The message goes to the processing folder first,
                                 // and docProcess.UniqueUri is updated there because a Graph move
                                 // changes the message id.
-                                void add()
+                                void moveMessageToProcessing()
                                 {
                                     var workflow = docProcess.SelectedWorkflow;
                                     if (workflow != null)
@@ -399,14 +398,14 @@ namespace CEImport.BaseConnectors
                                         // First() throws when the workflow has no
                                         // CompletionProcessedSettings activity, so the
                                         // rule-matching callback assumes every workflow has one.
-                                        var workflowConfig = (CompletionProcessedSettings)workflow.Activities.First(p => p.ActivitySettings is CompletionProcessedSettings).ActivitySettings;
-                                        docProcess.MailFolderCollection = new List<string> { workflowConfig.MailFolderTargetPath, workflow.CompletionErrorSettings.MailFolderTargetPath };
+                                        var processedSettings = (CompletionProcessedSettings)workflow.Activities.First(p => p.ActivitySettings is CompletionProcessedSettings).ActivitySettings;
+                                        docProcess.MailFolderCollection = new List<string> { processedSettings.MailFolderTargetPath, workflow.CompletionErrorSettings.MailFolderTargetPath };
                                     }
                                 }
                                 // When rule matching reports failure, the whole import of this
                                 // account stops here, not just this message; the finally block
                                 // still finalizes the account.
-                                if (!ProcessRuleMatching(docProcess, false, add)) return;
+                                if (!ProcessRuleMatching(docProcess, false, moveMessageToProcessing)) return;
                             }
                             else
                             {
@@ -441,7 +440,7 @@ namespace CEImport.BaseConnectors
                                 if (FinalizeRuleMatchingErrorOrProcess(docProcess, account, ex))
                                     continue;
                             }
-                            Progress.Report(new ProgressMessage($"Error processing account '{account.Name}' with user '{account.MailAccountUsers[userIndex].Description}' ({account.MailAccountUsers[userIndex].UserName}) and mailbox '{account.MailAccountUsers[userIndex].Mailbox}'. Message: {ex.Message}", ex, (IDocumentProcess)null, false));
+                            Progress.Report(new ProgressMessage($"Error processing account '{account.Name}' with user '{account.MailAccountUsers[userIndex].Description}' ({account.MailAccountUsers[userIndex].UserName}) and mailbox '{account.MailAccountUsers[userIndex].Mailbox}'. Message: {ex.Message}", ex, null, false));
 
                             //Try setting message as READ if allowed by settings
                             try
@@ -459,7 +458,7 @@ namespace CEImport.BaseConnectors
                             {
                             }
                             //send notification email
-                            var tempDocProcess = new BaseDocumentProcess(0, account.MailAccountUsers[userIndex], BaseImporter.BaseSettings.DataBaseSettings) {Info = mo};
+                            var tempDocProcess = new BaseDocumentProcess(0, account.MailAccountUsers[userIndex], BaseImporter.BaseSettings.DataBaseSettings) {Info = info};
                             tempDocProcess.AddException(new ProcessException(new ActivityContainer(), ex));
                             tempDocProcess.AccountSettings = account;
                             BaseImporter.SendGlobalErrorMailOther(ex, tempDocProcess, account);
@@ -489,7 +488,7 @@ namespace CEImport.BaseConnectors
                 }
                 else
                 {
-                    Progress.Report(new ProgressMessage($"Error processing account '{account.Name}' with user '{account.MailAccountUsers[userIndex].Description}' ({account.MailAccountUsers[userIndex].UserName}) and mailbox '{account.MailAccountUsers[userIndex].Mailbox}'. Message: {ex.Message}", ex, (IDocumentProcess)null, false));
+                    Progress.Report(new ProgressMessage($"Error processing account '{account.Name}' with user '{account.MailAccountUsers[userIndex].Description}' ({account.MailAccountUsers[userIndex].UserName}) and mailbox '{account.MailAccountUsers[userIndex].Mailbox}'. Message: {ex.Message}", ex, null, false));
                     var tempDocProcess = new BaseDocumentProcess(0, account.MailAccountUsers[userIndex], BaseImporter.BaseSettings.DataBaseSettings);
                     tempDocProcess.AddException(new ProcessException(new ActivityContainer(), ex));
                     tempDocProcess.AccountSettings = account;
@@ -515,24 +514,24 @@ namespace CEImport.BaseConnectors
                 // disconnected, so a client is created on demand without cancellation.
                 EnsureClient(docProcess, account);
                 docProcess.StartRuleMatchTime = DateTime.Now;
-                var (statsRuleSteps, pAct) = docProcess.GetDocProcessExecutionBlock(docProcess.Info, account, Progress, Ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, ReportDataHandler);
+                var (statsRuleSteps, containerSettings) = docProcess.GetDocProcessExecutionBlock(docProcess.Info, account, Progress, Ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, ReportDataHandler);
                 docProcess.Info.CurrentMailMessage = null;
                 docProcess.Info.MatchedRules = statsRuleSteps;
-                docProcess.Info.MatchedContainer = pAct;
+                docProcess.Info.MatchedContainer = containerSettings;
                 // A workflow that needs an unreachable component is rolled back without error
                 // handling, so the message stays in place and is imported again on the next
                 // polling.
-                if (pAct != null && BaseImporter.UnprocessableWorkflowIds.Contains(pAct.Id))
+                if (containerSettings != null && BaseImporter.UnprocessableWorkflowIds.Contains(containerSettings.Id))
                 {
                     RollBackProcess(docProcess, false);
                     Progress.Report(new ProgressMessage(@"Workflow requires a component currently not reachable and will be ignored and reprocessed next polling", 0, ProgressTypes.Normal));
                     return false;
                 }
-                if ((pAct?.ActivitySettings as Workflow) is { } workflow)
+                if ((containerSettings?.ActivitySettings as Workflow) is { } workflow)
                 {
                     docProcess.SelectedWorkflow = workflow;
                 }
-                docProcess.SetDocProcessRules(account, statsRuleSteps, pAct);
+                docProcess.SetDocProcessRules(account, statsRuleSteps, containerSettings);
                 // From here the process works on its own copy of the account settings, so later
                 // changes to the shared account object do not reach it.
                 docProcess.AccountSettings = docProcess.AccountSettings.Clone();
@@ -572,7 +571,7 @@ namespace CEImport.BaseConnectors
                 // error mail is sent.
                 if (FinalizeRuleMatchingErrorOrProcess(docProcess, account, ex))
                     return false;
-                Progress.Report(new ProgressMessage(@"Error processing account '" + account.Name + @"'. Message: " + ex.Message, ex, (IDocumentProcess)null, false));
+                Progress.Report(new ProgressMessage(@"Error processing account '" + account.Name + @"'. Message: " + ex.Message, ex, null, false));
 
                 //Try setting message as READ if allowed by settings
                 try
@@ -718,7 +717,7 @@ namespace CEImport.BaseConnectors
                     : GetFolderId(targetFolderName, mailboxInfo.RootId, account.MailFolderAliases, out _, false);
                 // A rollback move puts the message back in its source folder and leaves its read
                 // state alone. Every other move sets the read state from the completion settings.
-                if (docProcess.EntityProcess.ProcessState != ProcessStates.RollbackMoveMail)
+                if (docProcess.EntityProcess.ProcessState != ProcessStates.RolledBack)
                 {
                     Progress?.Report(new ProgressMessage("Moving message to folder: " + targetFolderName, processId));
                     if (setReadFlag)
@@ -806,7 +805,7 @@ namespace CEImport.BaseConnectors
             // A workflow supplies its own completion settings; without one the account's selected
             // container is used. When neither is CompletionSettings, no mailbox action is taken
             // and only stats and cleanup run.
-            if ((workflow != null ? (object)workflow.ActiveCompletionSettings : account.SelectedExecutionContainer?.ActivitySettings) is CompletionSettings compSettings)
+            if ((workflow != null ? workflow.ActiveCompletionSettings : account.SelectedExecutionContainer?.ActivitySettings) is CompletionSettings compSettings)
             {
                 try
                 {
@@ -856,12 +855,12 @@ namespace CEImport.BaseConnectors
 
                 if (finalizationPlan.ShouldMove)
                 {
-                    var mbInfo = GetMailboxInfo(userIndex, account, false);
+                    var mailboxInfo = GetMailboxInfo(userIndex, account, false);
                     var folderPath = finalizationPlan.TargetFolderPath;
                     try
                     {
                         Progress.Report(new ProgressMessage(@"Moving message to " + finalizationPlan.TargetFolderKind + @" mail folder: " + folderPath, processId));
-                        var folderId = GetFolderId(folderPath, mbInfo.RootId, account.MailFolderAliases, out var folderName, finalizationPlan.CreateTargetFolderIfMissing, processId);
+                        var folderId = GetFolderId(folderPath, mailboxInfo.RootId, account.MailFolderAliases, out var folderName, finalizationPlan.CreateTargetFolderIfMissing, processId);
                         docProcess.DestMailFolder = folderName;
                         // The id returned by the move replaces UniqueUri because Graph assigns a
                         // new id in the target folder.
@@ -910,7 +909,7 @@ namespace CEImport.BaseConnectors
 
         protected virtual void LogFinalizeProcessStats(BaseDocumentProcess docProcess, string processResultPath)
         {
-            ReportDataHandler.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseImporter.BaseSettings.DataBaseSettings, "", ProcessStates.BatchProcessCompleted, false, processResultPath);
+            ReportDataHandler.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseImporter.BaseSettings.DataBaseSettings, "", ProcessStates.Completed, false, processResultPath);
         }
 
         protected virtual void DeleteFinalizedMessageFolder(BaseDocumentProcess docProcess)
@@ -1089,8 +1088,8 @@ namespace CEImport.BaseConnectors
         {
             // Every character of the client id that is not a letter or digit becomes '_' so the
             // file name is valid. A missing client id gives an empty part.
-            var client = new string((account.MsGraphClientId ?? "").Select(p => char.IsLetterOrDigit(p) ? p : '_').ToArray());
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Brateria", "MsGraph", account.Id.ToString() + "." + client + ".authrecord");
+            var clientId = new string((account.MsGraphClientId ?? "").Select(p => char.IsLetterOrDigit(p) ? p : '_').ToArray());
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Brateria", "MsGraph", account.Id.ToString() + "." + clientId + ".authrecord");
         }
 
         private static string ResolveMailbox(BaseAccountSettings account, MailAccountUser user)
@@ -1223,7 +1222,7 @@ namespace CEImport.BaseConnectors
             return new List<GraphMailFolderInfo>();
         }
 
-        private MailMessage FetchMessage(int userIndex, BaseAccountSettings account, MsGraphMessageInfo msgInfo, int i)
+        private MailMessage FetchMessage(int userIndex, BaseAccountSettings account, MsGraphMessageInfo msgInfo, int messageIndex)
         {
             for (int retries = 0; retries < 3; retries++)
             {
@@ -1303,7 +1302,7 @@ namespace CEImport.BaseConnectors
         internal void DeleteMessage(int userIndex, BaseAccountSettings account, string messageId, int processId, CompletionSettings comp, bool? isPermanentDelete = null)
         {
             // An explicit flag from the finalization plan wins over the completion setting.
-            var permanent = isPermanentDelete ?? (comp.FinalizeLogicMail == FinalizeLogic.PermanentDelete || comp.FinalizeLogicMail == FinalizeLogic.PermanentDeleteIfEmpty);
+            var permanent = isPermanentDelete ?? (comp.FinalizeLogicMail == FinalizeLogic.DeletePermanently || comp.FinalizeLogicMail == FinalizeLogic.DeleteAfterProcessingPermanently);
             Progress.Report(new ProgressMessage($"Deleting message " + (permanent ? "(permanently)" : ""), processId));
             for (int retries = 0; retries < 3; retries++)
             {
@@ -1328,11 +1327,11 @@ namespace CEImport.BaseConnectors
 
         private void MoveMessageToProcessingFolder(int userIndex, BaseAccountSettings account, MsGraphMessageInfo msgInfo, string mailFolderProcessingPath, BaseDocumentProcess docProcess)
         {
-            var mbInfo = GetMailboxInfo(userIndex, account, false);
+            var mailboxInfo = GetMailboxInfo(userIndex, account, false);
             try
             {
                 Progress.Report(new ProgressMessage(@"Moving message to processing mail folder: " + mailFolderProcessingPath, docProcess.ProcessId));
-                var folderId = GetFolderId(mailFolderProcessingPath, mbInfo.RootId, account.MailFolderAliases, out var folderName, false);
+                var folderId = GetFolderId(mailFolderProcessingPath, mailboxInfo.RootId, account.MailFolderAliases, out var folderName, false);
                 docProcess.ProcessingMailFolder = folderName;
                 docProcess.UniqueUri = MoveItem(userIndex, account, docProcess.UniqueUri, folderId, docProcess.EntityProcess.Id);
             }
@@ -1495,21 +1494,21 @@ namespace CEImport.BaseConnectors
             }
         }
 
-        private static void FillImportInfoFromMessage(ImportInfo mo, MsGraphMessageInfo msgInfo, BaseAccountSettings account, int userIndex, MsGraphMessageInfoExt folderInfo)
+        private static void FillImportInfoFromMessage(ImportInfo info, MsGraphMessageInfo msgInfo, BaseAccountSettings account, int userIndex, MsGraphMessageInfoExt folderInfo)
         {
-            mo.To = string.Join(@"|", msgInfo.To);
-            mo.Cc = string.Join(@"|", msgInfo.Cc);
-            mo.DateReceived = msgInfo.DateReceived.ToLocalTime();
-            mo.Subject = msgInfo.Subject ?? "";
-            mo.MessageID = msgInfo.MessageId;
-            mo.UniqueUri = msgInfo.Id; 
-            mo.ParentMailFolder = folderInfo.MailFolder;
-            mo.User = account.MailAccountUsers[userIndex].DescriptionFilled;
-            mo.From = msgInfo.From ?? "";
-            mo.Size = msgInfo.Size;
+            info.To = string.Join(@"|", msgInfo.To);
+            info.Cc = string.Join(@"|", msgInfo.Cc);
+            info.DateReceived = msgInfo.DateReceived.ToLocalTime();
+            info.Subject = msgInfo.Subject ?? "";
+            info.MessageID = msgInfo.MessageId;
+            info.UniqueUri = msgInfo.Id; 
+            info.ParentMailFolder = folderInfo.MailFolder;
+            info.User = account.MailAccountUsers[userIndex].DescriptionFilled;
+            info.From = msgInfo.From ?? "";
+            info.Size = msgInfo.Size;
             // The size is shown in units of 1000 bytes with two decimals, for example 2500 bytes
             // gives "2.50kb" (the decimal point follows the current culture).
-            mo.SizeString = (mo.Size / 1000d).ToString(@"f2") + @"kb";
+            info.SizeString = (info.Size / 1000d).ToString(@"f2") + @"kb";
         }
 
         private static void SaveMessage(MailMessage msg, string fileName)
