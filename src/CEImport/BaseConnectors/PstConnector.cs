@@ -33,7 +33,7 @@ namespace CEImport.BaseConnectors
         /// folder, then either logs the file as a single container or processes each message up to
         /// the polling cap.
         /// </summary>
-        public void Import(BaseAccountSettings baseAccount, int fileIndex, bool includeRuleMatching, string testWrkFolder, List<ImportedObject> corruptedImports, string pstFileName)
+        public void Import(BaseAccountSettings account, int fileIndex, bool includeRuleMatching, string testWrkFolder, List<ImportedObject> corruptedImports, string pstFileName)
         {
             if (ct.IsCancellationRequested)
             {
@@ -41,7 +41,6 @@ namespace CEImport.BaseConnectors
                 return;
             }
             progress.Report(new ProgressMessage("Processing PST file: " + pstFileName, 0, ProgressTypes.Info));
-            BaseAccountSettings account = baseAccount;
             try
             {
                 client = PersonalStorage.FromFile(pstFileName);
@@ -57,22 +56,22 @@ namespace CEImport.BaseConnectors
                 }
                 ct.ThrowIfCancellationRequested();
                 progress.Report(new ProgressMessage("Retrieving mails..."));
-                PersonalStorageQueryBuilder pbuilder = new PersonalStorageQueryBuilder();
-                pbuilder.SentDate.Since(account.MaxDateReceived);
+                PersonalStorageQueryBuilder queryBuilder = new PersonalStorageQueryBuilder();
+                queryBuilder.SentDate.Since(account.MaxDateReceived);
                 // A "to" date with a year above 2050 is treated as having no upper bound, so no
                 // Before condition is added.
                 if (account.MaxDateReceivedTo.Year <= 2050)
                 {
-                    pbuilder.SentDate.Before(account.MaxDateReceivedTo);
+                    queryBuilder.SentDate.Before(account.MaxDateReceivedTo);
                 }
                 if (account.ImportUnreadOnly == true)
                 {
                     // With unread-only import, messages that carry the read flag are left out of
                     // the query.
-                    pbuilder.HasNoFlags(MapiMessageFlags.MSGFLAG_READ);
+                    queryBuilder.HasNoFlags(MapiMessageFlags.MSGFLAG_READ);
                 }
 
-                MailQuery query = pbuilder.GetQuery();
+                MailQuery query = queryBuilder.GetQuery();
 
                 List<PstMessageInfoExt> foundMessages = new List<PstMessageInfoExt>();
                 List<string> checkedFolders = new List<string>();
@@ -105,15 +104,15 @@ namespace CEImport.BaseConnectors
                     removeFolders.Add("Conversation History");
                     removeFolders.Add("Calendar");
 
-                    foreach (MailFolder f in mailFolders)
+                    foreach (MailFolder mailFolder in mailFolders)
                     {
                         // In all-folders mode, a folder is skipped if it is on the exclusion list,
                         // or if any configured folder path starts with its name.
-                        if (!removeFolders.Contains(f.Name) && !account.MailFolders.Any(p => p.StartsWith(f.Name)))
+                        if (!removeFolders.Contains(mailFolder.Name) && !account.MailFolders.Any(p => p.StartsWith(mailFolder.Name)))
                         {
-                            progress.Report(new ProgressMessage("Checking folder " + f.NameUnfiltered));
-                            currFolder = GetFolderInfo(f.Name);
-                            foundMessages.AddRange(ListMessages(account, currFolder, f.Name, query, account.ImportRecursive, checkedFolders));
+                            progress.Report(new ProgressMessage("Checking folder " + mailFolder.NameUnfiltered));
+                            currFolder = GetFolderInfo(mailFolder.Name);
+                            foundMessages.AddRange(ListMessages(account, currFolder, mailFolder.Name, query, account.ImportRecursive, checkedFolders));
                         }
                     }
                     progress.Report(new ProgressMessage("Checking root folder: " + client.RootFolder.DisplayName));
@@ -152,16 +151,16 @@ namespace CEImport.BaseConnectors
                     BaseDocumentProcess docProcess = new BaseDocumentProcess(0, pstFileName, BaseImporter.BaseSettings?.DataBaseSettings);
                     docProcess.AccountSettings = account;
 
-                    ImportInfo imI = new ImportInfo(ImportObjectTypes.PST);
-                    imI.PstFileNameFull = pstFileName;
-                    imI.TotalMessageCount = messageCount;
-                    imI.TotalFolderCount = checkedFolders.Count;
-                    imI.MessageID = pstFileName;
+                    ImportInfo pstInfo = new ImportInfo(ImportObjectTypes.PST);
+                    pstInfo.PstFileNameFull = pstFileName;
+                    pstInfo.TotalMessageCount = messageCount;
+                    pstInfo.TotalFolderCount = checkedFolders.Count;
+                    pstInfo.MessageID = pstFileName;
                     FileInfo fileInfo = new FileInfo(pstFileName);
-                    imI.Size = fileInfo.Length;
-                    imI.DateCreated = fileInfo.CreationTime;
-                    imI.DateModified = fileInfo.LastWriteTime;
-                    docProcess.Info = imI;
+                    pstInfo.Size = fileInfo.Length;
+                    pstInfo.DateCreated = fileInfo.CreationTime;
+                    pstInfo.DateModified = fileInfo.LastWriteTime;
+                    docProcess.Info = pstInfo;
                     docProcess.StartProcessTime = DateTime.Now;
                     docProcess.StartDownloadTime = docProcess.StartProcessTime;
                     docProcess.EndDownloadTime = docProcess.StartProcessTime;
@@ -169,20 +168,20 @@ namespace CEImport.BaseConnectors
 
                     if (!IsTest)
                     {
-                        (bool added, int id) = new ReportDataHandler(null, progress, ct).LogInitialObject(BaseImporter.BaseSettings.DataBaseSettings, imI);
+                        (bool added, int id) = new ReportDataHandler(null, progress, ct).LogInitialObject(BaseImporter.BaseSettings.DataBaseSettings, pstInfo);
                         int i = 0;
-                        foreach (PstMessageInfoExt foundmsg in foundMessages)
+                        foreach (PstMessageInfoExt foundMessage in foundMessages)
                         {
                             i++;
                             try
                             {
                                 progress.Report(new ProgressMessage($"Processing mail {i} of {messageCount}", 0, ProgressTypes.Default));
-                                MapiMessage mapiMessage = client.ExtractMessage(foundmsg.Info);
-                                imI.TotalAttachmentCount += mapiMessage.Attachments.Count;
+                                MapiMessage mapiMessage = client.ExtractMessage(foundMessage.Info);
+                                pstInfo.TotalAttachmentCount += mapiMessage.Attachments.Count;
                             }
                             catch (Exception ex)
                             {
-                                imI.TotalMessageErrorCount++;
+                                pstInfo.TotalMessageErrorCount++;
                             }
                         }
 
@@ -273,7 +272,7 @@ namespace CEImport.BaseConnectors
                             int id = 0;
                             if (!IsTest)
                             {
-                                (bool added, int mid) = new ReportDataHandler(null, progress, ct).LogInitialObjectFast(BaseImporter.BaseSettings.DataBaseSettings, mailInfo);
+                                (bool added, int objectId) = new ReportDataHandler(null, progress, ct).LogInitialObjectFast(BaseImporter.BaseSettings.DataBaseSettings, mailInfo);
                                 // When the message is already logged as in progress elsewhere, it
                                 // is reported and skipped.
                                 if (!added)
@@ -282,7 +281,7 @@ namespace CEImport.BaseConnectors
                                     progress.Report(new ProgressMessage("MailFolder: " + mailInfo.ParentMailFolder, 0, ProgressTypes.Highlight));
                                     progress.Report(new ProgressMessage("[*] Subject: " + mailInfo.Subject, 0, ProgressTypes.Highlight));
                                     progress.Report(new ProgressMessage("From: " + mailInfo.From, 0, ProgressTypes.Highlight));
-                                    progress.Report(new ProgressMessage($"Message is already in progress with ID {mid} and will be ignored", 0, ProgressTypes.Highlight));
+                                    progress.Report(new ProgressMessage($"Message is already in progress with ID {objectId} and will be ignored", 0, ProgressTypes.Highlight));
                                     // Skipping a message already in progress widens the window by
                                     // one, so the per-polling cap counts only messages that are
                                     // actually processed. It never goes past the number of
@@ -290,7 +289,7 @@ namespace CEImport.BaseConnectors
                                     messageCount = Math.Min(foundMessages.Count, messageCount + 1); //simply skip already processed mail
                                     continue;
                                 }
-                                id = mid;
+                                id = objectId;
                             }
                             progress.Report(new ProgressMessage("=== Parsing message " + (foundCounter + 1).ToString() + " of " + messageCount.ToString() + " ===", 0, ProgressTypes.Highlight));
                             progress.Report(new ProgressMessage("MailFolder: " + mailInfo.ParentMailFolder, 0));
@@ -302,7 +301,7 @@ namespace CEImport.BaseConnectors
 
                             if (IsTest)
                             {
-                                docProcess = new BaseDocumentProcess(foundCounter, pstFileName, (DataBaseSettings)null);
+                                docProcess = new BaseDocumentProcess(foundCounter, pstFileName, null);
 
                                 if (includeRuleMatching)
                                 {
@@ -347,7 +346,7 @@ namespace CEImport.BaseConnectors
                                     mailInfo.CurrentMailMessage = currMessage;
 
                                     progress.Report(new ProgressMessage("Performing rule matching..."));
-                                    (List<StatsRuleStep> stepStats, ActivityContainer bes) = docProcess.GetDocProcessExecutionBlock(mailInfo, account,
+                                    (List<StatsRuleStep> stepStats, ActivityContainer containerSettings) = docProcess.GetDocProcessExecutionBlock(mailInfo, account,
                                         progress, ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, this.ReportDataHandler);
 
                                     // The message object is detached after matching, so the item
@@ -355,7 +354,7 @@ namespace CEImport.BaseConnectors
                                     mailInfo.CurrentMailMessage = null;
                                     progress.Report(new ProgressMessage($"Advanced license count: {docProcess.AdvLicenseCount}"));
                                     mailInfo.MatchedRules = stepStats;
-                                    mailInfo.MatchedContainer = bes;
+                                    mailInfo.MatchedContainer = containerSettings;
                                     progress.Report(new ProgressMessage("Message matched to: " + string.Join("; ", mailInfo.MatchedContainer?.Name)));
                                     Directory.Delete(docProcess.AccountTempFolder, true);
                                 }
@@ -581,7 +580,7 @@ namespace CEImport.BaseConnectors
         /// Extracts one message and converts it to a MailMessage. On any failure the sender,
         /// recipients and subject are reported before rethrowing.
         /// </summary>
-        private Aspose.Email.MailMessage FetchMessage(BaseAccountSettings account, MessageInfo msgInfo, int i)
+        private Aspose.Email.MailMessage FetchMessage(BaseAccountSettings account, MessageInfo msgInfo, int messageIndex)
         {
             try
             {
@@ -592,7 +591,7 @@ namespace CEImport.BaseConnectors
             }
             catch (Exception ex)
             {
-                progress.Report(new ProgressMessage($"Error fetching message '{i}' -- From: {msgInfo.SenderRepresentativeName} -- To: {msgInfo.DisplayTo} -- Subject: {msgInfo.Subject}"));
+                progress.Report(new ProgressMessage($"Error fetching message '{messageIndex}' -- From: {msgInfo.SenderRepresentativeName} -- To: {msgInfo.DisplayTo} -- Subject: {msgInfo.Subject}"));
                 throw;
             }
         }
@@ -624,9 +623,9 @@ namespace CEImport.BaseConnectors
             {
                 ct.ThrowIfCancellationRequested();
                 checkedFolders.Add(folderName);
-                foreach (MessageInfo mif in folderInfo.GetContents(query))
+                foreach (MessageInfo messageInfo in folderInfo.GetContents(query))
                 {
-                    messageInfos.Add(new PstMessageInfoExt(folderName, mif));
+                    messageInfos.Add(new PstMessageInfoExt(folderName, messageInfo));
                 }
 
                 //if current folder has sub folders, show them. (Recursion)
@@ -673,7 +672,7 @@ namespace CEImport.BaseConnectors
 
             account.MailAccountUsers.FindIndex(p => p.UserName.Equals(docProcess.CurrentMailAccountUser.UserName) && p.Mailbox.Equals(docProcess.CurrentMailAccountUser.Mailbox));
 
-            int accMsgId = docProcess.EntityProcess.Id;
+            int processId = docProcess.EntityProcess.Id;
 
             bool isCompError = false;
 
@@ -699,11 +698,11 @@ namespace CEImport.BaseConnectors
 
                 MessageInfo msgInfo = null;
                 FolderInfo currFolder = null;
-                FinalizeLogic fl = compSettings.FinalizeLogicMail;
+                FinalizeLogic finalizeLogic = compSettings.FinalizeLogicMail;
 
                 // The source message is looked up only when a later step may need it. Otherwise
                 // currFolder and msgInfo stay null.
-                if (compSettings.SetAsRead || (workflow?.CompletionErrorSettings.SetAsRead == true || fl == FinalizeLogic.MoveSource || fl == FinalizeLogic.Delete || fl == FinalizeLogic.Succeed || fl == FinalizeLogic.MoveError || fl == FinalizeLogic.HTTPCallIfFailed))
+                if (compSettings.SetAsRead || (workflow?.CompletionErrorSettings.SetAsRead == true || finalizeLogic == FinalizeLogic.MoveToMailFolder || finalizeLogic == FinalizeLogic.Delete || finalizeLogic == FinalizeLogic.DeletePermanently || finalizeLogic == FinalizeLogic.DeleteAfterProcessing || finalizeLogic == FinalizeLogic.DeleteAfterProcessingPermanently))
                 {
                     currFolder = GetFolderInfo(docProcess.SrcMailFolder);
                     // The message is found by its entry id string in the source folder. First
@@ -711,11 +710,11 @@ namespace CEImport.BaseConnectors
                     msgInfo = currFolder.EnumerateMessages().First(p => p.EntryIdString.Equals(docProcess.UniqueUri));
                 }
 
-                // && binds tighter than ||. Delete and Succeed always delete the message, while
-                // MoveError and HTTPCallIfFailed delete it only when processing succeeded.
-                if (fl == FinalizeLogic.Delete || fl == FinalizeLogic.Succeed || (fl == FinalizeLogic.MoveError || fl == FinalizeLogic.HTTPCallIfFailed) && !isError)
+                // && binds tighter than ||. Delete and DeletePermanently always delete the message,
+                // while the DeleteAfterProcessing variants delete it only when processing succeeded.
+                if (finalizeLogic == FinalizeLogic.Delete || finalizeLogic == FinalizeLogic.DeletePermanently || (finalizeLogic == FinalizeLogic.DeleteAfterProcessing || finalizeLogic == FinalizeLogic.DeleteAfterProcessingPermanently) && !isError)
                 {
-                    progress.Report(new ProgressMessage("Deleting message", accMsgId));
+                    progress.Report(new ProgressMessage("Deleting message", processId));
                     currFolder.DeleteChildItem(msgInfo.EntryId);
                     docProcess.ObjectDeleted = true;
                 }
@@ -723,7 +722,7 @@ namespace CEImport.BaseConnectors
                 {
                     if (!isError && compSettings.SetAsRead)
                     {
-                        progress.Report(new ProgressMessage("Marking message as read (Processed)", accMsgId));
+                        progress.Report(new ProgressMessage("Marking message as read (Processed)", processId));
                         MapiMessage message = client.ExtractMessage(msgInfo);
                         // The read flag is applied by removing the stored item and adding back the
                         // flagged copy, so the message gets a new entry in the same folder, which
@@ -743,7 +742,7 @@ namespace CEImport.BaseConnectors
                         //Mark message as processed despite an error would have occured
                         try
                         {
-                            progress.Report(new ProgressMessage("Marking message as read (Error)", accMsgId));
+                            progress.Report(new ProgressMessage("Marking message as read (Error)", processId));
                             MapiMessage message = client.ExtractMessage(msgInfo);
                             if ((message.Flags & MapiMessageFlags.MSGFLAG_READ) != MapiMessageFlags.MSGFLAG_READ)
                             {
@@ -760,19 +759,19 @@ namespace CEImport.BaseConnectors
                         }
                     }
 
-                    if (fl == FinalizeLogic.MoveSource)
+                    if (finalizeLogic == FinalizeLogic.MoveToMailFolder)
                     {
                         //move email to target folder
                         try
                         {
                             if (isError)
                             {
-                                progress.Report(new ProgressMessage("Moving message to error mail folder: " + compSettings.MailFolderTargetPath, accMsgId));
+                                progress.Report(new ProgressMessage("Moving message to error mail folder: " + compSettings.MailFolderTargetPath, processId));
                                 docProcess.DestMailFolder = compSettings.MailFolderTargetPath;
                             }
                             else
                             {
-                                progress.Report(new ProgressMessage("Moving message to processed mail folder: " + compSettings.MailFolderTargetPath, accMsgId));
+                                progress.Report(new ProgressMessage("Moving message to processed mail folder: " + compSettings.MailFolderTargetPath, processId));
                                 docProcess.DestMailFolder = compSettings.MailFolderTargetPath;
                             }
                             FolderInfo targetFolder = GetFolderInfo(docProcess.DestMailFolder);
@@ -830,8 +829,8 @@ namespace CEImport.BaseConnectors
                 // "/" separates path segments. For example, a folder shown as "A/B" under "Inbox"
                 // is addressed as "Inbox/A§§§B". PopulateFoldersList produces names in the same
                 // form.
-                FolderInfo f = currFolder.GetSubFolders().FirstOrDefault(p => p.DisplayName.Replace("/", "§§§").Equals(folders[i]));
-                if (f == null)
+                FolderInfo subFolder = currFolder.GetSubFolders().FirstOrDefault(p => p.DisplayName.Replace("/", "§§§").Equals(folders[i]));
+                if (subFolder == null)
                 {
                     throw new Exception("Mailfolder '" + folderPath + "' does not exist!");
                 }
@@ -839,9 +838,9 @@ namespace CEImport.BaseConnectors
                 // one level down.
                 if (i == folders.Count() - 1)
                 {
-                    return f;
+                    return subFolder;
                 }
-                currFolder = f;
+                currFolder = subFolder;
             }
             return null;
         }
@@ -890,10 +889,10 @@ namespace CEImport.BaseConnectors
                         foreach (FolderInfo childFolder in folderInfo.GetSubFolders())
                         {
                             //add the child folder
-                            MailFolder mf = new MailFolder(childFolder.DisplayName.Replace("/", "§§§"), "");
-                            currFolders.Add(mf);
+                            MailFolder mailFolder = new MailFolder(childFolder.DisplayName.Replace("/", "§§§"), "");
+                            currFolders.Add(mailFolder);
                             //recursively add the child folder's sub folders
-                            PopulateFoldersList(childFolder, mf.SubFolders);
+                            PopulateFoldersList(childFolder, mailFolder.SubFolders);
                         }
                     }
                 }
