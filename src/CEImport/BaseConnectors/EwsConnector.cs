@@ -1290,7 +1290,7 @@ namespace CEImport.BaseConnectors
         /// </summary>
         private IEWSClient InitializeClient(int userIndex, BaseAccountSettings account, bool allowCancellation = true)
         {
-            IEWSClient client = null;
+            IEWSClient newClient = null;
 
             var mailAccountUser = account.MailAccountUsers[userIndex];
 
@@ -1343,10 +1343,10 @@ namespace CEImport.BaseConnectors
                             throw new Exception("Unhandled ExchangeAuthType: " + account.ExchangeAuthType.ToString());
                     }
 
-                    client = EWSClient.GetEWSClient(account.HostName, netCredentials);
+                    newClient = EWSClient.GetEWSClient(account.HostName, netCredentials);
                     if (!string.IsNullOrWhiteSpace(account.Proxy))
                     {
-                        client.Proxy = new WebProxy(account.Proxy);
+                        newClient.Proxy = new WebProxy(account.Proxy);
                     }
                     // App-only tokens have no user context, so the target mailbox is chosen by
                     // impersonation through its SMTP address. Without a mailbox, no impersonation
@@ -1355,7 +1355,7 @@ namespace CEImport.BaseConnectors
                     {
                         if (!string.IsNullOrWhiteSpace(mailAccountUser.Mailbox))
                         {
-                            client.ImpersonateUser(ItemChoice.SmtpAddress, mailAccountUser.Mailbox);
+                            newClient.ImpersonateUser(ItemChoice.SmtpAddress, mailAccountUser.Mailbox);
                         }
                     }
 
@@ -1392,7 +1392,7 @@ namespace CEImport.BaseConnectors
                     }
                 }
             }
-            return client;
+            return newClient;
         }
 
         /// <summary>
