@@ -108,23 +108,23 @@ namespace Aspose.Email
             }
         }
 
-        internal static MailMessage FromMime(MimeMessage mm)
+        internal static MailMessage FromMime(MimeMessage mime)
         {
-            var m = new MailMessage
+            var message = new MailMessage
             {
-                source = mm,
-                Subject = mm.Subject,
-                MessageId = mm.MessageId,
-                From = mm.From.Mailboxes.Select(MailAddress.FromMailbox).FirstOrDefault(),
-                Date = mm.Date.UtcDateTime,
-                Priority = mm.Importance == MessageImportance.High || mm.XPriority < XMessagePriority.Normal ? MailPriority.High
-                    : mm.Importance == MessageImportance.Low || mm.XPriority > XMessagePriority.Normal ? MailPriority.Low : MailPriority.Normal
+                source = mime,
+                Subject = mime.Subject,
+                MessageId = mime.MessageId,
+                From = mime.From.Mailboxes.Select(MailAddress.FromMailbox).FirstOrDefault(),
+                Date = mime.Date.UtcDateTime,
+                Priority = mime.Importance == MessageImportance.High || mime.XPriority < XMessagePriority.Normal ? MailPriority.High
+                    : mime.Importance == MessageImportance.Low || mime.XPriority > XMessagePriority.Normal ? MailPriority.Low : MailPriority.Normal
             };
-            m.To.AddRange(mm.To.Mailboxes.Select(MailAddress.FromMailbox));
-            m.CC.AddRange(mm.Cc.Mailboxes.Select(MailAddress.FromMailbox));
-            m.AddParts(mm.Body, false);
-            m.Body ??= m.HtmlBody == null ? "" : WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(m.HtmlBody, @"<(script|style)\b.*?</\1\s*>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase), "<[^>]*>", " ")).Trim();
-            return m;
+            message.To.AddRange(mime.To.Mailboxes.Select(MailAddress.FromMailbox));
+            message.CC.AddRange(mime.Cc.Mailboxes.Select(MailAddress.FromMailbox));
+            message.AddParts(mime.Body, false);
+            message.Body ??= message.HtmlBody == null ? "" : WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(message.HtmlBody, @"<(script|style)\b.*?</\1\s*>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase), "<[^>]*>", " ")).Trim();
+            return message;
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace Aspose.Email
         {
             using (var msg = new Msg.Storage.Message(stream, FileAccess.Read, true))
             {
-                var m = new MailMessage
+                var message = new MailMessage
                 {
                     Subject = msg.Subject,
                     Body = msg.BodyText,
@@ -198,11 +198,11 @@ namespace Aspose.Email
                 };
                 if (!string.IsNullOrEmpty(msg.Sender?.Email))
                 {
-                    m.From = new MailAddress(msg.Sender.Email, msg.Sender.DisplayName);
+                    message.From = new MailAddress(msg.Sender.Email, msg.Sender.DisplayName);
                 }
                 foreach (var r in msg.Recipients)
                 {
-                    (r.Type == Msg.RecipientType.To ? m.To : r.Type == Msg.RecipientType.Cc ? m.CC : null)?.Add(new MailAddress(r.Email ?? "", r.DisplayName));
+                    (r.Type == Msg.RecipientType.To ? message.To : r.Type == Msg.RecipientType.Cc ? message.CC : null)?.Add(new MailAddress(r.Email ?? "", r.DisplayName));
                 }
                 foreach (var a in msg.Attachments)
                 {
@@ -211,11 +211,11 @@ namespace Aspose.Email
                         string type = at.MimeType ?? MimeTypes.GetMimeType(at.FileName ?? "");
                         if (at.IsInline && !string.IsNullOrEmpty(at.ContentId))
                         {
-                            m.LinkedResources.Add(new LinkedResource(at.Data, type, at.FileName, at.ContentId, null));
+                            message.LinkedResources.Add(new LinkedResource(at.Data, type, at.FileName, at.ContentId, null));
                         }
                         else
                         {
-                            m.Attachments.Add(new Attachment(at.FileName ?? "", at.Data, type, at.IsInline ? "inline" : "attachment"));
+                            message.Attachments.Add(new Attachment(at.FileName ?? "", at.Data, type, at.IsInline ? "inline" : "attachment"));
                         }
                     }
                     else if (a is Msg.Storage.Message embedded)
@@ -223,36 +223,36 @@ namespace Aspose.Email
                         using (var ms = new MemoryStream())
                         {
                             embedded.Save(ms);
-                            m.Attachments.Add(new Attachment(embedded.FileName ?? "", ms.ToArray(), "application/vnd.ms-outlook", "attachment"));
+                            message.Attachments.Add(new Attachment(embedded.FileName ?? "", ms.ToArray(), "application/vnd.ms-outlook", "attachment"));
                         }
                     }
                 }
-                m.Body ??= "";
-                return m;
+                message.Body ??= "";
+                return message;
             }
         }
 
         /// <summary>A MIME message holding this message's header fields.</summary>
         private MimeMessage NewMime()
         {
-            var mm = new MimeMessage();
+            var mime = new MimeMessage();
             if (From != null)
             {
-                mm.From.Add(From.ToMailbox());
+                mime.From.Add(From.ToMailbox());
             }
-            mm.To.AddRange(To.Select(a => a.ToMailbox()));
-            mm.Cc.AddRange(CC.Select(a => a.ToMailbox()));
-            mm.Subject = Subject ?? "";
+            mime.To.AddRange(To.Select(a => a.ToMailbox()));
+            mime.Cc.AddRange(CC.Select(a => a.ToMailbox()));
+            mime.Subject = Subject ?? "";
             if (Date != DateTime.MinValue)
             {
-                mm.Date = Date;
+                mime.Date = Date;
             }
             if (!string.IsNullOrEmpty(MessageId))
             {
-                mm.MessageId = MessageId;
+                mime.MessageId = MessageId;
             }
-            mm.Importance = Priority == MailPriority.High ? MessageImportance.High : Priority == MailPriority.Low ? MessageImportance.Low : MessageImportance.Normal;
-            return mm;
+            mime.Importance = Priority == MailPriority.High ? MessageImportance.High : Priority == MailPriority.Low ? MessageImportance.Low : MessageImportance.Normal;
+            return mime;
         }
 
         internal MimeMessage ToMime()
@@ -261,40 +261,40 @@ namespace Aspose.Email
             {
                 return source;
             }
-            var mm = NewMime();
-            var bb = new BodyBuilder { TextBody = Body, HtmlBody = HtmlBody };
+            var mime = NewMime();
+            var builder = new BodyBuilder { TextBody = Body, HtmlBody = HtmlBody };
             foreach (var view in AlternateViews)
             {
                 if (view.ContentType.MediaType == "text/html")
                 {
-                    bb.HtmlBody ??= view.Content;
+                    builder.HtmlBody ??= view.Content;
                 }
                 else
                 {
-                    bb.TextBody ??= view.Content;
+                    builder.TextBody ??= view.Content;
                 }
-                view.LinkedResources.ForEach(r => r.AddTo(bb));
+                view.LinkedResources.ForEach(r => r.AddTo(builder));
             }
-            LinkedResources.ForEach(r => r.AddTo(bb));
+            LinkedResources.ForEach(r => r.AddTo(builder));
             foreach (var a in Attachments)
             {
-                bb.Attachments.Add(a.Name, a.Data, MimeKit.ContentType.Parse(a.ContentType.MediaType));
+                builder.Attachments.Add(a.Name, a.Data, MimeKit.ContentType.Parse(a.ContentType.MediaType));
             }
-            mm.Body = bb.ToMessageBody();
-            return mm;
+            mime.Body = builder.ToMessageBody();
+            return mime;
         }
 
         /// <summary>MHTML: the header fields and the body as one HTML page, with its linked resources.</summary>
         private MimeMessage ToMht()
         {
-            var mm = NewMime();
+            var mime = NewMime();
             string E(string s) => WebUtility.HtmlEncode(s ?? "");
             string header = $"<div>From: {E(From?.ToString())}<br>Sent: {(Date == DateTime.MinValue ? "" : Date.ToLocalTime().ToString("f"))}<br>To: {E(string.Join("; ", To))}<br>"
                 + (CC.Count > 0 ? $"Cc: {E(string.Join("; ", CC))}<br>" : "") + $"Subject: {E(Subject)}</div><hr>";
-            var bb = new BodyBuilder { HtmlBody = header + (HtmlBody ?? "<pre>" + E(Body) + "</pre>") };
-            LinkedResources.ForEach(r => r.AddTo(bb));
-            mm.Body = bb.ToMessageBody();
-            return mm;
+            var builder = new BodyBuilder { HtmlBody = header + (HtmlBody ?? "<pre>" + E(Body) + "</pre>") };
+            LinkedResources.ForEach(r => r.AddTo(builder));
+            mime.Body = builder.ToMessageBody();
+            return mime;
         }
     }
 
@@ -303,13 +303,13 @@ namespace Aspose.Email
     {
         internal MessageSummary(Stream stream)
         {
-            var h = HeaderList.Load(stream);
-            Subject = h[HeaderId.Subject];
-            MessageId = h[HeaderId.MessageId]?.Trim().Trim('<', '>');
-            From = MailAddressCollection.Parse(h[HeaderId.From]).FirstOrDefault();
-            To = MailAddressCollection.Parse(h[HeaderId.To]);
-            CC = MailAddressCollection.Parse(h[HeaderId.Cc]);
-            Date = DateUtils.TryParse(h[HeaderId.Date] ?? "", out var d) ? d.UtcDateTime : DateTime.MinValue;
+            var headers = HeaderList.Load(stream);
+            Subject = headers[HeaderId.Subject];
+            MessageId = headers[HeaderId.MessageId]?.Trim().Trim('<', '>');
+            From = MailAddressCollection.Parse(headers[HeaderId.From]).FirstOrDefault();
+            To = MailAddressCollection.Parse(headers[HeaderId.To]);
+            CC = MailAddressCollection.Parse(headers[HeaderId.Cc]);
+            Date = DateUtils.TryParse(headers[HeaderId.Date] ?? "", out var d) ? d.UtcDateTime : DateTime.MinValue;
         }
 
         internal string Subject, MessageId;

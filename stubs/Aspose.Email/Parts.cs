@@ -138,9 +138,9 @@ namespace Aspose.Email
         /// <summary>The Content-Location of the part, if any.</summary>
         public Uri ContentLink { get; }
 
-        internal void AddTo(BodyBuilder bb)
+        internal void AddTo(BodyBuilder builder)
         {
-            var part = bb.LinkedResources.Add(ContentType.Name ?? ContentId ?? "resource", Data, MimeKit.ContentType.Parse(ContentType.MediaType));
+            var part = builder.LinkedResources.Add(ContentType.Name ?? ContentId ?? "resource", Data, MimeKit.ContentType.Parse(ContentType.MediaType));
             part.ContentId = string.IsNullOrEmpty(ContentId) ? MimeKit.Utils.MimeUtils.GenerateMessageId() : ContentId;
             part.ContentLocation = ContentLink;
         }

@@ -130,16 +130,16 @@ namespace GraphStandIn
             string path = q < 0 ? raw : raw.Substring(0, q);
             Dictionary<string, string> query = (q < 0 ? "" : raw.Substring(q + 1)).Split('&', StringSplitOptions.RemoveEmptyEntries)
                 .Select(p => p.Split('=', 2)).ToDictionary(p => Uri.UnescapeDataString(p[0]), p => p.Length > 1 ? Uri.UnescapeDataString(p[1]) : "");
-            string[] seg = path.Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
+            string[] segments = path.Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
             string body = new StreamReader(request.InputStream).ReadToEnd();
             JsonElement json = body.Length > 0 ? JsonDocument.Parse(body).RootElement : default;
-            if (seg.Length < 5 || seg[0] != "v1.0" || seg[1] != "users")
+            if (segments.Length < 5 || segments[0] != "v1.0" || segments[1] != "users")
                 return Reply(ctx, 400, Error("BadRequest", "Unsupported request " + path));
 
-            string route = request.HttpMethod + " " + seg[3] + (seg.Length > 5 ? "/" + seg[5] : "");
-            if (seg[3] == "mailFolders")
+            string route = request.HttpMethod + " " + segments[3] + (segments.Length > 5 ? "/" + segments[5] : "");
+            if (segments[3] == "mailFolders")
             {
-                string dir = FolderPath(seg[4]);
+                string dir = FolderPath(segments[4]);
                 if (dir == null || !Directory.Exists(dir))
                     return NotFound(ctx);
 
@@ -175,9 +175,9 @@ namespace GraphStandIn
                         return Page(ctx, path, query, messages);
                 }
             }
-            else if (seg[3] == "messages")
+            else if (segments[3] == "messages")
             {
-                string file = Decode(seg[4], 'M');
+                string file = Decode(segments[4], 'M');
                 if (file == null || !File.Exists(file))
                     return NotFound(ctx);
 
