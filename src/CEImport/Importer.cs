@@ -554,7 +554,7 @@ namespace CEImport
                                     // ActiveServiceSettings.HostName.
                                     var accts = CEBaseSettings.AccountList.Where(p => p.Enabled && p.AssignedServices.Any(q => q.Equals(LicenseSettings.ServerName + "[" + serviceIndex.ToString() + "]", StringComparison.OrdinalIgnoreCase) || q.Equals(LicenseSettings.ServerName + "[ALL]", StringComparison.OrdinalIgnoreCase) || q.Equals(LicenseSettings.ServerName, StringComparison.OrdinalIgnoreCase) || q.Equals("[ALL]", StringComparison.OrdinalIgnoreCase)));
                                     AddBlockMessage("Number of accounts enabled for this service: " + accts.Count().ToString(), 0);
-                                    foreach (var accId in accts)
+                                    foreach (var account in accts)
                                     {
                                         if (!CheckMemoryValid())
                                         {
@@ -571,26 +571,26 @@ namespace CEImport
                                             return;
                                         }
 
-                                        AddMessage("Validating account: " + accId.Name, 0);
+                                        AddMessage("Validating account: " + account.Name, 0);
 
-                                        if (!ValidateAccount(accId))
+                                        if (!ValidateAccount(account))
                                         {
                                             cts.Cancel();
-                                            throw new Exceptions.InvalidAccountException("Account '" + accId.Name + "' is not valid!");
+                                            throw new Exceptions.InvalidAccountException("Account '" + account.Name + "' is not valid!");
                                         }
-                                        AddBlockMessage("Connecting to " + (accId.Application == Applications.Folder ? "folder" : "mailserver") + ": " + accId.HostName, 0);
+                                        AddBlockMessage("Connecting to " + (account.Application == Applications.Folder ? "folder" : "mailserver") + ": " + account.HostName, 0);
 
                                         try
                                         {
-                                            switch (accId.AccountType)
+                                            switch (account.AccountType)
                                             {
                                                 case AccountTypes.FileSystem:
                                                     FileSystemConnector fsc = new FileSystemConnector(this, false, progress, cts.Token);
-                                                    fsc.Import(accId, true, "", objImported);
+                                                    fsc.Import(account, true, "", objImported);
                                                     break;
                                                 case AccountTypes.Pst:
                                                     progress.Report(new ProgressMessage("Retrieving PST files..."));
-                                                    List<CEFileInfo> lstPstFiles = ListPstFiles(accId, accId.HostName);
+                                                    List<CEFileInfo> lstPstFiles = ListPstFiles(account, account.HostName);
                                                     int pstFileCount = lstPstFiles.Count;
                                                     progress.Report(new ProgressMessage("PST File count: " + pstFileCount.ToString()));
 
@@ -640,7 +640,7 @@ namespace CEImport
 
 
                                                             PstConnector pstc = new PstConnector(this, false, progress, cts.Token);
-                                                            pstc.Import(accId, i, true, "", objImported, fileName);
+                                                            pstc.Import(account, i, true, "", objImported, fileName);
                                                         }
                                                         catch (Exception)
                                                         {
@@ -650,7 +650,7 @@ namespace CEImport
                                                     }
                                                     break;
                                                 case AccountTypes.Exchange:
-                                                    for (int i = 0; i < accId.MailAccountUsers.Count; i++)
+                                                    for (int i = 0; i < account.MailAccountUsers.Count; i++)
                                                     {
                                                         if (cts.Token.IsCancellationRequested)
                                                         {
@@ -662,11 +662,11 @@ namespace CEImport
                                                             return;
                                                         }
 
-                                                        if (accId.MailAccountUsers[i].Enabled)
+                                                        if (account.MailAccountUsers[i].Enabled)
                                                         {
-                                                            BaseMailConnector mailConnector = MailConnectorFactory.Create(accId, this, false, progress, cts.Token);
-                                                            mailConnector.Import(accId, i, true, "", objImported);
-                                                            if (accId.RemoveEmptyParentFolder)
+                                                            BaseMailConnector mailConnector = MailConnectorFactory.Create(account, this, false, progress, cts.Token);
+                                                            mailConnector.Import(account, i, true, "", objImported);
+                                                            if (account.RemoveEmptyParentFolder)
                                                             {
                                                                 mailConnector.RemoveEmptyParentFolders();
                                                             }
@@ -676,7 +676,7 @@ namespace CEImport
                                                 case AccountTypes.Api:
                                                     break;
                                                 default:
-                                                    throw new Exception("Unhandled account type: " + accId.AccountType.ToString());
+                                                    throw new Exception("Unhandled account type: " + account.AccountType.ToString());
                                             }
 
                                             // The licence file is updated after each account that
@@ -1785,8 +1785,8 @@ namespace CEImport
 
                             if (locator != null && locator == loc)
                             {
-                                var lTop = field.Alternatives.First().Line.Left;
-                                var lLeft = field.Alternatives.First().Line.Top;
+                                var lLeft = field.Alternatives.First().Line.Left;
+                                var lTop = field.Alternatives.First().Line.Top;
                                 var lWidth = field.Alternatives.First().Line.Width;
                                 var lHeight = field.Alternatives.First().Line.Height;
                                 var iPage = field.Alternatives.First().Line.PageIndex + 1;
@@ -2034,8 +2034,8 @@ namespace CEImport
                                                         new OleDbParameter("@anchorTopLeftDistanceX", fieldTopLeft!=null?field.Alternatives[0].Line.Left-fieldTopLeft.Left:0),
                                                         new OleDbParameter("@anchorTopLeftDistanceY", fieldTopLeft!=null?field.Alternatives[0].Line.Top-fieldTopLeft.Top:0),
 
-                                                        new OleDbParameter("@left", lTop),
-                                                        new OleDbParameter("@top", lLeft),
+                                                        new OleDbParameter("@left", lLeft),
+                                                        new OleDbParameter("@top", lTop),
                                                         new OleDbParameter("@width", lWidth),
                                                         new OleDbParameter("@height", lHeight),
                                                         });
@@ -2075,8 +2075,8 @@ namespace CEImport
                                                         new OleDbParameter("@anchorTopLeftDistanceX", fieldTopLeft!=null?field.Alternatives[0].Line.Left-fieldTopLeft.Left:0),
                                                         new OleDbParameter("@anchorTopLeftDistanceY", fieldTopLeft!=null?field.Alternatives[0].Line.Top-fieldTopLeft.Top:0),
 
-                                                        new OleDbParameter("@left", lTop),
-                                                        new OleDbParameter("@top", lLeft),
+                                                        new OleDbParameter("@left", lLeft),
+                                                        new OleDbParameter("@top", lTop),
                                                         new OleDbParameter("@width", lWidth),
                                                         new OleDbParameter("@height", lHeight),
                                                 });
