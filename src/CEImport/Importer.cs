@@ -73,9 +73,8 @@ namespace CEImport
             //Setup app config file
 
             var assemblyLocation = Path.GetDirectoryName(System.Uri.UnescapeDataString(new UriBuilder(Assembly.GetExecutingAssembly().Location).Path));
-            var configPath = Path.Combine(assemblyLocation);
             Configuration = new ConfigurationBuilder()
-                        .SetBasePath(configPath)
+                        .SetBasePath(assemblyLocation)
                         .AddJsonFile("octobox.appsettings.json", optional: false, reloadOnChange: true)
                         .Build();
 
@@ -915,7 +914,7 @@ namespace CEImport
                     {
                         AddBlockMessage($"[{Dns.GetHostName()}] Resuming rulematch pending processId: {batch.ProcessId}", batch.ProcessId);
 
-                        docProcess = (BaseDocumentProcess)Crypto.DeserializeDocProcess<BaseDocumentProcess>(processFile);
+                        docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(processFile);
                         docProcess.EntityProcess = entityPreProcess;
 
                         // The larger of the stored and the database counts is kept, so pages
@@ -1119,7 +1118,7 @@ namespace CEImport
                             try
                             {
                                 progress.Report(new ProgressMessage($"Attempting deletion of batch {batch.ProcessId} based on process file {processFile}", batch.ProcessId));
-                                docProcess = (BaseDocumentProcess)Crypto.DeserializeDocProcess<BaseDocumentProcess>(processFile);
+                                docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(processFile);
                                 docProcess.EntityProcess = entityPreProcess;
 
                                 dataHandler.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = CECommon.ActivityTypes.Monitor }, ActiveServiceSettings.DisplayName, false, null);
@@ -1214,7 +1213,7 @@ namespace CEImport
                             try
                             {
                                 progress.Report(new ProgressMessage($"Attempting reprocess of batch {batch.ProcessId} based on process file {processFile}", batch.ProcessId));
-                                docProcess = (BaseDocumentProcess)Crypto.DeserializeDocProcess<BaseDocumentProcess>(processFile);
+                                docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(processFile);
                                 docProcess.EntityProcess = entityPreProcess;
 
                                 dataHandler.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = CECommon.ActivityTypes.Monitor }, ActiveServiceSettings.DisplayName, false, null);
@@ -1308,7 +1307,7 @@ namespace CEImport
                         {
                             AddBlockMessage($"[{Dns.GetHostName()}] Resuming externally processed processId: {batch.ProcessId}", batch.ProcessId);
                         }
-                        docProcess = (BaseDocumentProcess)Crypto.DeserializeDocProcess<BaseDocumentProcess>(processFile);
+                        docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(processFile);
                         docProcess.EntityProcess = entityPreProcess;
 
                         docProcess.PageCount = Math.Max(docProcess.PageCount, docProcess.EntityProcess.PageCount);
@@ -1724,9 +1723,9 @@ namespace CEImport
                 handledLocators.Clear();
 
                 //Export locators
-                foreach (var all in doc.ExtractionResults.Results)
+                foreach (var result in doc.ExtractionResults.Results)
                 {
-                    var locator = all.ExtractionField.Locator;
+                    var locator = result.ExtractionField.Locator;
                     ITrainable loc = locator as ITrainable;
                     if (locator is CEActExtraction.Settings.ExtractionTypes.ComboLocator combo)
                     {
@@ -2376,9 +2375,8 @@ namespace CEImport
             if (validationResults.Count() > 0)
             {
                 AddErrMessage(string.Format("Account '{0}' is not valid:", account.Name), new Exception(), null, false);
-                var error = "";
                 PrintValidateResults(validationResults, 0);
-                AddErrMessage(string.Format("\t{0}", "This account contains errors and will not be processed"), new Exception("This account contains errors and will not be processed<br /><br />" + error), null, true);
+                AddErrMessage(string.Format("\t{0}", "This account contains errors and will not be processed"), new Exception("This account contains errors and will not be processed<br /><br />"), null, true);
                 return false;
             }
 
@@ -2400,13 +2398,12 @@ namespace CEImport
                 if (valResBottom.Any(p => !p.ErrString.StartsWith("Error loading database preview")))
                 {
                     AddErrMessage(string.Format("Configuration is not valid"), new Exception(), null, false);
-                    var error = "";
                     PrintValidateResults(valResBottom, 0);
                     var cntDb = CheckDBFailures();
                     // The error is mailed only on attempts 1, 2, 4, 8, 16, 32 and 60, and on every
                     // 60th attempt after that.
                     var sendMail = new int[] { 1, 2, 4, 8, 16, 32, 60 }.Contains(cntDb) || (cntDb % 60 == 0 && cntDb / 60 > 0);
-                    AddErrMessage(string.Format("\t{0}", "This configuration contains errors and will not be processed. Service will attempt to restart itself (Attempt #" + cntDb + "!"), new Exception($"This configuration contains errors and will not be processed. Service will attempt to restart itself (Attempt #{cntDb})!<br /><br />" + error), null, sendMail);
+                    AddErrMessage(string.Format("\t{0}", "This configuration contains errors and will not be processed. Service will attempt to restart itself (Attempt #" + cntDb + "!"), new Exception($"This configuration contains errors and will not be processed. Service will attempt to restart itself (Attempt #{cntDb})!<br /><br />"), null, sendMail);
                     return ValidationResult.ErrorRestartRequired;
                 }
                 else
@@ -2451,12 +2448,12 @@ namespace CEImport
                                         continue;
                                     }
 
-                                    if (((CEActValidation.Settings.ValidationSettings)vSet).BatchValFields.Any(p => p.ValidationRuleId == err.ObjectId || p.ValidationRuleId2 == err.ObjectId))
+                                    if (vSet.BatchValFields.Any(p => p.ValidationRuleId == err.ObjectId || p.ValidationRuleId2 == err.ObjectId))
                                     {
                                         ProfilesCollection.WorkflowProfiles.Where(p => ((Workflow)p).HasProfileId(vSet.Id)).ToList().ForEach(r => UnprocessableWorkflowIds.Add(r.Id));
                                     }
 
-                                    if (((CEActValidation.Settings.ValidationSettings)vSet).DocumentValFields.Any(p => p.ValidationRuleId == err.ObjectId || p.ValidationRuleId2 == err.ObjectId))
+                                    if (vSet.DocumentValFields.Any(p => p.ValidationRuleId == err.ObjectId || p.ValidationRuleId2 == err.ObjectId))
                                     {
                                         ProfilesCollection.WorkflowProfiles.Where(p => ((Workflow)p).HasProfileId(vSet.Id)).ToList().ForEach(r => UnprocessableWorkflowIds.Add(r.Id));
                                     }
@@ -2733,14 +2730,14 @@ namespace CEImport
             return numSet;
         }
 
-        protected void PurgeArchives(ReportDataHandler mrdh)
+        protected void PurgeArchives(ReportDataHandler dataHandler)
         {
             // Purging runs only on the server whose id matches PurgeServerId. An all-zero id turns
             // purging off.
             if (!BaseSettings.ArchivePurgeSettings.PurgeServerId.Equals(new Guid()) && BaseSettings.ArchivePurgeSettings.PurgeServerId.Equals(LicenseSettings.ServerId))
             {
                 AddBlockMessage("Execute purging", 0);
-                var history = mrdh.PurgeArchives(baseSettings.DataBaseSettings, 0, baseSettings.ArchivePurgeSettings);
+                var history = dataHandler.PurgeArchives(baseSettings.DataBaseSettings, 0, baseSettings.ArchivePurgeSettings);
 
                 if (history == null)
                 {
@@ -2941,10 +2938,10 @@ namespace CEImport
         {
             var reg = @"<img src="".*?""";
             var matches = System.Text.RegularExpressions.Regex.Matches(bodyHeader, reg);
-            foreach (System.Text.RegularExpressions.Match iv in matches)
+            foreach (System.Text.RegularExpressions.Match match in matches)
             {
-                var imgPath = iv.Value.Replace("<img src=", "").Replace("'", "").Replace("\"", "").ToLower();
-                if (!iv.Value.ToLower().Contains("http://") && !iv.Value.ToLower().Contains("https://"))
+                var imgPath = match.Value.Replace("<img src=", "").Replace("'", "").Replace("\"", "").ToLower();
+                if (!match.Value.ToLower().Contains("http://") && !match.Value.ToLower().Contains("https://"))
                 {
                     if (!System.IO.File.Exists(imgPath))
                     {
@@ -2980,7 +2977,7 @@ namespace CEImport
 
                     Aspose.Email.LinkedResource cImgAttach = new Aspose.Email.LinkedResource(imgPath, imgType);
                     cImgAttach.ContentId = System.IO.Path.GetFileNameWithoutExtension(imgPath);
-                    bodyHeader = bodyHeader.Replace(iv.Value, "<img src=cid:" + cImgAttach.ContentId);
+                    bodyHeader = bodyHeader.Replace(match.Value, "<img src=cid:" + cImgAttach.ContentId);
                     msg.LinkedResources.Add(cImgAttach);
                 }
             }
