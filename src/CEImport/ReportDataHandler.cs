@@ -545,7 +545,7 @@ namespace CEImport
                     entity.ActiveServiceId = null;
                     entity.LastAccessed = null;
                     //add attachment records
-                    foreach (var d in ((IImportInfo)importInfo).Children.Where(p => p.MailAttachmentType == MailAttachmentTypes.Message))
+                    foreach (var d in importInfo.Children.Where(p => p.MailAttachmentType == MailAttachmentTypes.Message))
                     {
                         // Without IsStoreInfoAttachments only the extension is kept. For example,
                         // "report:2024.pdf" becomes ".pdf" after invalid characters are stripped.
@@ -622,9 +622,9 @@ namespace CEImport
                         // A new index entry is saved at once and marks the import for reindexing.
                         // PropGuid ties the import to the new row.
                         context.SaveChanges();
-                        ((ImportInfo)importInfo).NeedsReindexing = true;
+                        mi.NeedsReindexing = true;
 
-                        ((ImportInfo)importInfo).PropGuid = entity.Id;
+                        mi.PropGuid = entity.Id;
                     }
                     catch(Exception ex) 
                     {
@@ -634,12 +634,12 @@ namespace CEImport
                     }
                 }else
                 {
-                    ((ImportInfo)importInfo).PropAuthor = entity.MetaAuthor;
-                    ((ImportInfo)importInfo).PropTitle = entity.MetaTitle;
-                    ((ImportInfo)importInfo).PropDateLastSaved = entity.MetaDateLastChanged;
-                    ((ImportInfo)importInfo).PropDateCreated = entity.MetaDateCreated;
-                    ((ImportInfo)importInfo).PropLastSavedBy = entity.MetaLastSavedBy;
-                    ((ImportInfo)importInfo).PropGuid = entity.Id;
+                    mi.PropAuthor = entity.MetaAuthor;
+                    mi.PropTitle = entity.MetaTitle;
+                    mi.PropDateLastSaved = entity.MetaDateLastChanged;
+                    mi.PropDateCreated = entity.MetaDateCreated;
+                    mi.PropLastSavedBy = entity.MetaLastSavedBy;
+                    mi.PropGuid = entity.Id;
                 }
 
                 // The stored mirror name holds the alias; it is mapped back to the real mirror
@@ -2713,11 +2713,9 @@ namespace CEImport
 
                 using SqlDbContext context = GetDbContext(dbSettings);
 
-                var test = context.ProcessSteps.Where(p => p.Process.Id == processId
+                return context.ProcessSteps.Where(p => p.Process.Id == processId
                         && p.ActivityType != ActivityTypes.MonitorAction && !string.IsNullOrEmpty(p.ObjectPath))
                         .ToList();
-
-                return test;
             }
             catch (StateOutOfSynchException)
             {
