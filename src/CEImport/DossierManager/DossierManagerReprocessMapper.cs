@@ -72,7 +72,7 @@ namespace CEImport.DossierManager
 
             att.UserFileName = metadata.UserFileName;
             att.DocumentIdExternal = metadata.DossierDocumentId;
-            att.DocumentIdExternalInt = (long?)metadata.DossierDocumentIdInt;
+            att.DocumentIdExternalInt = metadata.DossierDocumentIdInt;
             att.DossierDocumentParentId = metadata.DossierDocumentParentId;
             att.DossierDocumentIsExcluded = metadata.IsExcluded;
             att.DossierDocumentIsParent = metadata.IsParent;
