@@ -1587,12 +1587,12 @@ namespace CEImport
                 {
                     // An account guid may belong to one project only. A match in another project
                     // stops the sync with an exception.
-                    var na = context.Accounts
+                    var otherProjectAccount = context.Accounts
                             .Include(p => p.Project)
                             .FirstOrDefault(p => p.AccountGuid == acc.Id && p.Project.Id != project.Id);
-                    if(na != null)
+                    if(otherProjectAccount != null)
                     {
-                        throw new Exception($"Account {acc.Name} with Guid {acc.Id} already exist in another project with id {na.Project.Id}");
+                        throw new Exception($"Account {acc.Name} with Guid {acc.Id} already exist in another project with id {otherProjectAccount.Project.Id}");
                     }
                 }
 
@@ -1719,11 +1719,11 @@ namespace CEImport
                                 // An unknown activity type stops the whole sync.
                                 throw new Exception("Unhandled ActivityType: " + act.ActivityType);
                         }
-                        var na = context.ExecutionContainers.Include(p => p.Project)
+                        var otherProjectContainer = context.ExecutionContainers.Include(p => p.Project)
                                 .FirstOrDefault(p => p.ContainerGuid == act.Id && p.Project.Id != project.Id);
-                        if (na != null)
+                        if (otherProjectContainer != null)
                         {
-                            throw new Exception($"Execution container {act.Name} with Guid {act.Id} already exist in another project with id {na.Project.Id}");
+                            throw new Exception($"Execution container {act.Name} with Guid {act.Id} already exist in another project with id {otherProjectContainer.Project.Id}");
                         }
                         var ea = context.ExecutionContainers
                             .FirstOrDefault(p => p.ContainerGuid.Equals(act.Id) && p.Project.Id == project.Id);
