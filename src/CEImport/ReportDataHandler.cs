@@ -545,7 +545,7 @@ namespace CEImport
                     entity.ActiveServiceId = null;
                     entity.LastAccessed = null;
                     //add attachment records
-                    foreach (var d in ((IImportInfo)importInfo).Children.Where(p => p.MailAttachmentType == MailAttachmentTypes.Message))
+                    foreach (var d in importInfo.Children.Where(p => p.MailAttachmentType == MailAttachmentTypes.Message))
                     {
                         // Without IsStoreInfoAttachments only the extension is kept. For example,
                         // "report:2024.pdf" becomes ".pdf" after invalid characters are stripped.
@@ -622,9 +622,9 @@ namespace CEImport
                         // A new index entry is saved at once and marks the import for reindexing.
                         // PropGuid ties the import to the new row.
                         context.SaveChanges();
-                        ((ImportInfo)importInfo).NeedsReindexing = true;
+                        mi.NeedsReindexing = true;
 
-                        ((ImportInfo)importInfo).PropGuid = entity.Id;
+                        mi.PropGuid = entity.Id;
                     }
                     catch(Exception ex) 
                     {
@@ -634,12 +634,12 @@ namespace CEImport
                     }
                 }else
                 {
-                    ((ImportInfo)importInfo).PropAuthor = entity.MetaAuthor;
-                    ((ImportInfo)importInfo).PropTitle = entity.MetaTitle;
-                    ((ImportInfo)importInfo).PropDateLastSaved = entity.MetaDateLastChanged;
-                    ((ImportInfo)importInfo).PropDateCreated = entity.MetaDateCreated;
-                    ((ImportInfo)importInfo).PropLastSavedBy = entity.MetaLastSavedBy;
-                    ((ImportInfo)importInfo).PropGuid = entity.Id;
+                    mi.PropAuthor = entity.MetaAuthor;
+                    mi.PropTitle = entity.MetaTitle;
+                    mi.PropDateLastSaved = entity.MetaDateLastChanged;
+                    mi.PropDateCreated = entity.MetaDateCreated;
+                    mi.PropLastSavedBy = entity.MetaLastSavedBy;
+                    mi.PropGuid = entity.Id;
                 }
 
                 // The stored mirror name holds the alias; it is mapped back to the real mirror
@@ -1587,12 +1587,12 @@ namespace CEImport
                 {
                     // An account guid may belong to one project only. A match in another project
                     // stops the sync with an exception.
-                    var na = context.Accounts
+                    var otherProjectAccount = context.Accounts
                             .Include(p => p.Project)
                             .FirstOrDefault(p => p.AccountGuid == acc.Id && p.Project.Id != project.Id);
-                    if(na != null)
+                    if(otherProjectAccount != null)
                     {
-                        throw new Exception($"Account {acc.Name} with Guid {acc.Id} already exist in another project with id {na.Project.Id}");
+                        throw new Exception($"Account {acc.Name} with Guid {acc.Id} already exist in another project with id {otherProjectAccount.Project.Id}");
                     }
                 }
 
@@ -1719,11 +1719,11 @@ namespace CEImport
                                 // An unknown activity type stops the whole sync.
                                 throw new Exception("Unhandled ActivityType: " + act.ActivityType);
                         }
-                        var na = context.ExecutionContainers.Include(p => p.Project)
+                        var otherProjectContainer = context.ExecutionContainers.Include(p => p.Project)
                                 .FirstOrDefault(p => p.ContainerGuid == act.Id && p.Project.Id != project.Id);
-                        if (na != null)
+                        if (otherProjectContainer != null)
                         {
-                            throw new Exception($"Execution container {act.Name} with Guid {act.Id} already exist in another project with id {na.Project.Id}");
+                            throw new Exception($"Execution container {act.Name} with Guid {act.Id} already exist in another project with id {otherProjectContainer.Project.Id}");
                         }
                         var ea = context.ExecutionContainers
                             .FirstOrDefault(p => p.ContainerGuid.Equals(act.Id) && p.Project.Id == project.Id);
@@ -2713,11 +2713,9 @@ namespace CEImport
 
                 using SqlDbContext context = GetDbContext(dbSettings);
 
-                var test = context.ProcessSteps.Where(p => p.Process.Id == processId
+                return context.ProcessSteps.Where(p => p.Process.Id == processId
                         && p.ActivityType != ActivityTypes.MonitorAction && !string.IsNullOrEmpty(p.ObjectPath))
                         .ToList();
-
-                return test;
             }
             catch (StateOutOfSynchException)
             {
