@@ -84,7 +84,7 @@ namespace CEImport.Settings
         public ActivityContainer()
         {
             Id = Guid.NewGuid();
-            AssignedDocumentTypeIds.Add(new Guid("11111111-1111-1111-1111-111111111111"));
+            AssignedDocumentTypeIds.Add(DocumentType.UnclassifiedId);
             ActivityConditionSettings = new ActivityConditionSettings();
             EndPoints = new List<WorkflowEndPoint>();
         }

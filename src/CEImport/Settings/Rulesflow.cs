@@ -115,7 +115,7 @@ namespace CEImport.Settings
                             {
                                 // A condition node needs two endpoints, one per outcome; fewer
                                 // than two throws and is reported by the catch below.
-                                if (activity.EndPoints[0].TargetId == new Guid("00000000-0000-0000-0000-000000000000") || activity.EndPoints[1].TargetId == new Guid("00000000-0000-0000-0000-000000000000"))
+                                if (activity.EndPoints[0].TargetId == Guid.Empty || activity.EndPoints[1].TargetId == Guid.Empty)
                                 {
                                     results.Add(new ValidateResult("Rule condition '" + activity.Name + "' must have both endpoints set", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Rulesflow));
                                 }
@@ -124,7 +124,7 @@ namespace CEImport.Settings
                         case ActivityTypes.StartNode:
                             // An empty Guid target counts as unset, the same as a missing
                             // endpoint.
-                            if (activity.SingleEndPoint != null && activity.SingleEndPoint.TargetId != new Guid("00000000-0000-0000-0000-000000000000"))
+                            if (activity.SingleEndPoint != null && activity.SingleEndPoint.TargetId != Guid.Empty)
                             {
                                 //ok
                             }
@@ -149,7 +149,7 @@ namespace CEImport.Settings
             {
                 foreach (var endpoint in activity.EndPoints)
                 {
-                    if (endpoint.TargetId != new Guid("00000000-0000-0000-0000-000000000000"))
+                    if (endpoint.TargetId != Guid.Empty)
                     {
                         references.Add(endpoint.TargetId);
                     }

@@ -282,7 +282,7 @@ namespace CEImport.Settings
         private static void ResetAssignedDocumentTypes(IActivityContainer activity)
         {
             activity.AssignedDocumentTypeIds.Clear();
-            activity.AssignedDocumentTypeIds.Add(new Guid("11111111-1111-1111-1111-111111111111"));
+            activity.AssignedDocumentTypeIds.Add(DocumentType.UnclassifiedId);
             activity.IsEnableAssignedDocumentTypes = false;
         }
 
