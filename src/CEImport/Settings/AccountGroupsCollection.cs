@@ -32,7 +32,7 @@ namespace CEImport.Settings
 		{
 			// Returns a clone so edits don't touch the shared list; First throws if the id is
 			// missing.
-			return ObjectCopier.Clone(items.First(a => a.Id == id)) as AccountGroup;
+			return ObjectCopier.Clone(items.First(a => a.Id == id));
 		}
 
 		public static XmlDocument SaveToXml(XmlDocument xml, XmlNode xnNodeItems)
@@ -142,7 +142,7 @@ namespace CEImport.Settings
 				foreach (var res in item.Validate(ids))
 				{
 					res.ObjectId = item.Id;
-					res.ObjectTypeString = item.GetType().Name.ToString();
+					res.ObjectTypeString = item.GetType().Name;
 					res.ObjectName = item.Name;
 					// Results are labelled with the LocationVariant object type.
 					res.ObjectType = ValidateResult.ObjectTypes.LocationVariant;

@@ -211,8 +211,7 @@ namespace CEImport.Settings
                         return temp;
                     }
                 }
-                var pluginProfiles = PluginProfiles;
-                foreach (var item in pluginProfiles)
+                foreach (var item in PluginProfiles)
                 {
                     var temp = item.FirstOrDefault(a => a.Id == id);
                     if (temp != null)
@@ -1242,7 +1241,7 @@ namespace CEImport.Settings
                 var duplicates = (outer.GetValue(null) as List<SettingsProfile>).Where(p => p.ProjectId == Global.LoadedConfigId).Select(p => p.Name).GroupBy(x => x).Where(g => g.Count() > 1).Select(y => y.Key).ToList();
                 if (duplicates.Any())
                 {
-                    string message = "Duplicate profile names in group '" + outer.Name + "' : " + string.Join(", ", duplicates.Select(p => p));
+                    string message = "Duplicate profile names in group '" + outer.Name + "' : " + string.Join(", ", duplicates);
                     results.Add(new ValidateResult(message, ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Other, null));
                 }
 
@@ -1255,7 +1254,7 @@ namespace CEImport.Settings
                         foreach (var result in itemResults)
                         {
                             result.ObjectId = item.Id;
-                            result.ObjectTypeString = item.GetType().Name.ToString();
+                            result.ObjectTypeString = item.GetType().Name;
                             result.ObjectName = item.Name;
                             // Results are re-tagged with the owning profile. Any object type other
                             // than activity configuration or entry becomes Other; plugin results
@@ -1280,7 +1279,7 @@ namespace CEImport.Settings
                         foreach (var result in itemResults)
                         {
                             result.ObjectId = item.Id;
-                            result.ObjectTypeString = item.GetType().Name.ToString();
+                            result.ObjectTypeString = item.GetType().Name;
                             result.ObjectName = item.Name;
                             result.ObjectType = ValidateResult.ObjectTypes.Other;
                             results.Add(result);

@@ -58,7 +58,7 @@ namespace CEImport.Settings
         {
             var xn = xml.CreateElement("Rulesflow");
 
-            var xnActivities = (XmlNode)xml.CreateElement("Activities");
+            var xnActivities = xml.CreateElement("Activities");
             xn.AppendChild(xnActivities);
 
             foreach (IActivityContainer activity in Activities)

@@ -402,7 +402,7 @@ namespace CEImport.Settings
             foreach (XmlNode nItem in nodeList)
             {
                 var act = new Settings.ActivityContainer();
-                Activities.Add((IActivityContainer)act.LoadFromXml(nItem, optional));
+                Activities.Add(act.LoadFromXml(nItem, optional));
             }
 
             // Items are replaced rather than merged. A missing ApiImportFields node leaves the
