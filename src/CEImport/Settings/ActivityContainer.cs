@@ -301,9 +301,9 @@ namespace CEImport.Settings
                     }
                     // The error count is read before the step runs, so the message shows errors
                     // left by earlier steps.
-                    var errors1 = docProcess.AllExportDocumentsError.Count;
+                    var errorCount = docProcess.AllExportDocumentsError.Count;
                     progress.Report(new ProgressMessage($"Assigned Documenttypes: {string.Join(";", docProcess.CurrentAssignedDocumentTypes.Select(p => p.Name))}" +
-                        $" - Documentcount: {docProcess.CurrentExportDocuments.Count} {((errors1 > 0) ? $"(Error: {errors1})" : "")}", processId, ProgressTypes.Update));
+                        $" - Documentcount: {docProcess.CurrentExportDocuments.Count} {((errorCount > 0) ? $"(Error: {errorCount})" : "")}", processId, ProgressTypes.Update));
 
                     // The partial validation step skips IsRequireDocsForProcess and PreventNoDocs
                     // and always runs when documents exist.

@@ -201,8 +201,8 @@ namespace CEImport.Settings
                 // The three composite properties are skipped by name. Every other public static
                 // property must be a List of SettingsProfile, because a null cast result would
                 // throw on the next line.
-                var allProfiels = typeof(ProfilesCollection).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => !p.Name.Equals("PluginProfiles") && !p.Name.Equals("AllProfiles") && !p.Name.Equals("AllFlowProfiles"));
-                foreach (var item in allProfiels)
+                var allProfiles = typeof(ProfilesCollection).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => !p.Name.Equals("PluginProfiles") && !p.Name.Equals("AllProfiles") && !p.Name.Equals("AllFlowProfiles"));
+                foreach (var item in allProfiles)
                 {
                     var profiles = item.GetValue(null) as List<SettingsProfile>;
                     var temp = profiles.FirstOrDefault(a => a.Id == id);
@@ -272,13 +272,13 @@ namespace CEImport.Settings
         /// </summary>
         public static bool CheckSettingsChanged(ISettingsObject settings, IList settingsProfilesList)
         {
-            SettingsProfile settings1 = (settingsProfilesList as List<SettingsProfile>).First(a => a.Id == settings.Id);
+            SettingsProfile storedSettings = (settingsProfilesList as List<SettingsProfile>).First(a => a.Id == settings.Id);
             // Strips the modified timestamp and the password and connection-string elements before
             // comparing, so that touching only those never reports a change. The timestamp part
             // matches values of 13 to 19 characters made of digits, slashes, colons and spaces.
             // For example, ModifiedDateTime="1/2/2024 3:04:05" is 16 characters and is removed.
             Regex r = new Regex(@"(ModifiedDateTime=""[0-9/: ]{13,19}"")|(<PassWord>[a-zA-z0-9+/=]*</PassWord>)|(<ZipFilePassWords>[a-zA-z0-9+/=]*</ZipFilePassWords>)|(<ReportingConnectionString>[a-zA-z0-9+/=]*</ReportingConnectionString>)");
-            var xml1 = r.Replace(settings1.SaveToXml(new XmlDocument()).InnerXml, "");
+            var xml1 = r.Replace(storedSettings.SaveToXml(new XmlDocument()).InnerXml, "");
             var xml2 = r.Replace((settings as SettingsProfile).SaveToXml(new XmlDocument()).InnerXml, "");
             return xml1.Equals(xml2) == false;
         }
@@ -587,8 +587,8 @@ namespace CEImport.Settings
             // Each list is written under an element named after its property;
             // LoadContentSettingsFromXml looks lists up by the same names, so renaming a property
             // breaks reading older project XML.
-            var allProfiels = typeof(ProfilesCollection).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => !p.Name.Equals("PluginProfiles") && !p.Name.Equals("AllProfiles") && !p.Name.Equals("AllFlowProfiles"));
-            foreach (var item in allProfiels)
+            var allProfiles = typeof(ProfilesCollection).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => !p.Name.Equals("PluginProfiles") && !p.Name.Equals("AllProfiles") && !p.Name.Equals("AllFlowProfiles"));
+            foreach (var item in allProfiles)
             {
                 var profiles = item.GetValue(null) as List<SettingsProfile>;
                 var globals = profiles.Where(a => a.IsDefault == false);
