@@ -58,18 +58,18 @@ namespace CEImport.Settings
                             break;
                         }
 
-                        var firstAt = info.From.IndexOf("<");
-                        if (firstAt == -1)
+                        var posStartFrom = info.From.IndexOf("<");
+                        if (posStartFrom == -1)
                         {
                             matchString = info.From;
                             break;
                         }
 
                         // Without a ">" after the "<", the rest of the field is taken.
-                        var lastAt = info.From.IndexOf(">", firstAt);
-                        if (lastAt == -1) lastAt = info.From.Length;
-                        matchString = info.From.Substring(firstAt + 1,
-                            lastAt - firstAt - 1);
+                        var posEndFrom = info.From.IndexOf(">", posStartFrom);
+                        if (posEndFrom == -1) posEndFrom = info.From.Length;
+                        matchString = info.From.Substring(posStartFrom + 1,
+                            posEndFrom - posStartFrom - 1);
                         break;
 
                     case RulePatternTypes.Subject:
@@ -82,17 +82,17 @@ namespace CEImport.Settings
                             break;
                         }
 
-                        var firstAt2 = info.To.IndexOf("<");
-                        if (firstAt2 == -1)
+                        var posStartTo = info.To.IndexOf("<");
+                        if (posStartTo == -1)
                         {
                             matchString = info.To;
                             break;
                         }
 
-                        var lastAt2 = info.To.IndexOf(">", firstAt2);
-                        if (lastAt2 == -1) lastAt2 = info.To.Length;
-                        matchString = info.To.Substring(firstAt2 + 1,
-                            lastAt2 - firstAt2 - 1);
+                        var posEndTo = info.To.IndexOf(">", posStartTo);
+                        if (posEndTo == -1) posEndTo = info.To.Length;
+                        matchString = info.To.Substring(posStartTo + 1,
+                            posEndTo - posStartTo - 1);
                         break;
 
                     case RulePatternTypes.MailFolder:
