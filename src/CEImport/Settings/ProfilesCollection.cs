@@ -624,7 +624,7 @@ namespace CEImport.Settings
             // Maps ids from an imported project to the ids of same-named recognition profiles
             // already present. Both OCR and barcode ids are stored here. Adding the same source id
             // twice throws.
-            Dictionary<Guid, Guid> OriginalOcrToMigratedOcrId = new Dictionary<Guid, Guid>();
+            Dictionary<Guid, Guid> originalToMigratedRecognitionId = new Dictionary<Guid, Guid>();
             var allProfiles = properties.Where(p => !p.Name.Equals("PluginProfiles") && !p.Name.Equals("AllProfiles") && !p.Name.Equals("AllFlowProfiles"));
             foreach (var item in allProfiles)
             {
@@ -686,7 +686,7 @@ namespace CEImport.Settings
                                         if (ocr != null)
                                         {
                                             LocatorsCollection.AllItems.ForEach(p => p.ReplaceProfileId(settings.Id, ocr.Id));
-                                            OriginalOcrToMigratedOcrId.Add(settings.Id, ocr.Id);
+                                            originalToMigratedRecognitionId.Add(settings.Id, ocr.Id);
                                             
                                             // PDF export and recognition profiles that refer to
                                             // the imported OCR id are pointed at the existing one.
@@ -711,7 +711,7 @@ namespace CEImport.Settings
                                         if (bc != null)
                                         {
                                             LocatorsCollection.BarcodeLocators.ForEach(p => p.ReplaceProfileId(settings.Id, bc.Id));
-                                            OriginalOcrToMigratedOcrId.Add(settings.Id, bc.Id);
+                                            originalToMigratedRecognitionId.Add(settings.Id, bc.Id);
                                             // A matched barcode profile is never added; only the
                                             // existing one stays. A matched OCR profile, by
                                             // contrast, is still added below under its own id.
@@ -748,7 +748,7 @@ namespace CEImport.Settings
 
             // A second pass applies the id remapping inside the PDF export, barcode and OCR
             // profiles, which may refer to each other.
-            foreach (var item in OriginalOcrToMigratedOcrId)
+            foreach (var item in originalToMigratedRecognitionId)
             {
                 PdfExportSettingsProfiles.ForEach(p => p.ReplaceProfileId(item.Key, item.Value));
                 BarcodeSettingsProfiles.ForEach(p => p.ReplaceProfileId(item.Key, item.Value));
