@@ -84,7 +84,7 @@ namespace CEImport.Settings
         public ActivityContainer()
         {
             Id = Guid.NewGuid();
-            AssignedDocumentTypeIds.Add(new Guid("11111111-1111-1111-1111-111111111111"));
+            AssignedDocumentTypeIds.Add(DocumentType.UnclassifiedId);
             ActivityConditionSettings = new ActivityConditionSettings();
             EndPoints = new List<WorkflowEndPoint>();
         }
@@ -301,9 +301,9 @@ namespace CEImport.Settings
                     }
                     // The error count is read before the step runs, so the message shows errors
                     // left by earlier steps.
-                    var errors1 = docProcess.AllExportDocumentsError.Count;
+                    var errorCount = docProcess.AllExportDocumentsError.Count;
                     progress.Report(new ProgressMessage($"Assigned Documenttypes: {string.Join(";", docProcess.CurrentAssignedDocumentTypes.Select(p => p.Name))}" +
-                        $" - Documentcount: {docProcess.CurrentExportDocuments.Count} {((errors1 > 0) ? $"(Error: {errors1})" : "")}", processId, ProgressTypes.Update));
+                        $" - Documentcount: {docProcess.CurrentExportDocuments.Count} {((errorCount > 0) ? $"(Error: {errorCount})" : "")}", processId, ProgressTypes.Update));
 
                     // The partial validation step skips IsRequireDocsForProcess and PreventNoDocs
                     // and always runs when documents exist.

@@ -201,8 +201,8 @@ namespace CEImport.Settings
                 // The three composite properties are skipped by name. Every other public static
                 // property must be a List of SettingsProfile, because a null cast result would
                 // throw on the next line.
-                var allProfiels = typeof(ProfilesCollection).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => !p.Name.Equals("PluginProfiles") && !p.Name.Equals("AllProfiles") && !p.Name.Equals("AllFlowProfiles"));
-                foreach (var item in allProfiels)
+                var allProfiles = typeof(ProfilesCollection).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => !p.Name.Equals("PluginProfiles") && !p.Name.Equals("AllProfiles") && !p.Name.Equals("AllFlowProfiles"));
+                foreach (var item in allProfiles)
                 {
                     var profiles = item.GetValue(null) as List<SettingsProfile>;
                     var temp = profiles.FirstOrDefault(a => a.Id == id);
@@ -211,8 +211,7 @@ namespace CEImport.Settings
                         return temp;
                     }
                 }
-                var pluginProfiles = PluginProfiles;
-                foreach (var item in pluginProfiles)
+                foreach (var item in PluginProfiles)
                 {
                     var temp = item.FirstOrDefault(a => a.Id == id);
                     if (temp != null)
@@ -273,13 +272,13 @@ namespace CEImport.Settings
         /// </summary>
         public static bool CheckSettingsChanged(ISettingsObject settings, IList settingsProfilesList)
         {
-            SettingsProfile settings1 = (settingsProfilesList as List<SettingsProfile>).First(a => a.Id == settings.Id);
+            SettingsProfile storedSettings = (settingsProfilesList as List<SettingsProfile>).First(a => a.Id == settings.Id);
             // Strips the modified timestamp and the password and connection-string elements before
             // comparing, so that touching only those never reports a change. The timestamp part
             // matches values of 13 to 19 characters made of digits, slashes, colons and spaces.
             // For example, ModifiedDateTime="1/2/2024 3:04:05" is 16 characters and is removed.
             Regex r = new Regex(@"(ModifiedDateTime=""[0-9/: ]{13,19}"")|(<PassWord>[a-zA-z0-9+/=]*</PassWord>)|(<ZipFilePassWords>[a-zA-z0-9+/=]*</ZipFilePassWords>)|(<ReportingConnectionString>[a-zA-z0-9+/=]*</ReportingConnectionString>)");
-            var xml1 = r.Replace(settings1.SaveToXml(new XmlDocument()).InnerXml, "");
+            var xml1 = r.Replace(storedSettings.SaveToXml(new XmlDocument()).InnerXml, "");
             var xml2 = r.Replace((settings as SettingsProfile).SaveToXml(new XmlDocument()).InnerXml, "");
             return xml1.Equals(xml2) == false;
         }
@@ -588,8 +587,8 @@ namespace CEImport.Settings
             // Each list is written under an element named after its property;
             // LoadContentSettingsFromXml looks lists up by the same names, so renaming a property
             // breaks reading older project XML.
-            var allProfiels = typeof(ProfilesCollection).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => !p.Name.Equals("PluginProfiles") && !p.Name.Equals("AllProfiles") && !p.Name.Equals("AllFlowProfiles"));
-            foreach (var item in allProfiels)
+            var allProfiles = typeof(ProfilesCollection).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => !p.Name.Equals("PluginProfiles") && !p.Name.Equals("AllProfiles") && !p.Name.Equals("AllFlowProfiles"));
+            foreach (var item in allProfiles)
             {
                 var profiles = item.GetValue(null) as List<SettingsProfile>;
                 var globals = profiles.Where(a => a.IsDefault == false);
@@ -625,7 +624,7 @@ namespace CEImport.Settings
             // Maps ids from an imported project to the ids of same-named recognition profiles
             // already present. Both OCR and barcode ids are stored here. Adding the same source id
             // twice throws.
-            Dictionary<Guid, Guid> OriginalOcrToMigratedOcrId = new Dictionary<Guid, Guid>();
+            Dictionary<Guid, Guid> originalToMigratedRecognitionId = new Dictionary<Guid, Guid>();
             var allProfiles = properties.Where(p => !p.Name.Equals("PluginProfiles") && !p.Name.Equals("AllProfiles") && !p.Name.Equals("AllFlowProfiles"));
             foreach (var item in allProfiles)
             {
@@ -687,7 +686,7 @@ namespace CEImport.Settings
                                         if (ocr != null)
                                         {
                                             LocatorsCollection.AllItems.ForEach(p => p.ReplaceProfileId(settings.Id, ocr.Id));
-                                            OriginalOcrToMigratedOcrId.Add(settings.Id, ocr.Id);
+                                            originalToMigratedRecognitionId.Add(settings.Id, ocr.Id);
                                             
                                             // PDF export and recognition profiles that refer to
                                             // the imported OCR id are pointed at the existing one.
@@ -712,7 +711,7 @@ namespace CEImport.Settings
                                         if (bc != null)
                                         {
                                             LocatorsCollection.BarcodeLocators.ForEach(p => p.ReplaceProfileId(settings.Id, bc.Id));
-                                            OriginalOcrToMigratedOcrId.Add(settings.Id, bc.Id);
+                                            originalToMigratedRecognitionId.Add(settings.Id, bc.Id);
                                             // A matched barcode profile is never added; only the
                                             // existing one stays. A matched OCR profile, by
                                             // contrast, is still added below under its own id.
@@ -749,7 +748,7 @@ namespace CEImport.Settings
 
             // A second pass applies the id remapping inside the PDF export, barcode and OCR
             // profiles, which may refer to each other.
-            foreach (var item in OriginalOcrToMigratedOcrId)
+            foreach (var item in originalToMigratedRecognitionId)
             {
                 PdfExportSettingsProfiles.ForEach(p => p.ReplaceProfileId(item.Key, item.Value));
                 BarcodeSettingsProfiles.ForEach(p => p.ReplaceProfileId(item.Key, item.Value));
@@ -1242,7 +1241,7 @@ namespace CEImport.Settings
                 var duplicates = (outer.GetValue(null) as List<SettingsProfile>).Where(p => p.ProjectId == Global.LoadedConfigId).Select(p => p.Name).GroupBy(x => x).Where(g => g.Count() > 1).Select(y => y.Key).ToList();
                 if (duplicates.Any())
                 {
-                    string message = "Duplicate profile names in group '" + outer.Name + "' : " + string.Join(", ", duplicates.Select(p => p));
+                    string message = "Duplicate profile names in group '" + outer.Name + "' : " + string.Join(", ", duplicates);
                     results.Add(new ValidateResult(message, ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Other, null));
                 }
 
@@ -1255,7 +1254,7 @@ namespace CEImport.Settings
                         foreach (var result in itemResults)
                         {
                             result.ObjectId = item.Id;
-                            result.ObjectTypeString = item.GetType().Name.ToString();
+                            result.ObjectTypeString = item.GetType().Name;
                             result.ObjectName = item.Name;
                             // Results are re-tagged with the owning profile. Any object type other
                             // than activity configuration or entry becomes Other; plugin results
@@ -1280,7 +1279,7 @@ namespace CEImport.Settings
                         foreach (var result in itemResults)
                         {
                             result.ObjectId = item.Id;
-                            result.ObjectTypeString = item.GetType().Name.ToString();
+                            result.ObjectTypeString = item.GetType().Name;
                             result.ObjectName = item.Name;
                             result.ObjectType = ValidateResult.ObjectTypes.Other;
                             results.Add(result);

@@ -282,7 +282,7 @@ namespace CEImport.Settings
         private static void ResetAssignedDocumentTypes(IActivityContainer activity)
         {
             activity.AssignedDocumentTypeIds.Clear();
-            activity.AssignedDocumentTypeIds.Add(new Guid("11111111-1111-1111-1111-111111111111"));
+            activity.AssignedDocumentTypeIds.Add(DocumentType.UnclassifiedId);
             activity.IsEnableAssignedDocumentTypes = false;
         }
 
@@ -402,7 +402,7 @@ namespace CEImport.Settings
             foreach (XmlNode nItem in nodeList)
             {
                 var act = new Settings.ActivityContainer();
-                Activities.Add((IActivityContainer)act.LoadFromXml(nItem, optional));
+                Activities.Add(act.LoadFromXml(nItem, optional));
             }
 
             // Items are replaced rather than merged. A missing ApiImportFields node leaves the
