@@ -11,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using static CEImport.Settings.DocumentStructure;
 
 using MailAttachmentTypes = CECommon.Structures.MailAttachmentTypes;
 using MailAddress = CECommon.Structures.MailAddress;
