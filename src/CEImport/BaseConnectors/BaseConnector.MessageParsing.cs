@@ -230,12 +230,12 @@ namespace CEImport.BaseConnectors
                 foreach (var docSaved in originalPartiallyValidDocs)
                 {
                     //Match on file name for all levels
-                    foreach (var aallPendingDocLevel in allDocsAllLevels)
+                    foreach (var pendingDoc in allDocsAllLevels)
                     {
-                        foreach (var medium in aallPendingDocLevel.Media)
+                        foreach (var medium in pendingDoc.Media)
                         {
                             //We are only checking files at "Pending" level now
-                            if (aallPendingDocLevel.OriginalFileName.Equals(docSaved.OriginalFileName) && aallPendingDocLevel.StoredFullName.Equals(docSaved.StoredFullName.Replace( @"\A\",@"\A\0\")))
+                            if (pendingDoc.OriginalFileName.Equals(docSaved.OriginalFileName) && pendingDoc.StoredFullName.Equals(docSaved.StoredFullName.Replace( @"\A\",@"\A\0\")))
                             {
                                 // Existing OCR results are never overwritten. Only empty or null
                                 // results get filled from the saved document's first medium.
